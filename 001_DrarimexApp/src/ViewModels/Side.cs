@@ -1,0 +1,4 @@
+namespace Drarimex.App.ViewModels;
+
+/// <summary>Gaming or creative side.</summary>
+public enum Side { Gaming, Creative }
