@@ -13,7 +13,6 @@ using System.Windows.Input;
 using Drarimex.App.Platform;
 using Drarimex.Core.Restore;
 using Drarimex.Core.Sensors;
-using Drarimex.Core.System;
 
 namespace Drarimex.App.ViewModels;
 

@@ -389,7 +389,7 @@ public sealed class ProofCompareRow
     {
         get
         {
-            if (_change.Trend == ProofTrend.Unchanged) return "No real change";
+            if (_change.Trend == ProofTrend.Same) return "No real change";
 
             // The sign of PercentBetter picks the word below, so only its size is printed, rounded
             // to a whole percent; -12.4 becomes "12% slower".
@@ -453,7 +453,7 @@ public sealed class ProofMetricItem
 
     public string BaselineText => _change != null ? "First reading " + _metric.FormatValue(_change.Before) : "";
 
-    public ProofTrend Trend => _change?.Trend ?? ProofTrend.Unchanged;
+    public ProofTrend Trend => _change?.Trend ?? ProofTrend.Same;
     public bool IsBetter => _change != null && Trend == ProofTrend.Better;
     public bool IsWorse => _change != null && Trend == ProofTrend.Worse;
 
@@ -480,7 +480,7 @@ public sealed class ProofMetricItem
                 ? (_change.PercentBetter > 0 ? "faster" : "slower")
                 : (_change.PercentBetter > 0 ? "quicker" : "slower");
 
-            return _change.Trend == ProofTrend.Unchanged
+            return _change.Trend == ProofTrend.Same
                 ? "No real change"
                 : $"{percent:0}% {word}";
         }
@@ -490,7 +490,7 @@ public sealed class ProofMetricItem
     private string MissingReason => _metric.Id switch
     {
         "startup" => "Windows had no timing for the last start. Restart once, then measure again.",
-        "app-render" when _mainApp is { Category: AppCategory.Creative } && _mainApp.Name != "Blender"
+        "app-render" when _mainApp is { Category: not AppCategory.Gaming } && _mainApp.Name != "Blender"
             => $"{_mainApp.Name} cannot be run by another program for a timed test, so this uses Blender. Install Blender (free) to add it.",
         "app-render" => "Needs Blender (free), which can render a test scene on its own.",
         _ => "Not measured",

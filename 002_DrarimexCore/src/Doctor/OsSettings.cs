@@ -18,16 +18,15 @@ public sealed record Condition
     public required string Fact { get; init; }
 
     /// <summary>
-    /// One of <c>equals</c>, <c>notEquals</c>, <c>atLeast</c>, <c>atMost</c>,
-    /// <c>greaterThan</c>, <c>lessThan</c>, <c>in</c>, <c>notIn</c>,
-    /// <c>contains</c>, <c>startsWith</c>, <c>matches</c>, <c>known</c> and
-    /// <c>unknown</c>.
+    /// One of <c>eq</c>, <c>ne</c>, <c>lt</c>, <c>lte</c>, <c>gt</c>, <c>gte</c>,
+    /// <c>in</c>, <c>contains</c> and <c>exists</c>, the operators
+    /// <see cref="DoctorEngine.Holds"/> accepts.
     /// </summary>
     public required string Op { get; init; }
 
     /// <summary>
     /// Value is a JsonElement so that one field can hold whatever JSON value a comparison needs,
-    /// and it is nullable because known and unknown compare against nothing.
+    /// and it is nullable because exists compares against nothing.
     /// </summary>
     public JsonElement? Value { get; init; }
 

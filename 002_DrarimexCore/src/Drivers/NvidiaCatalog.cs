@@ -169,11 +169,11 @@ public static class NvidiaCatalog
         // Switch, against an installed Game Ready driver gives Update, and with no installed
         // version the branch flag alone decides.
         if (installed is null || IsNewer(latest, installed))
-            return installedStudio.HasValue && installedStudio != studio ? NvidiaStep.Switch : NvidiaStep.Update;
+            return installedStudio.HasValue && installedStudio != studio ? NvidiaStep.ChangeKind : NvidiaStep.Update;
         // Equal versions, or versions that cannot be parsed, end here as UpToDate whatever the
         // branches.
-        if (!IsNewer(installed, latest)) return NvidiaStep.UpToDate;
-        return installedStudio == studio ? NvidiaStep.UpToDate : NvidiaStep.Switch;
+        if (!IsNewer(installed, latest)) return NvidiaStep.Current;
+        return installedStudio == studio ? NvidiaStep.Current : NvidiaStep.ChangeKind;
     }
 
     /// <summary>

@@ -1,4 +1,4 @@
 namespace Drarimex.Core.Drivers;
 
 /// <summary>What an NVIDIA driver needs next.</summary>
-public enum NvidiaStep { UpToDate, Update, Switch }
+public enum NvidiaStep { Current, Update, ChangeKind }

@@ -78,6 +78,19 @@ public class UnrealProfile : IGameProfile
         return Math.Clamp(level, 0, 3);
     }
 
+    /// <summary>
+    /// The game's file under LocalAppData, at its own path first, then under each of the other
+    /// platform folders, since a game can move between them from one release to the next.
+    /// </summary>
+    public string? FindFile(GamePlaces places)
+    {
+        var platform = Array.FindIndex(_file, p => Array.IndexOf(ConfigFolders, p) >= 0);
+        var tries = platform < 0
+            ? new[] { _file }
+            : ConfigFolders.OrderBy(f => f != _file[platform]).Select(f => _file.Select((p, i) => i == platform ? f : p).ToArray());
+        return tries.Select(parts => Path.Combine([places.LocalAppData, .. parts])).FirstOrDefault(File.Exists);
+    }
+
     public GamePlan Plan(string file, string content, GamingPower pc)
     {
         // Shows 0 to 4 as level names; any other text, such as -1 or a word, is shown as stored.

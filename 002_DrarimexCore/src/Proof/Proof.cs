@@ -170,7 +170,7 @@ public sealed class ProofRunner(IProofProbe probe)
 			await probe.RunAsync(() => Benchmarks.MemoryCopy(5, 512, ct), ct), 1);
 
 		// A creative app DRARIMEX can ask to render, preferring the main one.
-		var app = pc.Apps.Where(a => a.Category == AppCategory.Creative && probe.CanRenderIn(a))
+		var app = pc.Apps.Where(a => a.Category != AppCategory.Gaming && probe.CanRenderIn(a))
 			.OrderByDescending(a => a == pc.MainCreativeApp)
 			.FirstOrDefault();
 		// OrderByDescending on a bool puts the main creative app first, so it wins over any other

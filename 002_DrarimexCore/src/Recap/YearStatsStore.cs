@@ -18,7 +18,7 @@ public sealed record YearStats
     public int HotSessions { get; init; }
     /// <summary>Playtime per game, in total minutes.</summary>
     public Dictionary<string, double> GameMinutes { get; init; } = new();
-    /// <summary>FPS span per game: first average / highest / latest average across sessions.</summary>
+    /// <summary>FPS span per game: first average / latest average / highest across sessions.</summary>
     public Dictionary<string, FpsSpan> Fps { get; init; } = new();
     /// <summary>Creative-mode time per trigger, in total minutes.</summary>
     public Dictionary<string, double> CreativeMinutes { get; init; } = new();
@@ -37,7 +37,7 @@ public sealed record YearStats
         var fps = new Dictionary<string, FpsSpan>(Fps);
         // Sessions without a positive average FPS add play time but leave the span alone. The
         // first one fills all three slots; later ones raise Best and replace Last, so (118, 161,
-        // 174) plus 150 gives (118, 161, 150).
+        // 174) plus 150 gives (118, 150, 174).
         if (s.Frames is { AvgFps: > 0 } f)
             fps[s.Game] = fps.TryGetValue(s.Game, out var span)
                 ? span with { Last = f.AvgFps, Best = Math.Max(span.Best, f.AvgFps) }
@@ -75,9 +75,6 @@ public sealed record YearStats
         CreativeMinutes = new() { ["Rhino"] = 11400, ["Blender"] = 2260 },
     };
 }
-
-/// <summary>Average, best and last FPS of a game.</summary>
-public sealed record FpsSpan(double Average, double Best, double Last);
 
 /// <summary>
 /// Year-in-review stats as one small JSON file per year.

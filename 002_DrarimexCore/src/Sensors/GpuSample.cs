@@ -27,4 +27,4 @@ public enum GpuLimit
 public enum HeatLevel { Fine, Hot, Throttling, Danger }
 
 /// <summary>How a heat reading is presented.</summary>
-public enum HeatTone { Good, Note, Warning }
+public enum HeatTone { Ok, Note, Warning }

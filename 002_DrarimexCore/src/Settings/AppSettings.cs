@@ -38,8 +38,8 @@ public sealed record AppSettings
     public string? NvidiaInstalledVersion { get; init; }
     public bool? NvidiaInstalledStudio { get; init; }
 
-    /// <summary>Dock edge: "Left" or "Right" (refinement 14).</summary>
-    public string Side { get; init; } = "Right";
+    /// <summary>The side chosen at first run: "Gaming" or "Creative"; null until chosen.</summary>
+    public string? Side { get; init; }
 
     /// <summary>The Game Ready driver version already dealt with.</summary>
     public string? NvidiaNoted { get; init; }

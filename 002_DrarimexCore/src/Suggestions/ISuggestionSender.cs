@@ -5,7 +5,7 @@
 namespace Drarimex.Core.Suggestions;
 
 /// <summary>What kind of thoughts the suggester is holding.</summary>
-public enum SuggestionKind { Idea, Problem, Other }
+public enum SuggestionKind { Suggestion, Problem, Other }
 
 /// <summary>Sends a suggestion off. The boundary between the app and the world outside.</summary>
 public interface ISuggestionSender

@@ -9,9 +9,9 @@ public interface IWorkModeSystem
 {
     bool OnBattery { get; }
 
-    (string, string)? ActivePowerPlan();
+    (string Guid, string Name)? ActivePowerPlan();
 
-    (string, string)? FastPowerPlan();
+    (string Guid, string Name)? FastPowerPlan();
 
     bool SetPowerPlan(string id);
 

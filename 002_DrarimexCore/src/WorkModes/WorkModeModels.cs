@@ -5,7 +5,6 @@
  * which lets the change be traced back. The key built by KeyFor is the same for any order or
  * letter case of the same app names.
  */
-using Drarimex.Core.Processes;
 
 namespace Drarimex.Core.WorkModes;
 
