@@ -33,9 +33,12 @@ public static class StartupAdviceBook
         ["iTunesHelper.exe"] = (StartupAdvice.CanWait, "Only needed when an iPhone is plugged in."),
     };
 
-    /// <summary>The advice for a program, by its file name; Unknown with no note for the rest.</summary>
+    /// <summary>
+    /// The advice for a program, by its file name; Unknown with no note for the rest. The name is
+    /// cut at either slash, since these are Windows paths wherever Core runs.
+    /// </summary>
     public static (StartupAdvice Advice, string? Note) For(string? exePath) =>
-        exePath is not null && Book.TryGetValue(Path.GetFileName(exePath), out var entry)
+        exePath is not null && Book.TryGetValue(exePath[(exePath.LastIndexOfAny(['\\', '/']) + 1)..], out var entry)
             ? entry
             : (StartupAdvice.Unknown, null);
 }
