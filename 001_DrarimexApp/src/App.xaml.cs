@@ -132,7 +132,7 @@ public class App : Application
 
             // A capture tool or editor behind this is Creative's whole point.
             _creativeOpen = running.Any(r =>
-                AppCatalog.ByExe(r.ExeName) is { } k && k.Category != AppCategory.Game);
+                AppCatalog.ByExe(r.ExeName) is { } k && k.Category != AppCategory.Gaming);
 
             services.Sessions.Tick(services.IsDemo
                 ? running.Where(r => r.Pid != 7201).ToList()

@@ -212,11 +212,11 @@ internal sealed class WmiHardwareScanner : IHardwareScanner
             // drive takes the default media value and empty health.
             var physical = Query("SELECT DeviceId, MediaType, BusType, HealthStatus FROM MSFT_PhysicalDisk", @"root\Microsoft\Windows\Storage").ToList();
             // BusType 17 is tested before MediaType, so such a disk reports Nvme whatever its
-            // MediaType; otherwise 3 maps to HardDisk and 4 to Ssd.
+            // MediaType; otherwise 3 maps to Hdd and 4 to Ssd.
             var byDisk = physical.ToDictionary(
                 d => Str(d, "DeviceId"),
                 d => Num(d, "BusType") == 17 ? DriveMedia.Nvme :
-                     Num(d, "MediaType") == 3 ? DriveMedia.HardDisk :
+                     Num(d, "MediaType") == 3 ? DriveMedia.Hdd :
                      Num(d, "MediaType") == 4 ? DriveMedia.Ssd : DriveMedia.Unknown);
             // HealthStatus 0, 1 and 2 become text, and any other value becomes an empty string.
             var healthByDisk = physical.ToDictionary(

@@ -44,7 +44,7 @@ internal static partial class Format
         _ => $"{bytes} bytes"
     };
 
-    public static string Media(DriveMedia m) => m switch { DriveMedia.Nvme => "NVMe", DriveMedia.Ssd => "SSD", DriveMedia.HardDrive => "hard drive", _ => "drive" };
+    public static string Media(DriveMedia m) => m switch { DriveMedia.Nvme => "NVMe", DriveMedia.Ssd => "SSD", DriveMedia.Hdd => "hard drive", _ => "drive" };
 
     /// <summary>
     /// Negative spans show "0 s". 90 seconds gives "1 min", and 3725 seconds gives "1 h 2 min".

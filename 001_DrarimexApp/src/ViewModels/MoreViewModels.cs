@@ -408,11 +408,11 @@ public sealed class FindingItem : ObservableObject
     {
         Error = null;
 
-        // Only Refine changes anything and records a restore point. The other kinds open a guide,
+        // Only Automatic changes anything and records a restore point. The other kinds open a guide,
         // a system page or another screen, or set an error.
         switch (Finding.Fix.Kind)
         {
-            case FixKind.Refine:
+            case FixKind.Automatic:
                 await RefineAsync();
                 break;
             case FixKind.Guide:
@@ -425,7 +425,7 @@ public sealed class FindingItem : ObservableObject
                 }
                 else Error = "This fix is not available yet.";
                 break;
-            case FixKind.OpenSystemPage:
+            case FixKind.Open:
                 if (Launcher.CanOpen(Finding))
                 {
                     if (_services.IsDemo) Error = "Demo mode: this would open the right page or setting.";
@@ -433,7 +433,7 @@ public sealed class FindingItem : ObservableObject
                 }
                 else Error = "This fix is not available yet.";
                 break;
-            case FixKind.OpenHere:
+            case FixKind.Review:
                 // Hands the fix's action string to the owner, which decides what to show.
                 _navigate(Finding.Fix.Action);
                 break;
@@ -471,6 +471,7 @@ public sealed class FindingItem : ObservableObject
     {
         if (_restorePoint == null) return;
         IsBusy = true;
+        Error = null;
         try
         {
             await _services.Fixes.UndoAsync(_restorePoint);

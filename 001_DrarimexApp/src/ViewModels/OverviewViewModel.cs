@@ -106,7 +106,7 @@ public sealed class OverviewViewModel : ObservableObject
         // A running game always wins over an ordinary app. Among catalog apps that are not games,
         // the last one in the list is taken.
         var game = running.FirstOrDefault(GameDetector.IsGame);
-        var app = running.Select(p => AppCatalog.ByExe(p.ExeName)).LastOrDefault(k => k is not null && k.Category != AppCategory.Game);
+        var app = running.Select(p => AppCatalog.ByExe(p.ExeName)).LastOrDefault(k => k is not null && k.Category != AppCategory.Gaming);
         // Example: with a catalog editor and a detected game both running, now is the game's name;
         // with only the editor, now is the editor's name.
         var now = game is null ? app?.Name : GameDetector.NameOf(game);
@@ -237,7 +237,7 @@ public sealed class OverviewViewModel : ObservableObject
         private set => Set(ref _workModeApp, value);
     }
 
-    public bool HasWorkModeApp => WorkModeBadge.Length > 0;
+    public bool HasWorkModeApp => WorkModeApp.Length > 0;
 
     // Summary of the side the Overview is currently showing
     public string WorkModeText
@@ -245,7 +245,7 @@ public sealed class OverviewViewModel : ObservableObject
         get
         {
             var controller = _services.WorkModes;
-            var kind = _gaming ? WorkModeKind.Game : WorkModeKind.Creative;
+            var kind = _gaming ? WorkModeKind.Gaming : WorkModeKind.Creative;
             var enabled = _gaming ? controller.Settings.Games : controller.Settings.Creative;
             // A session of the same kind as the side being shown takes precedence and shows its
             // trigger and local start time. Otherwise the text depends on whether that kind is
@@ -490,19 +490,19 @@ public sealed class OverviewViewModel : ObservableObject
         Specs.Clear();
         // A core count of zero leaves the detail line empty.
         Specs.Add(new SpecItem("PROCESSOR", Format.CpuName(p.Cpu.Name),
-            p.Cpu.Cores > 0 ? $"{p.Cpu.Cores} cores · {p.Cpu.Threads} threads" : "", false, Guide: true));
+            p.Cpu.Cores > 0 ? $"{p.Cpu.Cores} cores · {p.Cpu.Threads} threads" : "", false, isFirst: true));
 
         var gpu = p.PrimaryGpu;
         var age = gpu?.DriverAgeDays(DateTime.Today);
         Specs.Add(new SpecItem("GRAPHICS", gpu is null ? "Not found" : Format.GpuName(gpu.Name),
-            GpuNote(gpu, age), Note("gpu-"), Guide: false));
+            GpuNote(gpu, age), Note("gpu-"), isFirst: false));
 
         var m = p.Memory;
         // Trim drops the trailing space when the memory type is empty. Math.Max keeps the slot
         // count from showing fewer slots than fitted modules.
         Specs.Add(new SpecItem("MEMORY", $"{m.TotalGb:0} GB {m.Type}".Trim(),
             m.ConfiguredMts > 0 ? $"{m.ConfiguredMts} MT/s · {m.ModuleCount} of {Math.Max(m.SlotCount, m.ModuleCount)} slots" : "",
-            Note("ddr", "single-channel", "low-memory"), Guide: false));
+            Note("ddr", "single-channel", "low-memory"), isFirst: false));
 
         // The system drive comes first, then the rest by letter. A drive is flagged when it is the
         // system drive, at least 90% full or reported unhealthy. It is also flagged when any drive
@@ -513,13 +513,13 @@ public sealed class OverviewViewModel : ObservableObject
                 $"{d.Letter} {d.UsedPercent:0}% full",
                 d.IsSystem || d.UsedPercent >= 90 || d.Health is "Warning" or "Unhealthy" || Note("drive-", "system-drive")))
             .ToList();
-        Specs.Add(new SpecItem("STORAGE", drives, Guide: false));
+        Specs.Add(new SpecItem("STORAGE", drives, isFirst: false));
 
         // Falls back to the first display when none is marked primary.
         var display = p.Displays.FirstOrDefault(d => d.IsPrimary) ?? p.Displays.FirstOrDefault();
         Specs.Add(new SpecItem("DISPLAY", display is null ? "Not found" : $"{display.Width} × {display.Height}",
             display is null ? "" : display.CurrentHz < display.MaxHz ? $"{display.CurrentHz} of {display.MaxHz} Hz" : $"{display.CurrentHz} Hz, full refresh",
-            Note("display-"), Guide: false));
+            Note("display-"), isFirst: false));
     }
 
     private void UpdateClock()
@@ -535,7 +535,7 @@ public sealed class OverviewViewModel : ObservableObject
         // Example: 75 days gives "2 months old" through integer division. Anything under 31 days
         // reads "this month".
         var aged = age is { } d
-            ? d < 31 ? "this month" : $"{d / 30} months old"
+            ? d < 31 ? "this month" : d < 60 ? "1 month old" : $"{d / 30} months old"
             : null;
         // Joins whichever parts exist, so with neither the note is empty.
         return (marketing, aged) switch

@@ -224,7 +224,7 @@ public static class PcCard
                 new System.Windows.Shapes.Path { Data = Geometry.Parse("M19.6,5 L20.05,7.15 L22.2,7.6 L20.05,8.05 L19.6,10.2 L19.15,8.05 L17,7.6 L19.15,7.15 Z"), Fill = goldLight },
             },
         });
-        brand.Children.Add(new TextBlock { Text = "N O C T E R A", FontFamily = serif, FontSize = 24, FontWeight = FontWeights.Medium, Foreground = cream, Margin = new Thickness(16, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center });
+        brand.Children.Add(new TextBlock { Text = "D R A R I M E X", FontFamily = serif, FontSize = 24, FontWeight = FontWeights.Medium, Foreground = cream, Margin = new Thickness(16, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center });
         head.Children.Add(brand);
         col.Children.Add(head);
 

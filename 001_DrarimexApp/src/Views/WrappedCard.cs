@@ -46,11 +46,11 @@ public static class WrappedCard
         // Rows are appended in priority order and callers take a prefix, so earlier rows win when
         // space is short: the wide card keeps four and the tall card five.
         List<(string Heading, string Value, string Detail)> s = [];
-        // The gain is After minus Before: 60 → 84 gives "+24 FPS" with the detail "<title> · 60 →
+        // The gain is Last minus First: 60 → 84 gives "+24 FPS" with the detail "<game> · 60 →
         // 84".
         if (w.FpsGain is { } f)
         {
-            s.Add((Localize("FPS GAINED"), $"+{f.After - f.Before:0} FPS", $"{f.Title} · {f.Before:0} → {f.After:0}"));
+            s.Add((Localize("FPS GAINED"), $"+{f.Last - f.First:0} FPS", $"{f.Game} · {f.First:0} → {f.Last:0}"));
         }
 
         // Both the percentage and the before/after times must be present; either one alone adds no
@@ -58,7 +58,7 @@ public static class WrappedCard
         if (w.StartupFasterPercent is { } pct && w.Startup is { } sup)
         {
             s.Add((Localize("START-UP"), string.Format(Localize("{0}% faster"), pct.ToString("0")),
-                $"{sup.Before:0} s → {sup.After:0} s"));
+                $"{sup.First:0} s → {sup.Latest:0} s"));
         }
 
         // Anything under a minute is dropped, so D never prints "0 min"; the detail stays empty
@@ -78,14 +78,14 @@ public static class WrappedCard
         if (w.RenderFasterPercent is { } rp && w.Render is { } r)
         {
             s.Add((Localize("RENDER"), string.Format(Localize("{0}% faster"), rp.ToString("0")),
-                $"{r.Before:0.0} s → {r.After:0.0} s"));
+                $"{r.First:0.0} s → {r.Latest:0.0} s"));
         }
 
         // Best FPS appears only when there is no FPS gain row, so the card never shows two
         // frame-rate figures.
         if (w.BestFps is { } best && w.FpsGain is null)
         {
-            s.Add((Localize("BEST FPS"), $"{best.Fps:0} FPS", best.Title));
+            s.Add((Localize("BEST FPS"), $"{best.Fps:0} FPS", best.Game));
         }
 
         // Byte, copy and change counts are included only when positive.
@@ -184,12 +184,12 @@ public static class WrappedCard
             VerticalAlignment = VerticalAlignment.Center,
             LayoutTransform = new ScaleTransform(1.3 * scale, 1.3 * scale)
         };
-        mark.Children.Add(new Path
+        mark.Children.Add(new System.Windows.Shapes.Path
         {
             Data = Geometry.Parse("M12.65,2.01 A11,11 0 1 0 23.29,16.90 A9.2,9.2 0 1 1 12.65,2.01 Z"),
             Stroke = gold, StrokeThickness = 1
         });
-        mark.Children.Add(new Path
+        mark.Children.Add(new System.Windows.Shapes.Path
         {
             Data = Geometry.Parse("M19.6,5 L20.05,7.15 L22.2,7.6 L20.05,8.05 L19.6,10.2 L19.15,8.05 L17,7.6 L19.15,7.15 Z"),
             Fill = R<Brush>("GoldLight")
@@ -199,7 +199,7 @@ public static class WrappedCard
         // gap.
         row.Children.Add(new TextBlock
         {
-            Text = "N O C T E R A",
+            Text = "D R A R I M E X",
             FontFamily = R<FontFamily>("Serif"),
             FontSize = 24 * scale,
             FontWeight = FontWeights.Medium,
