@@ -24,7 +24,7 @@ internal sealed class DemoProofProbe : IProofProbe
     /// </summary>
     private double Value(int metric) => Steps[Math.Min(_reading, Steps.Length - 1)][metric];
 
-    public async Task<StartupTiming> StartupAsync(CancellationToken ct)
+    public async Task<StartupTiming?> StartupAsync(CancellationToken ct)
     {
         await Task.Delay(500, ct);
         // Resetting _step starts the benchmark sequence over, so the next RunAsync call returns

@@ -11,5 +11,5 @@ public interface IStartupApps
     IReadOnlyList<StartupEntry> List();
     byte[]? ReadApproval(string key, string value);
     void WriteApproval(string key, string value, byte[] bytes);
-    long? RunningBytes(string exePath);
+    long? RunningBytes(string? exePath);
 }

@@ -54,7 +54,7 @@ internal sealed class WindowsProofProbe : IProofProbe
     /// FromProcessTimes runs only when FromBootLog returns null. Both calls block on the event log
     /// or on process enumeration, so they run on the thread pool.
     /// </summary>
-    public Task<StartupTiming> StartupAsync(CancellationToken ct) =>
+    public Task<StartupTiming?> StartupAsync(CancellationToken ct) =>
         Task.Run(() => FromBootLog() ?? FromProcessTimes(), ct);
 
     /// <summary>

@@ -56,7 +56,7 @@ public sealed class StartupAppsViewModel : ObservableObject
     public bool HasError => Error != null;
 
     /// <summary>
-    /// Worked example: five rows with three on, one of them Urgent, read "3 start with Windows · 2
+    /// Worked example: five rows with three on, one of them CanWait, read "3 start with Windows · 2
     /// turned off · 1 could wait until you open it"; the turned-off part is dropped when nothing is
     /// off.
     /// </summary>
@@ -65,7 +65,7 @@ public sealed class StartupAppsViewModel : ObservableObject
         get
         {
             int on = Items.Count(i => i.IsOn), off = Items.Count - on;
-            int urgent = Items.Count(i => i.IsOn && i.Advice == StartupAdvice.Urgent);
+            int urgent = Items.Count(i => i.IsOn && i.Advice == StartupAdvice.CanWait);
             var text = $"{on} start with Windows" + (off > 0 ? $" · {off} turned off" : "");
             return urgent > 0 ? text + $" · {urgent} could wait until you open {(urgent == 1 ? "it" : "them")}" : text;
         }
@@ -76,13 +76,13 @@ public sealed class StartupAppsViewModel : ObservableObject
         Error = null; Items.Clear();
         try
         {
-            // Rows are ranked by advice: Urgent first, then Command, then Keep, then everything
-            // else. Within a rank they are sorted by name, ignoring case, so the apps most worth
-            // deferring head the list.
+            // Rows are ranked by advice: CanWait first, then Keep, then everything else. Within a
+            // rank they are sorted by name, ignoring case, so the apps most worth deferring head
+            // the list.
             var rows = s.StartupApps.List()
                 .OrderBy(e => StartupAdviceBook.For(e.ExePath).Item1 switch
                 {
-                    StartupAdvice.Urgent => 0, StartupAdvice.Command => 1, StartupAdvice.Keep => 2, _ => 3,
+                    StartupAdvice.CanWait => 0, StartupAdvice.Keep => 1, _ => 2,
                 }).ThenBy(e => e.Name, System.StringComparer.CurrentCultureIgnoreCase);
             foreach (var r in rows) Items.Add(new StartupItem(r, this, s));
         }
@@ -138,7 +138,7 @@ public sealed class StartupItem : ObservableObject
     public bool HasNote => Note != null;
     public string Running { get; }
     /// <summary>
-    /// Example: an Urgent entry for all users reads "CAN WAIT  ·  ALL USERS". An untagged
+    /// Example: a CanWait entry for all users reads "CAN WAIT  ·  ALL USERS". An untagged
     /// machine-scope entry would start with the separator, which Trim strips to leave "ALL USERS".
     /// An untagged user-scope entry becomes empty.
     /// </summary>
@@ -146,9 +146,9 @@ public sealed class StartupItem : ObservableObject
     {
         StartupAdvice.Essential => "ESSENTIAL",
         StartupAdvice.Keep => "KEEP ON",
-        StartupAdvice.Urgent => "CAN WAIT",
+        StartupAdvice.CanWait => "CAN WAIT",
         _ => "",
-    }) + (_entry.Scope == StartupScope.Machine ? "  ·  ALL USERS" : "")).Trim(' ', '·');
+    }) + (_entry.Scope == StartupScope.AllUsers ? "  ·  ALL USERS" : "")).Trim(' ', '·');
     public bool IsEssential => Advice == StartupAdvice.Essential;
 
     public bool IsOn

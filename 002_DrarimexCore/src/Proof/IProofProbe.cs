@@ -9,7 +9,7 @@ namespace Drarimex.Core.Proof;
 /// <summary>Takes the measurements that show whether a change helped.</summary>
 public interface IProofProbe
 {
-    Task<StartupTiming> StartupAsync(CancellationToken ct);
+    Task<StartupTiming?> StartupAsync(CancellationToken ct);
 
     bool CanRenderIn(InstalledApp app);
 

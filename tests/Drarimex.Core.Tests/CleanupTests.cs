@@ -1,0 +1,170 @@
+using Drarimex.Core.Cleanup;
+using Drarimex.Core.Quiet;
+using Drarimex.Core.Restore;
+using Drarimex.Core.Storage;
+
+namespace Drarimex.Core.Tests;
+
+public class CleanupTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("drarimex-tests-").FullName;
+
+    public void Dispose() => Directory.Delete(_root, recursive: true);
+
+    /// <summary>Writes a file of the given bytes under the test folder and returns its full path.</summary>
+    private string Write(string relative, byte[] content, DateTime? writtenUtc = null)
+    {
+        var path = Path.Combine(_root, relative);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllBytes(path, content);
+        if (writtenUtc is { } when) File.SetLastWriteTimeUtc(path, when);
+        return path;
+    }
+
+    private string Write(string relative, int bytes, DateTime? writtenUtc = null) =>
+        Write(relative, new byte[bytes], writtenUtc);
+
+    [Fact]
+    public async Task FileCleanerClearsOnlyOldFilesPrunesEmptiedFoldersAndRefusesARoot()
+    {
+        var now = DateTime.UtcNow;
+        Write(@"cache/sub/old.tmp", 100, now.AddDays(-3));
+        var fresh = Write(@"cache/new.tmp", 50, now);
+        var category = new CleanupCategory
+        {
+            Id = "temp", Name = "Temporary files", Description = "Old files.",
+            MinimumAge = TimeSpan.FromDays(1), Roots = [Path.Combine(_root, "cache")],
+        };
+        var cleaner = new FileCleaner([category], () => now);
+
+        var estimate = Assert.Single(await cleaner.EstimateAsync());
+        Assert.Equal((100L, 1), (estimate.Bytes, estimate.Files));
+
+        var result = await cleaner.CleanAsync(["temp"]);
+        Assert.Equal((100L, 1, 0), (result.BytesFreed, result.FilesRemoved, result.FilesSkipped));
+        Assert.Equal(["Temporary files"], result.Categories);
+        Assert.False(Directory.Exists(Path.Combine(_root, "cache", "sub")));
+        Assert.True(File.Exists(fresh));
+
+        var root = category with { Roots = [Path.GetPathRoot(_root)!] };
+        await Assert.ThrowsAsync<InvalidOperationException>(() => new FileCleaner([root]).EstimateAsync());
+    }
+
+    [Fact]
+    public void CreativeLeftoversFindsEachKindInKindOrder()
+    {
+        Write(@"projects/Pavilion/facade.3dmbak", 10);
+        Write(@"docs/scene.blend1", 20);
+        Write(@"docs/scene.blend", 20);
+        Write(@"temp/quit.blend", 30);
+        Write(@"temp/deeper/autosave.blend", 30);
+        Write(@"public/ZBrushData2024/QuickSave/QuickSave1.zpr", 40);
+        Write(@"tmp/0001.png", 50);
+        Write(@"local/UnrealEngine/5.4/DerivedDataCache/a/b.ddp", 60);
+        Write(@"local/UnrealEngine/5.4/DerivedDataCache/c.ddp", 5);
+        Directory.CreateDirectory(Path.Combine(_root, "local/UnrealEngine/5.3/DerivedDataCache"));
+        var places = new LeftoverPlaces(Path.Combine(_root, "local"), Path.Combine(_root, "temp"),
+            Path.Combine(_root, "public"), Path.Combine(_root, "docs"), [Path.Combine(_root, "projects")],
+            Path.Combine(_root, "tmp"));
+
+        var found = CreativeLeftovers.Find(places);
+
+        Assert.Equal(["rhino-backup", "zbrush-quicksave", "blender-backup", "blender-autosave", "blender-renders", "unreal-ddc"],
+            found.Select(l => l.Kind.Id));
+        var unreal = found[^1];
+        Assert.True(unreal.IsFolder);
+        Assert.Equal((65L, Path.Combine(_root, "local/UnrealEngine/5.4/DerivedDataCache")), (unreal.Bytes, unreal.Path));
+    }
+
+    [Fact]
+    public void DuplicateFinderFindsExactCopiesAndChecksThemAgainBeforeRemoval()
+    {
+        var same = Enumerable.Range(0, 2000).Select(i => (byte)i).ToArray();
+        var first = Write(@"a/first.bin", same, DateTime.UtcNow.AddDays(-2));
+        var second = Write(@"b/second.bin", same);
+        Write(@"b/other.bin", same.Reverse().ToArray());
+        Write(@"skipped/third.bin", same);
+        Write(@"a/small.bin", same[..500]);
+        // Same first 64 KB, different ending: only the whole-file pass tells them apart.
+        var big = new byte[70_000];
+        Write(@"a/big.bin", big);
+        big[^1] = 1;
+        Write(@"b/big.bin", big);
+
+        var set = Assert.Single(DuplicateFinder.Find([_root], [Path.Combine(_root, "skipped")], 1000));
+
+        Assert.Equal(2000, set.Size);
+        Assert.Equal([first, second], set.Files.Select(f => f.Path));
+        Assert.Equal("first.bin", set.Name);
+        Assert.True(DuplicateFinder.SafeToRemove(set, set.Files[1]));
+        File.AppendAllText(first, "changed");
+        Assert.False(DuplicateFinder.SafeToRemove(set, set.Files[1]));
+    }
+
+    [Fact]
+    public void StorageMapSizesTheTreeAndRemovesANodeFromEveryTotal()
+    {
+        Write(@"a/one.bin", 300);
+        Write(@"a/b/two.bin", 200);
+        Write(@"three.bin", 100);
+        for (var i = 0; i < 13; i++) Write($"many/{i}.bin", 1);
+
+        var map = StorageMap.Scan(_root);
+
+        Assert.Equal((613L, 16L), (map.Bytes, map.Files));
+        Assert.Equal(["a", "three.bin", "many"], map.Children.Select(c => c.Name));
+        var many = map.Children[2];
+        Assert.Equal((12, 13L), (many.Children.Count, many.Files));
+
+        var b = map.Children[0].Children.Single(c => c.Name == "b");
+        b.Remove();
+        Assert.Equal((300L, 413L, 15L), (map.Children[0].Bytes, map.Bytes, map.Files));
+        Assert.DoesNotContain(b, map.Children[0].Children);
+    }
+
+    [Fact]
+    public void StorageMapRecyclesNothingProtectedNorWhatHoldsIt()
+    {
+        var programs = Path.Combine(_root, "Programs");
+        var windows = Path.Combine(_root, "Windows");
+
+        Assert.False(StorageMap.CanRecycle(Path.Combine(programs, "App"), windows, [programs]));
+        Assert.False(StorageMap.CanRecycle(_root, windows, [programs]));
+        Assert.False(StorageMap.CanRecycle(windows + Path.DirectorySeparatorChar, windows, []));
+        Assert.True(StorageMap.CanRecycle(programs + "2", windows, [programs]));
+    }
+
+    [Fact]
+    public async Task QuietWindowsAppliesAndUndoesThroughTheRestoreList()
+    {
+        var registry = new MemoryRegistry();
+        var quiet = new QuietWindows(registry);
+        var bing = QuietCatalog.Find("bing")!;
+        const string Search = @"Software\Microsoft\Windows\CurrentVersion\Search";
+        registry.Write(Search, "BingSearchEnabled", 1);
+
+        var point = quiet.Apply(bing);
+        Assert.True(quiet.IsQuiet(bing));
+
+        var store = new RestorePointStore(Path.Combine(_root, "points"));
+        await store.SaveAsync(point);
+        await new FixRunner([new QuietWindowsFix(quiet)], store).UndoAsync(point);
+
+        Assert.False(quiet.IsQuiet(bing));
+        Assert.Equal(1, registry.Read(Search, "BingSearchEnabled"));
+        Assert.Null(registry.Read(@"Software\Policies\Microsoft\Windows\Explorer", "DisableSearchBoxSuggestions"));
+        Assert.NotNull(Assert.Single(await store.ListAsync()).UndoneAt);
+    }
+
+    [Fact]
+    public void QuietWindowsPutsBackWhatItWroteWhenWindowsRefusesAValue()
+    {
+        var registry = new MemoryRegistry { Protected = { "Start_IrisRecommendations" } };
+        var quiet = new QuietWindows(registry);
+        var startAds = QuietCatalog.Find("start-ads")!;
+
+        Assert.Throws<UnauthorizedAccessException>(() => quiet.Apply(startAds));
+
+        Assert.All(startAds.Values, v => Assert.Null(registry.Read(v.Key, v.Name)));
+    }
+}
