@@ -145,7 +145,7 @@ public sealed class AppServices
         // Created before the initialiser because the leftover cleaner's lambda reads
         // Settings.Folders from it each time it is called, so later changes to the snapshot folder
         // list reach the cleaner.
-        var liveSnapshots = new SnapshotService(new SnapshotSettingsStore(SnapshotSettingsStore.DefaultFile), demo: false, folder: "");
+        var liveSnapshots = new SnapshotService(new SnapshotSettingsStore(SnapshotSettingsStore.DefaultFile), demo: false, demoRoot: "");
 
         // Built once and shared by the fix handler and the startup apps view -
         // the list apply/undo rewrites has to be the list the view shows.

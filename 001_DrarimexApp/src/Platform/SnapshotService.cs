@@ -758,7 +758,7 @@ public sealed class SnapshotService : IDisposable
                 }
                 catch (Exception e) when (e is IOException or UnauthorizedAccessException)
                 {
-                    outcome = SnapshotOutcome.Failed;
+                    outcome = SnapshotOutcome.Busy;
                 }
 
                 lock (_pending)
@@ -768,7 +768,7 @@ public sealed class SnapshotService : IDisposable
                     var attempts = _pending.TryGetValue(path, out var p) ? p.Attempts : 0;
                     // A failed copy is retried every 15 seconds for up to 40 retries, about ten
                     // minutes. The 41st failure drops the path, and so does any other outcome.
-                    if (outcome == SnapshotOutcome.Failed && attempts < 40)
+                    if (outcome == SnapshotOutcome.Busy && attempts < 40)
                     {
                         _pending[path] = (DateTime.Now.AddSeconds(15), attempts + 1); // still saving
                     }
@@ -781,7 +781,7 @@ public sealed class SnapshotService : IDisposable
 
                 // Only these outcomes mark the tick as having copied, and that mark triggers the
                 // prune and the Changed event below.
-                if (outcome is SnapshotOutcome.Kept or SnapshotOutcome.KeptWithoutLinks)
+                if (outcome is SnapshotOutcome.Taken or SnapshotOutcome.Replaced)
                 {
                     took = true;
                     LastActivity = $"Kept {Path.GetFileName(path)} at {DateTime.Now:HH:mm}.";

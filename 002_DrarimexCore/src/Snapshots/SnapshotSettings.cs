@@ -31,8 +31,8 @@ namespace Drarimex.Core.Snapshots
         // copy every project file that is saved, your own and other apps' alike
         public bool OnlyMine { get; init; } = true;
 
-        // the folder the copies are kept in
-        public string Root { get; init; } = "";
+        // the folder the copies are kept in, null for the default one
+        public string? Root { get; init; }
 
         // how much room the copies may take, in gigabytes
         public int BudgetGb { get; init; } = 25;

@@ -24,6 +24,11 @@ public sealed record PriorityQuestion(string Key, IReadOnlyList<string> Apps)
 
     public string Text => "Which one goes first? Or share priority between them. Drarimex remembers your answer for these apps.";
 
+    /// <summary>The same question when it names the same apps in the same order, so a tick that asks it again changes nothing.</summary>
+    public bool Equals(PriorityQuestion? other) => other is not null && Key == other.Key && Apps.SequenceEqual(other.Apps);
+
+    public override int GetHashCode() => Key.GetHashCode();
+
     /// <summary>The remembered answers' key for a prompt about these apps. Order doesn't matter.</summary>
     public static string KeyFor(IEnumerable<string> apps)
         => string.Join("|", apps.OrderBy(a => a, StringComparer.OrdinalIgnoreCase));

@@ -1,0 +1,118 @@
+using Drarimex.Core.Recovery;
+using Drarimex.Core.Snapshots;
+
+namespace Drarimex.Core.Tests;
+
+public sealed class SnapshotsTests : IDisposable
+{
+    private static readonly DateTime Now = new(2026, 6, 1, 10, 0, 0);
+    private readonly string _dir = Directory.CreateTempSubdirectory("drarimex-snapshots-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    private string Write(string relative, string text, DateTime written)
+    {
+        var path = Path.Combine(_dir, relative);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, text);
+        File.SetLastWriteTime(path, written);
+        return path;
+    }
+
+    [Fact]
+    public async Task StoreTakesSkipsReplacesRestoresAndPrunes()
+    {
+        var store = new SnapshotStore(Path.Combine(_dir, "store"));
+        var model = Write(Path.Combine("work", "model.3dm"), "one", Now);
+
+        Assert.Equal(SnapshotOutcome.Taken, await store.TakeAsync(model, Now));
+        Assert.Equal(SnapshotOutcome.Unchanged, await store.TakeAsync(model, Now.AddMinutes(1)));
+        Write(Path.Combine("work", "model.3dm"), "two", Now.AddMinutes(5));
+        Assert.Equal(SnapshotOutcome.Replaced, await store.TakeAsync(model, Now.AddMinutes(5)));
+        Write(Path.Combine("work", "model.3dm"), "three", Now.AddMinutes(30));
+        Assert.Equal(SnapshotOutcome.Taken, await store.TakeAsync(model, Now.AddMinutes(30)));
+        Write(Path.Combine("work", "model.3dm"), "four", Now.AddDays(2));
+        Assert.Equal(SnapshotOutcome.Taken, await store.TakeAsync(model, Now.AddDays(2)));
+
+        var file = Assert.Single(store.List());
+        Assert.Equal(model, file.Source);
+        Assert.Equal([Now.AddDays(2), Now.AddMinutes(30), Now.AddMinutes(5)], file.Versions.Select(v => v.TakenAt));
+
+        var restored = store.RestoreCopy(file, file.Versions[2]);
+        Assert.Equal(Path.Combine(_dir, "work", "model (snapshot 1 Jun 10-05).3dm"), restored);
+        Assert.Equal("two", File.ReadAllText(restored));
+        Assert.Equal("four", File.ReadAllText(model));
+
+        // A day on, one copy a day is kept: the 10:30 one of the first day.
+        store.Prune(Now.AddDays(3), long.MaxValue);
+        Assert.Equal([Now.AddDays(2), Now.AddMinutes(30)], store.List()[0].Versions.Select(v => v.TakenAt));
+        // No room at all still keeps the newest.
+        store.Prune(Now.AddDays(3), 0);
+        Assert.Equal([Now.AddDays(2)], store.List()[0].Versions.Select(v => v.TakenAt));
+    }
+
+    [Fact]
+    public void RhinoLinkCarriesRequestsPresenceAndCopies()
+    {
+        var folder = Path.Combine(_dir, "Rhino");
+
+        var request = RhinoLink.WriteRequest(folder, "Every 10 minutes", [@"C:\p\a.3dm"], Now);
+        var note = RhinoLink.Parse(File.ReadAllText(request));
+        Assert.Equal(("Every 10 minutes", @"C:\p\a.3dm"), (note["reason"].Single(), note["only"].Single()));
+
+        File.WriteAllText(Path.Combine(folder, "plugin-1.txt"), RhinoLink.Format([("pid", "1"), ("rhino", "8.0"), ("runtime", "net7"), ("doc", @"C:\p\a.3dm")]));
+        File.WriteAllText(Path.Combine(folder, "plugin-2.txt"), RhinoLink.Format([("pid", "2"), ("rhino", "7.0")]));
+        var running = Assert.Single(RhinoLink.Running(folder, pid => pid == 1));
+        Assert.Equal((1, "8.0", @"C:\p\a.3dm"), (running.Pid, running.Rhino, running.Docs.Single()));
+        Assert.False(File.Exists(Path.Combine(folder, "plugin-2.txt")));
+
+        var copies = RhinoLink.Copies(folder);
+        Directory.CreateDirectory(copies);
+        File.WriteAllText(Path.Combine(copies, "c1.txt"), RhinoLink.Format([("source", ""), ("name", "Untitled.3dm"), ("reason", "Before Make2D"), ("at", "2026-06-01T09:00:00Z")]));
+        File.WriteAllText(Path.Combine(copies, "c1.3dm"), "model");
+        File.WriteAllText(Path.Combine(copies, "c2.txt"), RhinoLink.Format([("source", @"C:\p\b.3dm")]));
+        var copy = Assert.Single(RhinoLink.Waiting(folder));
+        Assert.Equal("Before Make2D", copy.Reason);
+
+        var store = new SnapshotStore(Path.Combine(_dir, "store"));
+        Assert.Equal(SnapshotOutcome.Taken, store.Adopt(RhinoLink.SourceFor(copy, store.Root), copy.File, copy.At));
+        Assert.Equal(Path.Combine(store.Root, "Rhino (not saved yet)", "Untitled.3dm"), Assert.Single(store.List()).Source);
+        Assert.False(File.Exists(copy.File));
+    }
+
+    [Fact]
+    public void CrashGuardNotesHangsLongWorkAndLowMemory()
+    {
+        var guard = new CrashGuard();
+        var calm = new SystemSample(16L << 30, 8L << 30, false);
+        AppSample Rhino(double cores = 0, bool hung = false) => new("Rhino", cores, 1L << 30, hung);
+
+        Assert.Empty(guard.Feed(Now, [Rhino(hung: true)], calm));
+        Assert.Equal(GuardReason.NotResponding, Assert.Single(guard.Feed(Now.AddSeconds(3), [Rhino(hung: true)], calm)).Reason);
+        // Still hung: the same note waits out its cooldown.
+        Assert.Empty(guard.Feed(Now.AddSeconds(6), [Rhino(hung: true)], calm));
+
+        Assert.Empty(guard.Feed(Now.AddSeconds(10), [Rhino(cores: 1)], calm));
+        Assert.Empty(guard.Feed(Now.AddSeconds(189), [Rhino(cores: 1)], calm));
+        Assert.Equal(GuardReason.LongOperation, Assert.Single(guard.Feed(Now.AddSeconds(190), [Rhino(cores: 1)], calm)).Reason);
+
+        var low = new SystemSample(16L << 30, 1L << 29, false);
+        Assert.Equal(GuardReason.LowMemory, Assert.Single(guard.Feed(Now.AddSeconds(200), [Rhino()], low)).Reason);
+    }
+
+    [Fact]
+    public void AutosavesAreFoundNewestFirstAndOldOrEmptyOnesLeftOut()
+    {
+        var local = Path.Combine(_dir, "Local");
+        var temp = Path.Combine(_dir, "Temp");
+        var today = DateTime.Now;
+        Write(Path.Combine("Local", "McNeel", "Rhinoceros", "8.0", "AutoSave", "facade.3dm"), "model", today.AddHours(-3));
+        Write(Path.Combine("Local", "McNeel", "Rhinoceros", "8.0", "AutoSave", "old.3dm"), "model", today.AddDays(-20));
+        Write(Path.Combine("Local", "McNeel", "Rhinoceros", "8.0", "AutoSave", "empty.3dm"), "", today);
+        Write(Path.Combine("Temp", "scene.blend"), "scene", today.AddMinutes(-10));
+
+        var found = Autosaves.Find(new RecoveryPlaces(local, Path.Combine(_dir, "Roaming"), temp, Path.Combine(_dir, "Public")), today);
+
+        Assert.Equal([("Blender", "scene.blend"), ("Rhino", "facade.3dm")], found.Select(a => (a.App, a.Name)));
+    }
+}
