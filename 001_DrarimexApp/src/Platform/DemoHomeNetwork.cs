@@ -13,7 +13,7 @@ public sealed class DemoHomeNetwork : IHomeNetwork
   public async Task<RouterInfo?> RouterAsync(CancellationToken ct = default)
   {
     await Task.Delay(600, ct);
-    return new RouterInfo(Gateway: "192.168.1.1", Maker: "TP-Link", Model: "Archer AX55");
+    return new RouterInfo(Address: "192.168.1.1", Maker: "TP-Link", Model: "Archer AX55");
   }
 
   public async Task<BusyTest?> BusyAsync(IProgress<string> stage, CancellationToken ct = default)
@@ -26,7 +26,7 @@ public sealed class DemoHomeNetwork : IHomeNetwork
     await Task.Delay(700, ct);
     // The quiet delay is 14 ms, rising to 182 and 96 under download and upload load.
     return new BusyTest(
-      Quiet: 14, Down: 182, Up: 96, DownMbps: 312, UpMbps: 38);
+      IdlePing: 14, DownloadPing: 182, UploadPing: 96, DownloadMbps: 312, UploadMbps: 38);
   }
 
   public async Task<int?> DevicesAsync(CancellationToken ct = default)

@@ -10,8 +10,8 @@ namespace Drarimex.App.Platform;
 public interface INetworkProbe
 {
     Task<IReadOnlyList<PingResult>> PingAsync(IReadOnlyList<PingTarget> regions, CancellationToken ct = default);
-    WifiLink Wifi();
-    IReadOnlyList<WifiNeighbour> Around();
+    WifiLink? Wifi();
+    IReadOnlyList<WifiNeighbour>? Around();
 
     bool? PowerSaving();
     int? SetPowerSaving(int value);

@@ -351,8 +351,9 @@ public sealed class WindowsHomeNetwork : IHomeNetwork
     if (prefix >= 22)
     {
       // For /24, Mask is 0xFFFFFF00; its complement is 255, and minus one gives 254 hosts, base+1
-      // to base+254. This leaves out the network and broadcast addresses.
-      var hosts = Enumerable.Range(1, ~(int)Mask(prefix) - 1).Select(i => FromUInt(network + (uint)i)).ToList();
+      // to base+254. This leaves out the network and broadcast addresses; a /31 or /32 has none
+      // to sweep.
+      var hosts = Enumerable.Range(1, Math.Max(0, ~(int)Mask(prefix) - 1)).Select(i => FromUInt(network + (uint)i)).ToList();
       using (var gate = new SemaphoreSlim(64))
       {
         // At most 64 pings run at once, each with a 400 ms timeout. Replies are ignored because

@@ -59,8 +59,7 @@ public sealed class WindowsNvidiaDrivers : INvidiaDrivers
             try { return NvidiaCatalog.ParseLookup(await File.ReadAllTextAsync(CatalogFile, ct)); }
             catch (System.Xml.XmlException) { /* corrupt cache: ask the network again */ }
         }
-        var xml = await Http.GetStringAsync(
-            "https://www.nvidia.com/Download/API/lookupValueSearch.aspx?TypeID=3", ct);
+        var xml = await Http.GetStringAsync(NvidiaCatalog.LookupUrl, ct);
         var products = NvidiaCatalog.ParseLookup(xml);
         // Only an answer that parsed to at least one product is cached, so an empty or error reply
         // cannot replace a good cache for a week.
@@ -435,7 +434,9 @@ public sealed class WindowsNvidiaDrivers : INvidiaDrivers
     /// </summary>
     private static async Task<int> Check(string[] args)
     {
-        var name = WindowsDriverUpdates.Arg(args, "--nvidia-check") ?? "GeForce RTX 4070";
+        // A switch right after --nvidia-check is no card name, so the default applies then too.
+        var name = WindowsDriverUpdates.Arg(args, "--nvidia-check") is { } card && !card.StartsWith("--", StringComparison.Ordinal)
+            ? card : "GeForce RTX 4070";
         var resultFile = WindowsDriverUpdates.Arg(args, "--result");
         var lines = new List<string>();
 

@@ -125,7 +125,8 @@ public sealed class MainViewModel : ObservableObject
       Tab("recover", "Recover", Recover)));
     Add("files", new SectionPage("files",
       Tab("storage", "Storage", Storage),
-      Tab("duplicates", "Duplicates", Duplicates)));
+      Tab("duplicates", "Duplicates", Duplicates),
+      Tab("shared", "Shared drives", SharedDrives)));
     Add("studio-tune", new SectionPage("studio-tune",
       Tab("s-tune", "Refine", Sub(Side.Creative,
         ("doctor", "Fixes", doctor),

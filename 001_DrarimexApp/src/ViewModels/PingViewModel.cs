@@ -52,13 +52,13 @@ public sealed class PingViewModel : ObservableObject
       Near.Clear();
       Regions.Clear();
       // Every non-game target is kept, in the order the probe returned them.
-      foreach (var r in results.Where(r => r.Target.Kind != PingKind.Game))
+      foreach (var r in results.Where(r => r.Target.Kind != PingKind.Region))
       { Near.Add(new PingRow(r, false)); }
       // MinBy gives null when no region was reached, and then no row is marked best.
-      var best = results.Where(r => r.Target.Kind == PingKind.Game && r.Reached).MinBy(r => r.Ping);
+      var best = results.Where(r => r.Target.Kind == PingKind.Region && r.Reached).MinBy(r => r.Ping);
       // Unreached regions sort last. Example: 30 ms reached, 110 ms reached and one unreached give
       // rows in that order, with the 30 ms row best.
-      foreach (var r in results.Where(r => r.Target.Kind == PingKind.Game).OrderBy(r => r.Reached ? r.Ping : double.MaxValue))
+      foreach (var r in results.Where(r => r.Target.Kind == PingKind.Region).OrderBy(r => r.Reached ? r.Ping : double.MaxValue))
       { Regions.Add(new PingRow(r, r == best)); }
       _checked = true;
       Status = "Ping is the time for a message to get there and back; jitter is how much it jumps between messages. "

@@ -80,8 +80,9 @@ public sealed class SharedDrivesViewModel : ObservableObject
         foreach (var folder in _snapshots.Settings.Folders
                      .Where(f => f.StartsWith(@"\\", StringComparison.Ordinal)))
         {
-            // Skip a folder that an earlier target already covers.
-            if (targets.Any(t => folder.StartsWith(t.Path, StringComparison.OrdinalIgnoreCase)))
+            // Skip a folder that an earlier target already covers: the same folder or one inside it,
+            // so \\nas\proj doesn't hide \\nas\projects.
+            if (targets.Any(t => (folder.TrimEnd('\\') + @"\").StartsWith(t.Path.TrimEnd('\\') + @"\", StringComparison.OrdinalIgnoreCase)))
                 continue;
             targets.Add((folder, folder));
         }
@@ -110,12 +111,12 @@ public sealed class SharedDrivesViewModel : ObservableObject
             Drives.Clear();
             foreach (var r in results) Drives.Add(new SharedDriveItem(r));
 
-            // An empty result set, all drives Fast or Normal, and any other mix each get their own
+            // An empty result set, all drives Fast or Fine, and any other mix each get their own
             // message.
             Summary = results.Length == 0
                 ? "No shared drives are connected to this PC. " +
                   @"Mapped network drives (such as P:) show up here."
-                : results.All(r => r.Speed is DriveSpeed.Fast or DriveSpeed.Normal)
+                : results.All(r => r.Speed is DriveSpeed.Fast or DriveSpeed.Fine)
                     ? "Every shared drive is answering normally. " +
                       "If an app is slow, the cause is on this PC, not the network."
                     : "One or more shared drives are slow or unreachable right now.";
@@ -184,7 +185,7 @@ public sealed record SharedDriveItem(SharedDriveResult Result)
     public string Time => Result.Typical is { } t ? $"{t.TotalMilliseconds:0} ms to list a folder" : "";
     public string Advice => Result.Advice;
     /// <summary>
-    /// This uses the same Fast or Normal rule as the summary.
+    /// This uses the same Fast or Fine rule as the summary.
     /// </summary>
-    public bool IsGood => Result.Speed is DriveSpeed.Fast or DriveSpeed.Normal;
+    public bool IsGood => Result.Speed is DriveSpeed.Fast or DriveSpeed.Fine;
 }

@@ -265,17 +265,17 @@ public sealed class WifiCheckRow
     public string Title => _check.Title;
     public string Text => _check.Text;
     /// <summary>
-    /// Any state other than Attention and Heads, including values added later, shows as GOOD.
+    /// Any state other than Problem and Advice, including values added later, shows as GOOD.
     /// </summary>
     public string State => _check.State switch
     {
-        WifiCheckState.Attention => "FIX THIS",
-        WifiCheckState.Heads => "WORTH A LOOK",
+        WifiCheckState.Problem => "FIX THIS",
+        WifiCheckState.Advice => "WORTH A LOOK",
         _ => "GOOD",
     };
 
     /// <summary>
-    /// Only Attention counts as a problem; Heads rows are not flagged.
+    /// Only Problem counts as a problem; Advice rows are not flagged.
     /// </summary>
-    public bool IsProblem => _check.State == WifiCheckState.Attention;
+    public bool IsProblem => _check.State == WifiCheckState.Problem;
 }
