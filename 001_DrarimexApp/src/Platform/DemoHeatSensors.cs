@@ -20,19 +20,19 @@ internal sealed class DemoHeatSensors : IHeatSensors
     {
         var t = _tick++;
         double x = Math.Min(1.0, t / 30.0);   // warm up over ~15 seconds
-        // At t = 15, x = 0.5, which gives 63 °C and 307.5 W. The flags switch to HwSlowdown from t
-        // = 19, the first call where x exceeds 0.6.
+        // At t = 15, x = 0.5, which gives 63 °C and 307.5 W. The flags switch to Thermal from t =
+        // 19, the first call where x exceeds 0.6.
         var gpu = new GpuReading(
-            Temp: 48 + 30 * x + (t % 3),
-            Clock: 2520 + 210 * (1 - x) - (t % 4) * 15,
-            MaxClock: 3105,
-            Power: 180 + 255 * x,
-            Limit: 450,
+            TempC: 48 + 30 * x + (t % 3),
+            ClockMhz: 2520 + 210 * (1 - x) - (t % 4) * 15,
+            MaxClockMhz: 3105,
+            PowerW: 180 + 255 * x,
+            PowerLimitW: 450,
             FanPercent: 40 + 58 * x,
-            Busy: 35 + 40 * x,
-            Reasons: x > 0.6 ? GpuLimit.HwSlowdown : GpuLimit.None);
+            UsePercent: 35 + 40 * x,
+            Limits: x > 0.6 ? GpuLimit.Thermal : GpuLimit.None);
         return new HeatReading(DateTime.Now,
-            Utility: 92 + (t % 5), PerformancePercent: 182 - 6 * x - (t % 3),
-            BaseMhz: 3000, PassiveActive: false, Gpu: gpu, HottestCoreC: 96 + (t % 4));
+            CpuUsePercent: 92 + (t % 5), CpuPerformancePercent: 182 - 6 * x - (t % 3),
+            CpuBaseMhz: 3000, CpuThermalLimit: false, Gpu: gpu, BusiestThreadPercent: 96 + (t % 4));
     }
 }

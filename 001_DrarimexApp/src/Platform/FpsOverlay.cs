@@ -67,7 +67,7 @@ public sealed class FpsOverlay
 		// Without a game, only preview gets this far, so the frame rate shows 144 and no
 		// missing-fps note appears.
 		double? fps = playing ? _sessions.CurrentFps : 144;
-		GpuReading? gpu = playing ? _sessions.LastReading?.Gpu : new GpuReading(62, null, null, null, null, 78);
+		GpuReading? gpu = playing ? _sessions.LastReading?.Gpu : new GpuReading(62, null, null, null, null, 78, null, GpuLimit.None);
 		// A null frame rate shows a dash; otherwise it's rounded to whole frames, so 59.6 shows as
 		// 60.
 		_fps.Text = fps is { } f ? f.ToString("0") : "–";

@@ -110,11 +110,11 @@ public sealed class GameReportsViewModel : ObservableObject
         get
         {
             // Example: "Recording Roblox now, since 20:15 · 72 FPS so far."; without live frames
-            // the FpsProblem text follows ". " with its own trailing periods trimmed, so the
+            // the NoFpsReason text follows ". " with its own trailing periods trimmed, so the
             // sentence's closing period isn't doubled.
             if (_service.LiveFrames is { } frames)
                 return $" · {frames.AvgFps:0} FPS so far";
-            var problem = _service.FpsProblem;
+            var problem = _service.NoFpsReason;
             return problem is null ? "" : ". " + problem.TrimEnd('.');
         }
     }

@@ -39,8 +39,8 @@ public sealed record GameReportItem(GameSession S)
     /// <summary>How the verdict reads: <c>Warning</c>, <c>Okay</c> or <c>Good</c>.</summary>
     public string Tone => S.Rating switch
     {
-        GameRating.Limited or GameRating.TooMuch => "Warning",
-        GameRating.Fine => "Okay",
+        GameRating.TooHot or GameRating.Struggling => "Warning",
+        GameRating.GpuMaxed or GameRating.CpuLimited => "Okay",
         _ => "Good"
     };
 

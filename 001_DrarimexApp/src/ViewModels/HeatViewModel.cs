@@ -70,7 +70,7 @@ public sealed class HeatViewModel : ObservableObject
     public bool HasAlert => Latest != null;
     public string AlertTitle => Latest?.Title ?? "";
     public string AlertWhen => Latest is { } a ? $"{Format.Ago(a.At)} · {a.Message}" : "";
-    public bool AlertIsDanger => Latest?.Level == HeatLevel.Hot;
+    public bool AlertIsDanger => Latest?.Level == HeatLevel.Danger;
 
     /// <summary>Why the numbers are not there, when they are not.</summary>
     public string ReadError { get => _readError; private set { Set(ref _readError, value); Raise(nameof(HasReadError)); } } private string _readError = "";
@@ -159,7 +159,7 @@ public sealed class HeatViewModel : ObservableObject
                 gpu.UsePercent is { } use ? $"{use:0}% busy" + (gpu.MaxClockMhz is { } max ? $" · up to {max / 1000.0:0.0} GHz" : "") : ""));
             tiles.Add(new HeatTile("GPU POWER",
                 gpu.PowerW is { } w ? $"{w:0} W" : "—",
-                gpu.PowerLimitW is { } lim ? $"of {lim:0} W" + (gpu.Limits.HasFlag(GpuLimit.Power) ? " · at its limit" : "") : ""));
+                gpu.PowerLimitW is { } lim ? $"of {lim:0} W" + (gpu.Limits.HasFlag(GpuLimit.PowerCap) ? " · at its limit" : "") : ""));
         }
         else tiles.Add(new HeatTile("GRAPHICS", "—", hasGpu ? "NVIDIA's tool did not answer" : "Readings need an NVIDIA card"));
 
