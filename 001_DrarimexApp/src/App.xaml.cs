@@ -132,7 +132,7 @@ public class App : Application
 
             // A capture tool or editor behind this is Creative's whole point.
             _creativeOpen = running.Any(r =>
-                AppCatalog.ByExe(r.ExeName) is { } k && k.Category != AppCategory.Game);
+                AppCatalog.ByExe(r.ExeName) is { } k && k.Category != AppCategory.Gaming);
 
             services.Sessions.Tick(services.IsDemo
                 ? running.Where(r => r.Pid != 7201).ToList()
@@ -161,7 +161,7 @@ public class App : Application
         _updateTimer.Tick += async (_, _) =>
         {
             // Every six hours, so it never waits in silence. Checking costs nothing.
-            await settings.CheckAsync(automatic: false);
+            await settings.CheckAsync(manual: true);
             if (settings.HasUpdate && !_updateNoted && _tray is not null)
             {
                 _updateNoted = true;
@@ -211,9 +211,9 @@ public class App : Application
         _ = Dispatcher.InvokeAsync(async () =>
         {
             await Task.Delay(TimeSpan.FromSeconds(8));
-            if (await settings.UpdateOnStartAsync(Quiet, notOpen: !_window.IsVisible))
+            if (await settings.UpdateOnStartAsync(Quiet, reopenInTray: !_window.IsVisible))
                 return;
-            await settings.CheckAsync(automatic: false);
+            await settings.CheckAsync(manual: true);
         });
     }
 

@@ -38,7 +38,7 @@ public sealed class SectionPage : ObservableObject
 {
     private SectionTab _current;
 
-    public SectionPage(string key, IReadOnlyList<SectionTab> tabs)
+    public SectionPage(string key, params IReadOnlyList<SectionTab> tabs)
     {
         Key = key;
         Tabs = new ObservableCollection<SectionTab>(tabs);

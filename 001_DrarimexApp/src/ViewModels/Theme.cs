@@ -39,7 +39,7 @@ public static class Theme
     {
         var d = Application.Current?.Resources;
         if (d is null) return;
-        var (mint, light) = side == Side.Performance
+        var (mint, light) = side == Side.Gaming
             ? (System.Windows.Media.Color.FromRgb(0xBC, 0xB7, 0xA2), System.Windows.Media.Color.FromRgb(0xE2, 0xDE, 0xCF)) // graphite
             : (System.Windows.Media.Color.FromRgb(0xC8, 0xB4, 0x8A), System.Windows.Media.Color.FromRgb(0xE6, 0xD6, 0xB3)); // burnished gold
         foreach (var (key, intensity, light2) in Brushes)

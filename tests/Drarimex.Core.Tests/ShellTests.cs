@@ -1,0 +1,49 @@
+using Drarimex.Core.Localization;
+using Drarimex.Core.Settings;
+
+namespace Drarimex.Core.Tests;
+
+public class ShellTests
+{
+    [Fact]
+    public void SettingsSurviveARoundTrip()
+    {
+        var store = new AppSettingsStore(Path.Combine(Directory.CreateTempSubdirectory().FullName, "settings.json"));
+        var saved = new AppSettings { Side = "Creative", Language = "es", CloseToTray = false, LastUpdateCheck = new DateTimeOffset(2026, 6, 1, 9, 30, 0, TimeSpan.FromHours(2)) };
+
+        store.Save(saved);
+
+        Assert.Equal(saved, store.Load());
+    }
+
+    [Fact]
+    public void MissingOrDamagedSettingsLoadTheDefaultsWithNoSide()
+    {
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "settings.json");
+        Assert.Null(new AppSettingsStore(file).Load().Side);
+
+        File.WriteAllText(file, "{ \"CloseToTray\": fal");
+
+        Assert.Equal(new AppSettings(), new AppSettingsStore(file).Load());
+    }
+
+    [Fact]
+    public void TheShippedSpanishDictionaryTranslatesLabelsTemplatesDatesAndRuns()
+    {
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(root.FullName, "Drarimex.slnx"))) root = root.Parent!;
+        Translator.UseDictionary(() => File.ReadAllText(Path.Combine(root.FullName, "001_DrarimexApp", "src", "Localization", "es.json")));
+
+        Translator.SetLanguage("es");
+        try
+        {
+            Assert.Equal("Tus juegos de un vistazo", Translator.T("Your games at a glance"));
+            Assert.Equal("Última comprobación: hace 3 horas.", Translator.T("Last checked 3 hours ago."));
+            Assert.Equal("Actualizado el 18 de diciembre de 2026", Translator.T("Updated 18 December 2026"));
+            Assert.Equal(["Elige tu ", "lado"], Translator.Pair(["Choose your ", "side"]));
+        }
+        finally { Translator.SetLanguage("en"); }
+
+        Assert.Equal("Your games at a glance", Translator.T("Your games at a glance"));
+    }
+}
