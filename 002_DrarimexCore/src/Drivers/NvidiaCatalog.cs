@@ -166,11 +166,11 @@ public static class NvidiaCatalog
     public static NvidiaStep StepFor(string latest, bool studio, string? installed, bool? installedStudio)
     {
         // Example: latest 552.12 Game Ready against an installed 551.86 Studio driver gives
-        // Switch, against an installed Game Ready driver gives Update, and with no installed
+        // ChangeKind, against an installed Game Ready driver gives Update, and with no installed
         // version the branch flag alone decides.
         if (installed is null || IsNewer(latest, installed))
             return installedStudio.HasValue && installedStudio != studio ? NvidiaStep.ChangeKind : NvidiaStep.Update;
-        // Equal versions, or versions that cannot be parsed, end here as UpToDate whatever the
+        // Equal versions, or versions that cannot be parsed, end here as Current whatever the
         // branches.
         if (!IsNewer(installed, latest)) return NvidiaStep.Current;
         return installedStudio == studio ? NvidiaStep.Current : NvidiaStep.ChangeKind;
