@@ -46,10 +46,12 @@ public sealed class WorldHomeViewModel : ObservableObject
         // "home".
         GoCommand = new RelayCommand(p => navigate(p as string ?? "home"));
 
-        // Finding changes rebuild only the fixes and week changes only re-raise text, while driver
-        // status, ping title and (in creative mode) snapshot changes run a full Refresh.
+        // Finding changes rebuild only the fixes and week changes only re-raise text, while a
+        // finished scan, driver status, ping title and (in creative mode) snapshot changes run a
+        // full Refresh.
         overview.Findings.CollectionChanged += (_, _) => RefreshFixes();
         overview.WeekChanged += () => RaiseAll();
+        overview.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(OverviewViewModel.HasScanned)) Refresh(); };
         _drivers.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(DriversViewModel.NvidiaStatus)) Refresh(); };
         _ping.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(PingViewModel.Title)) Refresh(); };
         services.Snapshots.Changed += () => { if (!gaming) Refresh(); };
