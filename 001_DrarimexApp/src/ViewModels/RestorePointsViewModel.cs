@@ -82,6 +82,7 @@ public sealed partial class RestorePointItem : ObservableObject
     // If the undo throws, the point stays as it was and the message is shown instead.
     try
     {
+      Error = null;
       await _services.Fixes.UndoAsync(_point);
       // Only this copy is marked undone; the next LoadAsync rebuilds the rows from the store.
       _point = _point with { UndoneAt = DateTimeOffset.Now };
