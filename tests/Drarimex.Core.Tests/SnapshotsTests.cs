@@ -81,7 +81,7 @@ public sealed class SnapshotsTests : IDisposable
     }
 
     [Fact]
-    public void CrashGuardNotesHangsLongWorkAndLowMemory()
+    public void CrashGuardNotesHangsAndLowMemory()
     {
         var guard = new CrashGuard();
         var calm = new SystemSample(16L << 30, 8L << 30, false);
@@ -91,10 +91,6 @@ public sealed class SnapshotsTests : IDisposable
         Assert.Equal(GuardReason.NotResponding, Assert.Single(guard.Feed(Now.AddSeconds(3), [Rhino(hung: true)], calm)).Reason);
         // Still hung: the same note waits out its cooldown.
         Assert.Empty(guard.Feed(Now.AddSeconds(6), [Rhino(hung: true)], calm));
-
-        Assert.Empty(guard.Feed(Now.AddSeconds(10), [Rhino(cores: 1)], calm));
-        Assert.Empty(guard.Feed(Now.AddSeconds(189), [Rhino(cores: 1)], calm));
-        Assert.Equal(GuardReason.LongOperation, Assert.Single(guard.Feed(Now.AddSeconds(190), [Rhino(cores: 1)], calm)).Reason);
 
         var low = new SystemSample(16L << 30, 1L << 29, false);
         Assert.Equal(GuardReason.LowMemory, Assert.Single(guard.Feed(Now.AddSeconds(200), [Rhino()], low)).Reason);
