@@ -5,16 +5,12 @@ using Drarimex.Core.Storage;
 
 namespace Drarimex.Core.Tests;
 
-public class CleanupTests : IDisposable
+public class CleanupTests : TempFolderTests
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("drarimex-tests-").FullName;
-
-    public void Dispose() => Directory.Delete(_root, recursive: true);
-
     /// <summary>Writes a file of the given bytes under the test folder and returns its full path.</summary>
     private string Write(string relative, byte[] content, DateTime? writtenUtc = null)
     {
-        var path = Path.Combine(_root, relative);
+        var path = Path.Combine(Dir, relative);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllBytes(path, content);
         if (writtenUtc is { } when) File.SetLastWriteTimeUtc(path, when);
@@ -33,7 +29,7 @@ public class CleanupTests : IDisposable
         var category = new CleanupCategory
         {
             Id = "temp", Name = "Temporary files", Description = "Old files.",
-            MinimumAge = TimeSpan.FromDays(1), Roots = [Path.Combine(_root, "cache")],
+            MinimumAge = TimeSpan.FromDays(1), Roots = [Path.Combine(Dir, "cache")],
         };
         var cleaner = new FileCleaner([category], () => now);
 
@@ -43,10 +39,10 @@ public class CleanupTests : IDisposable
         var result = await cleaner.CleanAsync(["temp"]);
         Assert.Equal((100L, 1, 0), (result.BytesFreed, result.FilesRemoved, result.FilesSkipped));
         Assert.Equal(["Temporary files"], result.Categories);
-        Assert.False(Directory.Exists(Path.Combine(_root, "cache", "sub")));
+        Assert.False(Directory.Exists(Path.Combine(Dir, "cache", "sub")));
         Assert.True(File.Exists(fresh));
 
-        var root = category with { Roots = [Path.GetPathRoot(_root)!] };
+        var root = category with { Roots = [Path.GetPathRoot(Dir)!] };
         await Assert.ThrowsAsync<InvalidOperationException>(() => new FileCleaner([root]).EstimateAsync());
     }
 
@@ -62,10 +58,10 @@ public class CleanupTests : IDisposable
         Write(@"tmp/0001.png", 50);
         Write(@"local/UnrealEngine/5.4/DerivedDataCache/a/b.ddp", 60);
         Write(@"local/UnrealEngine/5.4/DerivedDataCache/c.ddp", 5);
-        Directory.CreateDirectory(Path.Combine(_root, "local/UnrealEngine/5.3/DerivedDataCache"));
-        var places = new LeftoverPlaces(Path.Combine(_root, "local"), Path.Combine(_root, "temp"),
-            Path.Combine(_root, "public"), Path.Combine(_root, "docs"), [Path.Combine(_root, "projects")],
-            Path.Combine(_root, "tmp"));
+        Directory.CreateDirectory(Path.Combine(Dir, "local/UnrealEngine/5.3/DerivedDataCache"));
+        var places = new LeftoverPlaces(Path.Combine(Dir, "local"), Path.Combine(Dir, "temp"),
+            Path.Combine(Dir, "public"), Path.Combine(Dir, "docs"), [Path.Combine(Dir, "projects")],
+            Path.Combine(Dir, "tmp"));
 
         var found = CreativeLeftovers.Find(places);
 
@@ -73,7 +69,7 @@ public class CleanupTests : IDisposable
             found.Select(l => l.Kind.Id));
         var unreal = found[^1];
         Assert.True(unreal.IsFolder);
-        Assert.Equal((65L, Path.Combine(_root, "local/UnrealEngine/5.4/DerivedDataCache")), (unreal.Bytes, unreal.Path));
+        Assert.Equal((65L, Path.Combine(Dir, "local/UnrealEngine/5.4/DerivedDataCache")), (unreal.Bytes, unreal.Path));
     }
 
     [Fact]
@@ -91,7 +87,7 @@ public class CleanupTests : IDisposable
         big[^1] = 1;
         Write(@"b/big.bin", big);
 
-        var set = Assert.Single(DuplicateFinder.Find([_root], [Path.Combine(_root, "skipped")], 1000));
+        var set = Assert.Single(DuplicateFinder.Find([Dir], [Path.Combine(Dir, "skipped")], 1000));
 
         Assert.Equal(2000, set.Size);
         Assert.Equal([first, second], set.Files.Select(f => f.Path));
@@ -109,7 +105,7 @@ public class CleanupTests : IDisposable
         Write(@"three.bin", 100);
         for (var i = 0; i < 13; i++) Write($"many/{i}.bin", 1);
 
-        var map = StorageMap.Scan(_root);
+        var map = StorageMap.Scan(Dir);
 
         Assert.Equal((613L, 16L), (map.Bytes, map.Files));
         Assert.Equal(["a", "three.bin", "many"], map.Children.Select(c => c.Name));
@@ -125,11 +121,11 @@ public class CleanupTests : IDisposable
     [Fact]
     public void StorageMapRecyclesNothingProtectedNorWhatHoldsIt()
     {
-        var programs = Path.Combine(_root, "Programs");
-        var windows = Path.Combine(_root, "Windows");
+        var programs = Path.Combine(Dir, "Programs");
+        var windows = Path.Combine(Dir, "Windows");
 
         Assert.False(StorageMap.CanRecycle(Path.Combine(programs, "App"), windows, [programs]));
-        Assert.False(StorageMap.CanRecycle(_root, windows, [programs]));
+        Assert.False(StorageMap.CanRecycle(Dir, windows, [programs]));
         Assert.False(StorageMap.CanRecycle(windows + Path.DirectorySeparatorChar, windows, []));
         Assert.True(StorageMap.CanRecycle(programs + "2", windows, [programs]));
     }
@@ -146,7 +142,7 @@ public class CleanupTests : IDisposable
         var point = quiet.Apply(bing);
         Assert.True(quiet.IsQuiet(bing));
 
-        var store = new RestorePointStore(Path.Combine(_root, "points"));
+        var store = new RestorePointStore(Path.Combine(Dir, "points"));
         await store.SaveAsync(point);
         await new FixRunner([new QuietWindowsFix(quiet)], store).UndoAsync(point);
 

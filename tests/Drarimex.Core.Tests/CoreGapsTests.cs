@@ -7,12 +7,8 @@ using Drarimex.Core.WorkModes;
 
 namespace Drarimex.Core.Tests;
 
-public sealed class CoreGapsTests : IDisposable
+public sealed class CoreGapsTests : TempFolderTests
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("drarimex-gaps-").FullName;
-
-    public void Dispose() => Directory.Delete(_dir, recursive: true);
-
     [Fact]
     public void AutoSaveIntervalsSnapToTheLadderAndWaitAWholeInterval()
     {
@@ -67,16 +63,16 @@ public sealed class CoreGapsTests : IDisposable
     [Fact]
     public void UnrealFindFileTriesThePlatformFolders()
     {
-        var places = new GamePlaces(_dir, _dir, _dir);
+        var places = new GamePlaces(Dir, Dir, Dir);
         var pubg = new PubgProfile();
         Assert.Null(pubg.FindFile(places));
 
-        var moved = Path.Combine(_dir, "TslGame", "Saved", "Config", "Windows", "GameUserSettings.ini");
+        var moved = Path.Combine(Dir, "TslGame", "Saved", "Config", "Windows", "GameUserSettings.ini");
         Directory.CreateDirectory(Path.GetDirectoryName(moved)!);
         File.WriteAllText(moved, "[ScalabilityGroups]");
         Assert.Equal(moved, pubg.FindFile(places));
 
-        var own = Path.Combine(_dir, "TslGame", "Saved", "Config", "WindowsNoEditor", "GameUserSettings.ini");
+        var own = Path.Combine(Dir, "TslGame", "Saved", "Config", "WindowsNoEditor", "GameUserSettings.ini");
         Directory.CreateDirectory(Path.GetDirectoryName(own)!);
         File.WriteAllText(own, "[ScalabilityGroups]");
         Assert.Equal(own, pubg.FindFile(places));
@@ -85,7 +81,7 @@ public sealed class CoreGapsTests : IDisposable
     [Fact]
     public void WorkModeSettingsRoundTripAndKeepDefaultsForMissingKeys()
     {
-        var store = new WorkModeStore(_dir);
+        var store = new WorkModeStore(Dir);
         Assert.True(store.LoadSettings() is { Games: true, Creative: true, RaisePriority: true, PowerPlan: true, QuietBackground: true, ExcludedApps.Count: 0 });
 
         var changed = store.LoadSettings() with
@@ -100,7 +96,7 @@ public sealed class CoreGapsTests : IDisposable
         Assert.Contains("Blender", back.ExcludedApps);
         Assert.Equal(["Rhino"], back.PriorityChoices["Blender|Rhino"]);
 
-        File.WriteAllText(Path.Combine(_dir, "workmode-settings.json"), """{ "Games": false }""");
+        File.WriteAllText(Path.Combine(Dir, "workmode-settings.json"), """{ "Games": false }""");
         Assert.True(store.LoadSettings() is { Games: false, Creative: true, PowerPlan: true });
     }
 }

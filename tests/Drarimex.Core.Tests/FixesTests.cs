@@ -8,7 +8,7 @@ using Drarimex.Core.WorkModes;
 
 namespace Drarimex.Core.Tests;
 
-public class FixesTests
+public class FixesTests : TempFolderTests
 {
     private static readonly DateTime Today = new(2026, 6, 1);
 
@@ -31,31 +31,23 @@ public class FixesTests
     [Fact]
     public async Task FixRunnerAppliesSavesAPointAndUndoesItOnce()
     {
-        var folder = Path.Combine(Path.GetTempPath(), "drarimex-fixes-" + Guid.NewGuid().ToString("N"));
-        try
-        {
-            var store = new RestorePointStore(folder);
-            var handler = new CountingFix();
-            var runner = new FixRunner([handler], store);
-            var finding = new DoctorEngine(RuleSet.BuiltIn()).Examine(SampleProfiles.CreatorDesktop(Today), Today)
-                .Single(f => f.Fix.Kind == FixKind.Automatic);
+        var store = new RestorePointStore(Dir);
+        var handler = new CountingFix();
+        var runner = new FixRunner([handler], store);
+        var finding = new DoctorEngine(RuleSet.BuiltIn()).Examine(SampleProfiles.CreatorDesktop(Today), Today)
+            .Single(f => f.Fix.Kind == FixKind.Automatic);
 
-            Assert.True(runner.CanApply(finding));
-            var point = await runner.ApplyAsync(finding);
-            Assert.Equal(point.Id, Assert.Single(await store.ListAsync()).Id);
+        Assert.True(runner.CanApply(finding));
+        var point = await runner.ApplyAsync(finding);
+        Assert.Equal(point.Id, Assert.Single(await store.ListAsync()).Id);
 
-            await runner.UndoAsync(point);
-            var undone = Assert.Single(await store.ListAsync());
-            Assert.NotNull(undone.UndoneAt);
-            await runner.UndoAsync(undone);
-            Assert.Equal(1, handler.Undos);
+        await runner.UndoAsync(point);
+        var undone = Assert.Single(await store.ListAsync());
+        Assert.NotNull(undone.UndoneAt);
+        await runner.UndoAsync(undone);
+        Assert.Equal(1, handler.Undos);
 
-            await Assert.ThrowsAsync<InvalidOperationException>(() => runner.UndoAsync(point with { CanUndo = false }));
-        }
-        finally
-        {
-            if (Directory.Exists(folder)) Directory.Delete(folder, recursive: true);
-        }
+        await Assert.ThrowsAsync<InvalidOperationException>(() => runner.UndoAsync(point with { CanUndo = false }));
     }
 
     [Fact]

@@ -2,12 +2,11 @@ using Drarimex.Core.Games;
 
 namespace Drarimex.Core.Tests;
 
-public class GamesTests
+public class GamesTests : TempFolderTests
 {
     // A high-tier PC on a 144 Hz screen with a strong processor and plenty of memory.
     private static readonly GamingPower Pc = new(3, "RTX 4060", true, 2560, 1440, 144, 16, 32, "");
 
-    private static string TempFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "drarimex-games-" + Guid.NewGuid().ToString("N"))).FullName;
 
     [Fact]
     public void UnrealPlanSetsEachGroupByItsWeightAndCapsTheFrameRate()
@@ -76,21 +75,16 @@ public class GamesTests
         Assert.True(RobloxBoost.Carries("", RobloxBoostLevel.Balanced, Pc));
         Assert.Throws<FormatException>(() => RobloxBoost.Plan("{not json", RobloxBoostLevel.MaxFps, Pc));
 
-        var local = TempFolder();
-        try
-        {
-            Directory.CreateDirectory(Path.Combine(local, "Roblox", "Versions", "version-old"));
-            var player = Directory.CreateDirectory(Path.Combine(local, "Roblox", "Versions", "version-new")).FullName;
-            File.WriteAllText(Path.Combine(player, "RobloxPlayerBeta.exe"), "");
-            Directory.CreateDirectory(Path.Combine(local, "Bloxstrap", "Modifications"));
+        Directory.CreateDirectory(Path.Combine(Dir, "Roblox", "Versions", "version-old"));
+        var player = Directory.CreateDirectory(Path.Combine(Dir, "Roblox", "Versions", "version-new")).FullName;
+        File.WriteAllText(Path.Combine(player, "RobloxPlayerBeta.exe"), "");
+        Directory.CreateDirectory(Path.Combine(Dir, "Bloxstrap", "Modifications"));
 
-            var targets = RobloxBoost.Targets(new GamePlaces(local, "", ""));
+        var targets = RobloxBoost.Targets(new GamePlaces(Dir, "", ""));
 
-            Assert.Equal([Path.Combine(player, "ClientSettings", "ClientAppSettings.json"),
-                          Path.Combine(local, "Bloxstrap", "Modifications", "ClientSettings", "ClientAppSettings.json")], targets);
-            Assert.Equal([null, "Bloxstrap"], targets.Select(RobloxBoost.LauncherOf));
-        }
-        finally { Directory.Delete(local, true); }
+        Assert.Equal([Path.Combine(player, "ClientSettings", "ClientAppSettings.json"),
+                      Path.Combine(Dir, "Bloxstrap", "Modifications", "ClientSettings", "ClientAppSettings.json")], targets);
+        Assert.Equal([null, "Bloxstrap"], targets.Select(RobloxBoost.LauncherOf));
     }
 
     [Fact]
@@ -106,18 +100,13 @@ public class GamesTests
         Assert.False(state.ShouldMatch("cs2", Pc, plan with { Settings = [new GameSettingChange("A", "2", "2", "")] }));
         Assert.False((state with { Enabled = false }).ShouldMatch("cs2", Pc, plan));
 
-        var folder = TempFolder();
-        try
-        {
-            var store = new GameAutoStore(Path.Combine(folder, "game-settings.json"));
-            store.Save(matched with { Enabled = false });
-            var loaded = store.Load();
-            Assert.False(loaded.Enabled);
-            Assert.Equal(Pc.Signature, loaded.Matched["cs2"]);
+        var store = new GameAutoStore(Path.Combine(Dir, "game-settings.json"));
+        store.Save(matched with { Enabled = false });
+        var loaded = store.Load();
+        Assert.False(loaded.Enabled);
+        Assert.Equal(Pc.Signature, loaded.Matched["cs2"]);
 
-            File.WriteAllText(Path.Combine(folder, "game-settings.json"), "{broken");
-            Assert.Empty(store.Load().Matched);
-        }
-        finally { Directory.Delete(folder, true); }
+        File.WriteAllText(Path.Combine(Dir, "game-settings.json"), "{broken");
+        Assert.Empty(store.Load().Matched);
     }
 }

@@ -2,7 +2,7 @@ using Drarimex.Core.Sensors;
 
 namespace Drarimex.Core.Tests;
 
-public class HeatTests
+public class HeatTests : TempFolderTests
 {
     private static readonly DateTimeOffset Start = new(2026, 6, 1, 20, 0, 0, TimeSpan.Zero);
 
@@ -10,7 +10,6 @@ public class HeatTests
         new(DateTime.Now, 40, 120, 3000, cpuHot,
             gpuUse is null ? null! : new GpuReading(temp, 1800, 2100, 200, 220, gpuUse, 60, limits), thread);
 
-    private static string TempFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "drarimex-heat-" + Guid.NewGuid().ToString("N"))).FullName;
 
     [Fact]
     public void RecorderAveragesTheReadingsAndTheSessionIsRatedInOrder()
@@ -40,26 +39,21 @@ public class HeatTests
     [Fact]
     public void StoresKeepSessionsNewestFirstAndEachMeasuredSittingOnce()
     {
-        var folder = TempFolder();
-        try
-        {
-            var sessions = new GameSessionStore(Path.Combine(folder, "game-sessions.json"));
-            var fps = new FpsHistoryStore(Path.Combine(folder, "fps-history.json"));
-            var first = new GameSession { Game = "Roblox", Started = Start, Ended = Start.AddMinutes(20), Frames = new FrameStats(141.26, 90.04, 1, 1000, 1200) };
-            var second = new GameSession { Game = "Minecraft", Started = Start.AddHours(1), Ended = Start.AddHours(2) };
+        var sessions = new GameSessionStore(Path.Combine(Dir, "game-sessions.json"));
+        var fps = new FpsHistoryStore(Path.Combine(Dir, "fps-history.json"));
+        var first = new GameSession { Game = "Roblox", Started = Start, Ended = Start.AddMinutes(20), Frames = new FrameStats(141.26, 90.04, 1, 1000, 1200) };
+        var second = new GameSession { Game = "Minecraft", Started = Start.AddHours(1), Ended = Start.AddHours(2) };
 
-            sessions.Add(first);
-            sessions.Add(second);
-            fps.Add([first, second]);
-            fps.Add([first]);
+        sessions.Add(first);
+        sessions.Add(second);
+        fps.Add([first, second]);
+        fps.Add([first]);
 
-            Assert.Equal(["Minecraft", "Roblox"], sessions.Load().Select(s => s.Game));
-            Assert.Equal([new FpsPoint("Roblox", first.Ended, 141.3, 90, 20)], fps.Load());
+        Assert.Equal(["Minecraft", "Roblox"], sessions.Load().Select(s => s.Game));
+        Assert.Equal([new FpsPoint("Roblox", first.Ended, 141.3, 90, 20)], fps.Load());
 
-            File.WriteAllText(Path.Combine(folder, "game-sessions.json"), "{broken");
-            Assert.Empty(sessions.Load());
-        }
-        finally { Directory.Delete(folder, true); }
+        File.WriteAllText(Path.Combine(Dir, "game-sessions.json"), "{broken");
+        Assert.Empty(sessions.Load());
     }
 
     [Fact]

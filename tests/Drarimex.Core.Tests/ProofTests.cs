@@ -3,7 +3,7 @@ using Drarimex.Core.Proof;
 
 namespace Drarimex.Core.Tests;
 
-public class ProofTests
+public class ProofTests : TempFolderTests
 {
     private static ProofMetric Metric(string id) => ProofMetric.Get(id);
 
@@ -68,22 +68,18 @@ public class ProofTests
     [Fact]
     public async Task StoreKeepsReadingsOldestFirstAndReadsADamagedFileAsNone()
     {
-        var file = Path.Combine(Directory.CreateTempSubdirectory("drarimex-tests-").FullName, "proof.json");
-        try
-        {
-            var store = new ProofStore(file);
-            Assert.Empty(await store.ListAsync());
+        var file = Path.Combine(Dir, "proof.json");
+        var store = new ProofStore(file);
+        Assert.Empty(await store.ListAsync());
 
-            var now = DateTimeOffset.Now;
-            await store.AddAsync(Reading(now, new() { ["startup"] = 30 }));
-            await store.AddAsync(Reading(now.AddDays(-1), new() { ["startup"] = 40 }));
+        var now = DateTimeOffset.Now;
+        await store.AddAsync(Reading(now, new() { ["startup"] = 30 }));
+        await store.AddAsync(Reading(now.AddDays(-1), new() { ["startup"] = 40 }));
 
-            Assert.Equal([40.0, 30.0], (await store.ListAsync()).Select(r => r["startup"]!.Value));
+        Assert.Equal([40.0, 30.0], (await store.ListAsync()).Select(r => r["startup"]!.Value));
 
-            await File.WriteAllTextAsync(file, "{ not json");
-            Assert.Empty(await store.ListAsync());
-        }
-        finally { Directory.Delete(Path.GetDirectoryName(file)!, recursive: true); }
+        await File.WriteAllTextAsync(file, "{ not json");
+        Assert.Empty(await store.ListAsync());
     }
 
     /// <summary>Reports progress straight away, so the steps are all in by the time the reading returns.</summary>

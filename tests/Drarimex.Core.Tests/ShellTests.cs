@@ -3,12 +3,12 @@ using Drarimex.Core.Settings;
 
 namespace Drarimex.Core.Tests;
 
-public class ShellTests
+public class ShellTests : TempFolderTests
 {
     [Fact]
     public void SettingsSurviveARoundTrip()
     {
-        var store = new AppSettingsStore(Path.Combine(Directory.CreateTempSubdirectory().FullName, "settings.json"));
+        var store = new AppSettingsStore(Path.Combine(Dir, "settings.json"));
         var saved = new AppSettings { Side = "Creative", Language = "es", CloseToTray = false, LastUpdateCheck = new DateTimeOffset(2026, 6, 1, 9, 30, 0, TimeSpan.FromHours(2)) };
 
         store.Save(saved);
@@ -19,7 +19,7 @@ public class ShellTests
     [Fact]
     public void MissingOrDamagedSettingsLoadTheDefaultsWithNoSide()
     {
-        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "settings.json");
+        var file = Path.Combine(Dir, "settings.json");
         Assert.Null(new AppSettingsStore(file).Load().Side);
 
         File.WriteAllText(file, "{ \"CloseToTray\": fal");

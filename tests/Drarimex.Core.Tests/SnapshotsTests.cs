@@ -3,16 +3,13 @@ using Drarimex.Core.Snapshots;
 
 namespace Drarimex.Core.Tests;
 
-public sealed class SnapshotsTests : IDisposable
+public sealed class SnapshotsTests : TempFolderTests
 {
     private static readonly DateTime Now = new(2026, 6, 1, 10, 0, 0);
-    private readonly string _dir = Directory.CreateTempSubdirectory("drarimex-snapshots-").FullName;
-
-    public void Dispose() => Directory.Delete(_dir, recursive: true);
 
     private string Write(string relative, string text, DateTime written)
     {
-        var path = Path.Combine(_dir, relative);
+        var path = Path.Combine(Dir, relative);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllText(path, text);
         File.SetLastWriteTime(path, written);
@@ -22,7 +19,7 @@ public sealed class SnapshotsTests : IDisposable
     [Fact]
     public async Task StoreTakesSkipsReplacesRestoresAndPrunes()
     {
-        var store = new SnapshotStore(Path.Combine(_dir, "store"));
+        var store = new SnapshotStore(Path.Combine(Dir, "store"));
         var model = Write(Path.Combine("work", "model.3dm"), "one", Now);
 
         Assert.Equal(SnapshotOutcome.Taken, await store.TakeAsync(model, Now));
@@ -39,7 +36,7 @@ public sealed class SnapshotsTests : IDisposable
         Assert.Equal([Now.AddDays(2), Now.AddMinutes(30), Now.AddMinutes(5)], file.Versions.Select(v => v.TakenAt));
 
         var restored = store.RestoreCopy(file, file.Versions[2]);
-        Assert.Equal(Path.Combine(_dir, "work", "model (snapshot 1 Jun 10-05).3dm"), restored);
+        Assert.Equal(Path.Combine(Dir, "work", "model (snapshot 1 Jun 10-05).3dm"), restored);
         Assert.Equal("two", File.ReadAllText(restored));
         Assert.Equal("four", File.ReadAllText(model));
 
@@ -54,7 +51,7 @@ public sealed class SnapshotsTests : IDisposable
     [Fact]
     public void RhinoLinkCarriesRequestsPresenceAndCopies()
     {
-        var folder = Path.Combine(_dir, "Rhino");
+        var folder = Path.Combine(Dir, "Rhino");
 
         var request = RhinoLink.WriteRequest(folder, "Every 10 minutes", [@"C:\p\a.3dm"], Now);
         var note = RhinoLink.Parse(File.ReadAllText(request));
@@ -74,7 +71,7 @@ public sealed class SnapshotsTests : IDisposable
         var copy = Assert.Single(RhinoLink.Waiting(folder));
         Assert.Equal("Before Make2D", copy.Reason);
 
-        var store = new SnapshotStore(Path.Combine(_dir, "store"));
+        var store = new SnapshotStore(Path.Combine(Dir, "store"));
         Assert.Equal(SnapshotOutcome.Taken, store.Adopt(RhinoLink.SourceFor(copy, store.Root), copy.File, copy.At));
         Assert.Equal(Path.Combine(store.Root, "Rhino (not saved yet)", "Untitled.3dm"), Assert.Single(store.List()).Source);
         Assert.False(File.Exists(copy.File));
@@ -99,15 +96,15 @@ public sealed class SnapshotsTests : IDisposable
     [Fact]
     public void AutosavesAreFoundNewestFirstAndOldOrEmptyOnesLeftOut()
     {
-        var local = Path.Combine(_dir, "Local");
-        var temp = Path.Combine(_dir, "Temp");
+        var local = Path.Combine(Dir, "Local");
+        var temp = Path.Combine(Dir, "Temp");
         var today = DateTime.Now;
         Write(Path.Combine("Local", "McNeel", "Rhinoceros", "8.0", "AutoSave", "facade.3dm"), "model", today.AddHours(-3));
         Write(Path.Combine("Local", "McNeel", "Rhinoceros", "8.0", "AutoSave", "old.3dm"), "model", today.AddDays(-20));
         Write(Path.Combine("Local", "McNeel", "Rhinoceros", "8.0", "AutoSave", "empty.3dm"), "", today);
         Write(Path.Combine("Temp", "scene.blend"), "scene", today.AddMinutes(-10));
 
-        var found = Autosaves.Find(new RecoveryPlaces(local, Path.Combine(_dir, "Roaming"), temp, Path.Combine(_dir, "Public")), today);
+        var found = Autosaves.Find(new RecoveryPlaces(local, Path.Combine(Dir, "Roaming"), temp, Path.Combine(Dir, "Public")), today);
 
         Assert.Equal([("Blender", "scene.blend"), ("Rhino", "facade.3dm")], found.Select(a => (a.App, a.Name)));
     }

@@ -7,12 +7,8 @@ using Drarimex.Core.Updates;
 
 namespace Drarimex.Core.Tests;
 
-public sealed class SuggestionsAndUpdatesTests : IDisposable
+public sealed class SuggestionsAndUpdatesTests : TempFolderTests
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("drarimex-out-").FullName;
-
-    public void Dispose() => Directory.Delete(_dir, recursive: true);
-
     private sealed class Sender(bool ready, Func<Suggestion, bool> send) : ISuggestionSender
     {
         public bool IsReady => ready;
@@ -30,7 +26,7 @@ public sealed class SuggestionsAndUpdatesTests : IDisposable
     [Fact]
     public async Task OutboxKeepsWhatWasNotSentAcrossAReload()
     {
-        var file = Path.Combine(_dir, "suggestions.json");
+        var file = Path.Combine(Dir, "suggestions.json");
         var outbox = new SuggestionOutbox(file);
         outbox.Add(Item("first"));
         outbox.Add(Item("second"));
@@ -51,7 +47,7 @@ public sealed class SuggestionsAndUpdatesTests : IDisposable
     [Fact]
     public void DamagedOutboxReadsAsEmpty()
     {
-        var file = Path.Combine(_dir, "suggestions.json");
+        var file = Path.Combine(Dir, "suggestions.json");
         File.WriteAllText(file, "{ not json");
         var outbox = new SuggestionOutbox(file);
 
