@@ -58,7 +58,7 @@ internal sealed class WindowsStartupApps : IStartupApps
             var name = Path.GetFileName(file);
             if (name.Equals("desktop.ini", StringComparison.OrdinalIgnoreCase)) continue;
             var shortcut = name.EndsWith(".lnk", StringComparison.OrdinalIgnoreCase);
-            var exe = shortcut ? TargetOf(file) : file;
+            var exe = shortcut ? Shortcut.Target(file) : file;
             list.Add(new StartupEntry(shortcut ? name[..^4] : name, DescriptionOf(exe), exe, file, scope,
                 StartupAppFix.IsOn(ReadApproval(approvalKey, name)), approvalKey, name));
         }
@@ -90,19 +90,6 @@ internal sealed class WindowsStartupApps : IStartupApps
     private static string? DescriptionOf(string? exe) =>
         exe is not null && File.Exists(exe) && FileVersionInfo.GetVersionInfo(exe).FileDescription?.Trim() is { Length: > 0 } text
             ? text : null;
-
-    /// <summary>A shortcut's target, through the shell's own shortcut reader; null when it can't be read.</summary>
-    private static string? TargetOf(string shortcut)
-    {
-        try
-        {
-            if (Type.GetTypeFromProgID("WScript.Shell") is not { } type) return null;
-            dynamic shell = Activator.CreateInstance(type)!;
-            string target = shell.CreateShortcut(shortcut).TargetPath;
-            return target.Length > 0 ? target : null;
-        }
-        catch (COMException) { return null; }
-    }
 
     public byte[]? ReadApproval(string key, string value) => Registry.GetValue(key, value, null) as byte[];
 
