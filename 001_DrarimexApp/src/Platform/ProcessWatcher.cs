@@ -40,7 +40,7 @@ public sealed class ProcessWatcher
     /// </summary>
     readonly object _gate = new();
     /// <summary>Image paths by pid, read once per process; an entry leaves with its process.</summary>
-    readonly Dictionary<int, (string Exe, string? Path)> _paths = new();
+    Dictionary<int, (string Exe, string? Path)> _paths = new();
     HashSet<(int, string)> _last = [];
     System.Threading.Timer? _timer;
     Dispatcher? _dispatcher;
@@ -117,6 +117,8 @@ public sealed class ProcessWatcher
     List<RunningProcess> Running()
     {
         var list = new List<RunningProcess>();
+        // Only this poll's processes carry over, so the ones that ended leave with the old map.
+        var paths = new Dictionary<int, (string Exe, string? Path)>();
         foreach (var p in System.Diagnostics.Process.GetProcesses())
         {
             using (p)
@@ -128,13 +130,13 @@ public sealed class ProcessWatcher
                 catch (InvalidOperationException) { continue; }
                 // A pid reused by another program reads its path again.
                 if (!_paths.TryGetValue(p.Id, out var known) || known.Exe != exe)
-                    _paths[p.Id] = known = (exe, ImagePath(p.Id));
+                    known = (exe, ImagePath(p.Id));
+                paths[p.Id] = known;
                 list.Add(new RunningProcess(p.Id, exe, known.Path));
             }
         }
 
-        foreach (var gone in _paths.Keys.Where(pid => list.All(r => r.Pid != pid)).ToList())
-            _paths.Remove(gone);
+        _paths = paths;
         return list;
     }
 
