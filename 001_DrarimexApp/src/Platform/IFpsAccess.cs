@@ -36,6 +36,4 @@ public interface IFpsMeter : IDisposable
 
     /// <summary>Why nothing is measured, when something went wrong.</summary>
     string? Problem { get; }
-
-    bool Stopped { get; }
 }
