@@ -82,7 +82,7 @@ public sealed class SharedDrivesViewModel : ObservableObject
         {
             // Skip a folder that an earlier target already covers: the same folder or one inside it,
             // so \\nas\proj doesn't hide \\nas\projects.
-            if (targets.Any(t => (folder.TrimEnd('\\') + @"\").StartsWith(t.Path.TrimEnd('\\') + @"\", StringComparison.OrdinalIgnoreCase)))
+            if (targets.Any(t => SnapshotsViewModel.IsInside(folder, t.Path)))
                 continue;
             targets.Add((folder, folder));
         }

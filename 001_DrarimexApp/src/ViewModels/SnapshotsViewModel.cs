@@ -466,7 +466,7 @@ public sealed class SnapshotsViewModel : ObservableObject
     /// because "D:\Work2\" does not start with "D:\Work\". Equal paths return true, and the
     /// comparison ignores case.
     /// </summary>
-    private static bool IsInside(string path, string folder)
+    internal static bool IsInside(string path, string folder)
     {
         var full = Path.GetFullPath(path).TrimEnd('\\') + '\\';
         var parent = Path.GetFullPath(folder).TrimEnd('\\') + '\\';
