@@ -161,7 +161,7 @@ public class App : Application
         _updateTimer.Tick += async (_, _) =>
         {
             // Every six hours, so it never waits in silence. Checking costs nothing.
-            await settings.CheckAsync(manual: true);
+            await settings.CheckAsync();
             if (settings.HasUpdate && !_updateNoted && _tray is not null)
             {
                 _updateNoted = true;
@@ -213,7 +213,7 @@ public class App : Application
             await Task.Delay(TimeSpan.FromSeconds(8));
             if (await settings.UpdateOnStartAsync(Quiet, reopenInTray: !_window.IsVisible))
                 return;
-            await settings.CheckAsync(manual: true);
+            await settings.CheckAsync();
         });
     }
 

@@ -87,7 +87,8 @@ public class CleanupTests : TempFolderTests
         big[^1] = 1;
         Write(@"b/big.bin", big);
 
-        var set = Assert.Single(DuplicateFinder.Find([Dir], [Path.Combine(Dir, "skipped")], 1000));
+        // An empty root (a known folder that doesn't exist) is passed over, not an error.
+        var set = Assert.Single(DuplicateFinder.Find(["", Dir], [Path.Combine(Dir, "skipped")], 1000));
 
         Assert.Equal(2000, set.Size);
         Assert.Equal([first, second], set.Files.Select(f => f.Path));

@@ -79,6 +79,7 @@ public class DriversTests
         Assert.Equal(NvidiaStep.ChangeKind, NvidiaCatalog.StepFor("572.83", false, "566.36", true));
         Assert.Equal(NvidiaStep.ChangeKind, NvidiaCatalog.StepFor("572.70", true, "572.83", false));
         Assert.Equal(NvidiaStep.Current, NvidiaCatalog.StepFor("572.70", false, "572.83", false));
+        Assert.Equal(NvidiaStep.Current, NvidiaCatalog.StepFor("572.70", true, "572.83", null));
         Assert.Equal(NvidiaStep.Current, NvidiaCatalog.StepFor("572.83", true, "572.83", false));
 
         Assert.True(new NvidiaCheck("566.36", GameReady, null).UpdateAvailable);

@@ -89,6 +89,8 @@ public sealed class SuggestionsAndUpdatesTests : TempFolderTests
         {
             Updater.Feed = null;
             Assert.Null(await Updater.CheckAsync(new Version(1, 0, 0)));
+            Updater.Feed = new Uri(Path.Combine(Path.GetTempPath(), "feed.json"));
+            Assert.Null(await Updater.CheckAsync(new Version(1, 0, 0)));
 
             Updater.Feed = address;
             feed = JsonSerializer.Serialize(new { version = "1.2.0", notes = "Faster scans.", url = "setup.exe", sha256 = hash });

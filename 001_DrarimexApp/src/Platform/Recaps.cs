@@ -112,8 +112,8 @@ public static class Recaps
         if (r.Changes > 0) parts.Add(r.Changes == 1 ? T("1 change") : string.Format(T("{0} changes"), r.Changes));
         if (r.Copies > 0) parts.Add(r.Copies == 1 ? T("1 project copy kept") : string.Format(T("{0} project copies kept"), r.Copies));
 
-        // The click prompt is always appended, whatever the counts.
-        return string.Join(" · ", parts) + ". " + T("Click to see your week.");
+        // The click prompt is always appended, whatever the counts; with no parts it stands alone.
+        return (parts.Count > 0 ? string.Join(" · ", parts) + ". " : "") + T("Click to see your week.");
     }
 
     /// <summary>

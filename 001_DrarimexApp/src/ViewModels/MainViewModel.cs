@@ -177,12 +177,12 @@ public sealed class MainViewModel : ObservableObject
     ChooseSideCommand = new RelayCommand(p => ChooseSide(p as string == "Creative" ? Side.Creative : Side.Gaming));
     // The header switch is the same choice the side picker makes.
     SwitchSideCommand = new RelayCommand(() => ChooseSide(IsGaming ? Side.Creative : Side.Gaming));
-    // The first page is set directly rather than through Navigate, so the home's Refresh is called
-    // here by hand.
+    // The first page is set directly rather than through Navigate, so the home's side and Refresh
+    // are called here by hand.
     _currentKey = HomeKey;
     _current = IsGaming ? Lobby : Atelier;
     if (_current is WorldHomeViewModel home)
-    { home.Refresh(); }
+    { Overview.ShowSide(IsGaming); home.Refresh(); }
     NavigateCommand = new RelayCommand(p => Navigate(p as string ?? "home"));
   }
 

@@ -173,7 +173,7 @@ public static class NvidiaCatalog
         // Equal versions, or versions that cannot be parsed, end here as Current whatever the
         // branches.
         if (!IsNewer(installed, latest)) return NvidiaStep.Current;
-        return installedStudio == studio ? NvidiaStep.Current : NvidiaStep.ChangeKind;
+        return installedStudio.HasValue && installedStudio != studio ? NvidiaStep.ChangeKind : NvidiaStep.Current;
     }
 
     /// <summary>

@@ -42,7 +42,7 @@ public static class DuplicateFinder
                                FileAttributes.ReparsePoint
         };
 
-        foreach (var root in roots.Select(Full).Distinct(StringComparer.OrdinalIgnoreCase).Where(Directory.Exists))
+        foreach (var root in roots.Where(Directory.Exists).Select(Full).Distinct(StringComparer.OrdinalIgnoreCase))
         {
             if (Inside(root, skipped)) continue;
 

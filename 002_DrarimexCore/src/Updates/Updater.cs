@@ -33,7 +33,7 @@ public static class Updater
     /// </summary>
     public static async Task<AvailableUpdate?> CheckAsync(Version? current = null, CancellationToken ct = default)
     {
-        if (Feed is null) return null;
+        if (Feed is null || Feed.Scheme != Uri.UriSchemeHttp && Feed.Scheme != Uri.UriSchemeHttps) return null;
         var json = await Http.GetStringAsync(Feed, ct);
         var entry = JsonSerializer.Deserialize<FeedEntry>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true })
                     ?? throw new JsonException("The update feed is empty.");
