@@ -1,4 +1,5 @@
 using Drarimex.Core.Localization;
+using Drarimex.Core.Network;
 using Drarimex.Core.Settings;
 
 namespace Drarimex.Core.Tests;
@@ -28,7 +29,7 @@ public class ShellTests : TempFolderTests
     }
 
     [Fact]
-    public void TheShippedSpanishDictionaryTranslatesLabelsTemplatesDatesAndRuns()
+    public void TheShippedSpanishDictionaryTranslatesLabelsTemplatesDatesRunsAndPages()
     {
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "Drarimex.slnx"))) root = root.Parent!;
@@ -41,6 +42,10 @@ public class ShellTests : TempFolderTests
             Assert.Equal("Última comprobación: hace 3 horas.", Translator.T("Last checked 3 hours ago."));
             Assert.Equal("Actualizado el 18 de diciembre de 2026", Translator.T("Updated 18 December 2026"));
             Assert.Equal(["Elige tu ", "lado"], Translator.Pair(["Choose your ", "side"]));
+            // A page's fixed text, a view model's sentence with its values, and a sentence Core hands a page.
+            Assert.Equal("VOLVER A ANALIZAR", Translator.T("SCAN AGAIN"));
+            Assert.Equal("jitter de 4 ms · 2% de pérdida", Translator.T("jitter 4 ms · 2% lost"));
+            Assert.Equal("Señal débil (30%)", Translator.T(Wifi.Check(new WifiLink("Casa", 5180, 30, 0, 0, ""), null)[0].Title));
         }
         finally { Translator.SetLanguage("en"); }
 
