@@ -19,7 +19,7 @@ public sealed record AvailableUpdate(Version Version, string Notes, Uri Installe
 
 public static class Updater
 {
-    /// <summary>The feed's address, from the DRARIMEX_UPDATE_FEED setting; null means no updates.</summary>
+    /// <summary>The feed's address, from the DRARIMEX_UPDATE_FEED setting; null, or one that isn't http or https, means no updates.</summary>
     public static Uri? Feed { get; set; } =
         Uri.TryCreate(Environment.GetEnvironmentVariable("DRARIMEX_UPDATE_FEED"), UriKind.Absolute, out var feed) ? feed : null;
 
