@@ -147,7 +147,12 @@ public sealed class ProcessWatcher
     static string? ImagePath(int pid)
     {
         using var handle = OpenProcess(QueryLimitedInformation, false, pid);
-        if (handle.IsInvalid) return null;
+        return handle.IsInvalid ? null : ImagePath(handle);
+    }
+
+    /// <summary>The full image path of a process already open; null when Windows won't say.</summary>
+    internal static string? ImagePath(Microsoft.Win32.SafeHandles.SafeProcessHandle handle)
+    {
         var buffer = new StringBuilder(1024);
         var size = buffer.Capacity;
         return QueryFullProcessImageName(handle, 0, buffer, ref size) ? buffer.ToString(0, size) : null;
