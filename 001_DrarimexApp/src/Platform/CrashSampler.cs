@@ -60,13 +60,8 @@ internal sealed class CrashSampler
     /// <summary>The newest recovery copy of a catalogue app ("Rhino"), or null when it has none.</summary>
     public static string? NewestAutosave(string app)
     {
-        var places = new RecoveryPlaces(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-            Path.GetTempPath(),
-            Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments));
         // Find lists newest first.
-        return Autosaves.Find(places, DateTime.Now).FirstOrDefault(a => a.App.Equals(app, StringComparison.OrdinalIgnoreCase))?.Path;
+        return Autosaves.Find(RecoveryPlaces.OfThisUser(), DateTime.Now).FirstOrDefault(a => a.App.Equals(app, StringComparison.OrdinalIgnoreCase))?.Path;
     }
 
     [StructLayout(LayoutKind.Sequential)]

@@ -36,11 +36,7 @@ public sealed class RecoverViewModel : ObservableObject
         }
         else
         {
-            _places = new RecoveryPlaces(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                Path.GetTempPath(),
-                Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments));
+            _places = RecoveryPlaces.OfThisUser();
             _keepFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Drarimex", "Recovered");
         }
         RefreshCommand = new RelayCommand(_ => _ = LoadAsync());
