@@ -167,13 +167,14 @@ public static class NvidiaCatalog
     {
         // Example: latest 552.12 Game Ready against an installed 551.86 Studio driver gives
         // ChangeKind, against an installed Game Ready driver gives Update, and with no installed
-        // version the branch flag alone decides.
+        // version the branch flag alone decides. An unknown installed branch is never the other one.
+        var otherKind = installedStudio.HasValue && installedStudio != studio;
         if (installed is null || IsNewer(latest, installed))
-            return installedStudio.HasValue && installedStudio != studio ? NvidiaStep.ChangeKind : NvidiaStep.Update;
+            return otherKind ? NvidiaStep.ChangeKind : NvidiaStep.Update;
         // Equal versions, or versions that cannot be parsed, end here as Current whatever the
         // branches.
         if (!IsNewer(installed, latest)) return NvidiaStep.Current;
-        return installedStudio.HasValue && installedStudio != studio ? NvidiaStep.ChangeKind : NvidiaStep.Current;
+        return otherKind ? NvidiaStep.ChangeKind : NvidiaStep.Current;
     }
 
     /// <summary>
