@@ -7,16 +7,6 @@ namespace Drarimex.Core.Tests;
 
 public class CleanupTests : TempFolderTests
 {
-    /// <summary>Writes a file of the given bytes under the test folder and returns its full path.</summary>
-    private string Write(string relative, byte[] content, DateTime? writtenUtc = null)
-    {
-        var path = Path.Combine(Dir, relative);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllBytes(path, content);
-        if (writtenUtc is { } when) File.SetLastWriteTimeUtc(path, when);
-        return path;
-    }
-
     private string Write(string relative, int bytes, DateTime? writtenUtc = null) =>
         Write(relative, new byte[bytes], writtenUtc);
 

@@ -67,14 +67,10 @@ public sealed class CoreGapsTests : TempFolderTests
         var pubg = new PubgProfile();
         Assert.Null(pubg.FindFile(places));
 
-        var moved = Path.Combine(Dir, "TslGame", "Saved", "Config", "Windows", "GameUserSettings.ini");
-        Directory.CreateDirectory(Path.GetDirectoryName(moved)!);
-        File.WriteAllText(moved, "[ScalabilityGroups]");
+        var moved = Write(Path.Combine("TslGame", "Saved", "Config", "Windows", "GameUserSettings.ini"), "[ScalabilityGroups]");
         Assert.Equal(moved, pubg.FindFile(places));
 
-        var own = Path.Combine(Dir, "TslGame", "Saved", "Config", "WindowsNoEditor", "GameUserSettings.ini");
-        Directory.CreateDirectory(Path.GetDirectoryName(own)!);
-        File.WriteAllText(own, "[ScalabilityGroups]");
+        var own = Write(Path.Combine("TslGame", "Saved", "Config", "WindowsNoEditor", "GameUserSettings.ini"), "[ScalabilityGroups]");
         Assert.Equal(own, pubg.FindFile(places));
     }
 

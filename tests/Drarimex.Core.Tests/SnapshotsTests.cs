@@ -7,15 +7,6 @@ public sealed class SnapshotsTests : TempFolderTests
 {
     private static readonly DateTime Now = new(2026, 6, 1, 10, 0, 0);
 
-    private string Write(string relative, string text, DateTime written)
-    {
-        var path = Path.Combine(Dir, relative);
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, text);
-        File.SetLastWriteTime(path, written);
-        return path;
-    }
-
     [Fact]
     public async Task StoreTakesSkipsReplacesRestoresAndPrunes()
     {
