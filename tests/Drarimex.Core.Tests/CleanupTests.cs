@@ -34,6 +34,7 @@ public class CleanupTests : TempFolderTests
 
         var root = category with { Roots = [Path.GetPathRoot(Dir)!] };
         await Assert.ThrowsAsync<InvalidOperationException>(() => new FileCleaner([root]).EstimateAsync());
+        Assert.True(FileCleaner.IsProtected(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile).ToUpperInvariant()));
     }
 
     [Fact]

@@ -52,6 +52,17 @@ public class HeatTests : TempFolderTests
         Assert.Equal(["Minecraft", "Roblox"], sessions.Load().Select(s => s.Game));
         Assert.Equal([new FpsPoint("Roblox", first.Ended, 141.3, 90, 20)], fps.Load());
 
+        // A locked file is left as it is, not written over with only the newest item.
+        using (File.Open(Path.Combine(Dir, "game-sessions.json"), FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Throws<IOException>(() => sessions.Add(first));
+        using (File.Open(Path.Combine(Dir, "year-2026.json"), FileMode.Open, FileAccess.Read, FileShare.None))
+            new Drarimex.Core.Recap.YearStatsStore(Dir).Add(first);
+        using (File.Open(Path.Combine(Dir, "fps-history.json"), FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.Throws<IOException>(() => fps.Add([first with { Ended = Start.AddDays(1) }]));
+        Assert.Equal(2, sessions.Load().Count);
+        Assert.Single(fps.Load());
+        Assert.Equal(2, new Drarimex.Core.Recap.YearStatsStore(Dir).Load(2026).Sessions);
+
         File.WriteAllText(Path.Combine(Dir, "game-sessions.json"), "{broken");
         Assert.Empty(sessions.Load());
     }
@@ -96,6 +107,19 @@ public class HeatTests : TempFolderTests
         Assert.Null(FpsTrend.Of(points, [new FpsMarker(Start.AddDays(9), "later")]).SinceChange);
         Assert.Equal("2 sessions so far. A few more and the trend shows.", FpsTrend.Of(points.Take(2).ToList(), []).Summary);
         Assert.Equal("No sessions measured yet.", FpsTrend.Of([], []).Summary);
+    }
+
+    [Fact]
+    public void HeatSummaryComparesTheProcessorClockOnlyWhileItWasBusy()
+    {
+        // Ten busy readings at a steady clock, then the processor goes idle and clocks down.
+        var readings = Enumerable.Range(0, 15)
+            .Select(i => new HeatReading(DateTime.Now.AddSeconds(i), i < 10 ? 90 : 5, i < 10 ? 120 : 30, 3000, false, null!)).ToList();
+
+        var summary = HeatAnalyzer.Summarise(readings);
+
+        Assert.Equal((3600.0, 3600.0), (summary.CpuLoadedStartMhz, summary.CpuLoadedEndMhz));
+        Assert.DoesNotContain(summary.Verdicts, v => v.Tone == HeatTone.Warning);
     }
 
     [Fact]

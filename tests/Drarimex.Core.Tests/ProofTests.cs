@@ -80,6 +80,8 @@ public class ProofTests : TempFolderTests
 
         await File.WriteAllTextAsync(file, "{ not json");
         Assert.Empty(await store.ListAsync());
+        await Assert.ThrowsAsync<System.Text.Json.JsonException>(() => store.AddAsync(Reading(now, new() { ["startup"] = 20 })));
+        Assert.Equal("{ not json", await File.ReadAllTextAsync(file));
     }
 
     /// <summary>Reports progress straight away, so the steps are all in by the time the reading returns.</summary>

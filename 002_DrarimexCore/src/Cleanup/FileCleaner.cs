@@ -236,7 +236,7 @@ public sealed class FileCleaner : ICleaner
             var knownFull = Normalise(known);
 
             // Never a listed folder, nor anything that holds one...
-            if (full == knownFull || knownFull.StartsWith(full + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(full, knownFull, StringComparison.OrdinalIgnoreCase) || knownFull.StartsWith(full + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 return true;
 
             // ...and never anything inside a personal folder. The broad ones are the
@@ -253,7 +253,7 @@ public sealed class FileCleaner : ICleaner
         // Downloads is built from the profile path rather than a special folder; it and everything
         // under it are refused.
         var downloads = Normalise(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"));
-        return full == downloads || full.StartsWith(downloads + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+        return string.Equals(full, downloads, StringComparison.OrdinalIgnoreCase) || full.StartsWith(downloads + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>

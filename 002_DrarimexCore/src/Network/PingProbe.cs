@@ -129,7 +129,7 @@ public static class PingDiagnosis
         var lost = nearestInternet is { LossPercent: >= 5 } ? nearestInternet : null;
         if (lost != null)
             return ("Your connection is dropping packets",
-                    $"{lost.LossPercent:0}% of messages to the internet got no answer, while your router answered every time. That's on your internet provider's side: restart the router, and if it persists, tell the provider.");
+                    $"{lost.LossPercent:0}% of messages to the internet got no answer. That's on your internet provider's side: restart the router, and if it persists, tell the provider.");
 
         // A 45 ms internet target with 20 ms jitter trips this check. The advice then appends the
         // jitter clause.

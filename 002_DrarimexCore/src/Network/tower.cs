@@ -280,9 +280,11 @@ namespace Drarimex.Core.Network
             if (steps.Count == 0)
             {
                 var current = r.Busy;
+                // The channel is vouched for only when the neighbours around the link were heard.
+                var heard = r.Link != null && r.Around != null;
                 var text = current == null
-                    ? "The channel isn't crowded. Everyone at home gets a steady connection from this router."
-                    : $"Grade {current.Grade} when the line is busy, and the channel isn't crowded. Everyone at home gets a steady connection from {(guide == null ? "this router" : brand)}.";
+                    ? (heard ? "The channel isn't crowded. " : "") + "Everyone at home gets a steady connection from this router."
+                    : $"Grade {current.Grade} when the line is busy{(heard ? ", and the channel isn't crowded" : "")}. Everyone at home gets a steady connection from {(guide == null ? "this router" : brand)}.";
                 steps.Add(new WifiCheck("fine", "Nothing to change on the router", text, WifiCheckState.Good));
             }
 

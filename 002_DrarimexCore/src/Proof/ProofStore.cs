@@ -21,8 +21,11 @@ public sealed class ProofStore(string file)
 	/// <summary>The file the readings are kept in, as one JSON list.</summary>
 	public string File { get; } = file;
 
-	/// <summary>Every reading stored, oldest first.</summary>
-	public async Task<IReadOnlyList<ProofReading>> ListAsync(CancellationToken ct = default)
+	/// <summary>
+	/// Every reading stored, oldest first. AddAsync asks with throwIfDamaged, so a damaged file is
+	/// never written over with a shorter list.
+	/// </summary>
+	public async Task<IReadOnlyList<ProofReading>> ListAsync(CancellationToken ct = default, bool throwIfDamaged = false)
 	{
 		// No file yet means no readings.
 		if (!System.IO.File.Exists(File)) return [];
@@ -34,7 +37,7 @@ public sealed class ProofStore(string file)
 			// Sorting here means the order written in the file doesn't matter.
 			return list.OrderBy(r => r.TakenAt).ToList();
 		}
-		catch (JsonException)
+		catch (JsonException) when (!throwIfDamaged)
 		{
 			// A file that isn't valid JSON reads as having no readings.
 			return [];
@@ -45,7 +48,7 @@ public sealed class ProofStore(string file)
 
 	public async Task AddAsync(ProofReading reading, CancellationToken ct = default)
 	{
-		var all = (await ListAsync(ct)).ToList();
+		var all = (await ListAsync(ct, throwIfDamaged: true)).ToList();
 		all.Add(reading);
 		Directory.CreateDirectory(Path.GetDirectoryName(File)!);
 		var tmp = File + ".tmp";

@@ -28,7 +28,6 @@ public static class WorldHome
     private static readonly HashSet<string> Gaming = new(StringComparer.OrdinalIgnoreCase)
     {
         "display-below-max-refresh",
-        "display-below-75-refresh",
         "game-mode-off",
         "gpu-scheduling-off",
     };

@@ -93,9 +93,10 @@ public sealed class YearStatsStore
 
     /// <summary>
     /// A missing file, unreadable JSON, a JSON null or an I/O error all give an empty record for
-    /// the year, so callers never get null.
+    /// the year, so callers never get null. Update asks with throwIfUnreadable, so an I/O error
+    /// leaves the file as it is instead of writing an empty year over it.
     /// </summary>
-    public YearStats Load(int year)
+    public YearStats Load(int year, bool throwIfUnreadable = false)
     {
         try
         {
@@ -103,7 +104,7 @@ public sealed class YearStatsStore
                 ? System.Text.Json.JsonSerializer.Deserialize<YearStats>(System.IO.File.ReadAllText(f), Json) ?? new() { Year = year }
                 : new() { Year = year };
         }
-        catch (Exception ex) when (ex is System.Text.Json.JsonException or IOException)
+        catch (Exception ex) when (ex is System.Text.Json.JsonException || ex is IOException && !throwIfUnreadable)
         {
             return new() { Year = year };
         }
@@ -123,7 +124,7 @@ public sealed class YearStatsStore
         // I/O and permission errors are swallowed, so the item is simply not counted.
         try
         {
-            var next = change(Load(year));
+            var next = change(Load(year, throwIfUnreadable: true));
             Directory.CreateDirectory(folder);
             // Writing to a side file and then moving it over the real one means a failed write
             // leaves the previous file in place rather than a half-written one.

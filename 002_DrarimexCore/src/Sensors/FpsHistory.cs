@@ -39,16 +39,17 @@ public sealed class FpsHistoryStore(string file)
 
     static readonly JsonSerializerOptions Json = new() { WriteIndented = false };
 
-    public List<FpsPoint> Load()
+    /// <summary>Add asks with throwIfUnreadable, so a locked file is never written over with a shorter list.</summary>
+    public List<FpsPoint> Load(bool throwIfUnreadable = false)
     {
         try
         {
             if (!File.Exists(file)) return [];
             // A missing file, a read or JSON failure, or a file holding JSON null all give an
-            // empty list, so Add then starts a fresh history.
+            // empty list; Add then starts a fresh history, unless the file could not be read.
             return JsonSerializer.Deserialize<List<FpsPoint>>(File.ReadAllText(file), Json) ?? [];
         }
-        catch (Exception e) when (e is JsonException or IOException)
+        catch (Exception e) when (e is JsonException || e is IOException && !throwIfUnreadable)
         {
             return [];
         }
@@ -60,7 +61,7 @@ public sealed class FpsHistoryStore(string file)
     /// </summary>
     public void Add(IEnumerable<GameSession> sessions)
     {
-        var kept = Load();
+        var kept = Load(throwIfUnreadable: true);
         // A sitting's fact is its game AND when it ended: one game reopened a minute later is
         // a different night.
         var have = kept.Select(p => (p.Game, p.When)).ToHashSet();

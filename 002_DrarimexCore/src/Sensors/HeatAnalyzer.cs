@@ -2,7 +2,7 @@
  * Turns a recorded list of sensor readings into a HeatSummary of peaks, average CPU clocks at the
  * start and end, and plain-language HeatVerdicts. Graphics-card verdicts are judged only from
  * samples where the card was busy. Processor slowdown comes from comparing the average clock at
- * the start of the recording with the end. A separate warning is added whenever any reading
+ * the start of the processor's busy samples with the end. A separate warning is added whenever any reading
  * carried a Windows CPU thermal limit.
  */
 using System;
@@ -92,18 +92,19 @@ public static class HeatAnalyzer
         }
 
         var cpu = readings.Where(r => r.CpuMhz is not null).ToList();
+        var loaded = cpu.Where(r => r.CpuUsePercent is >= LoadedCpu).ToList();
         double? start = null;
         double? end = null;
 
-        // Fewer than 10 clock samples is judged too short to compare.
-        if (cpu.Count >= 10)
+        // Fewer than 10 busy clock samples is judged too short to compare.
+        if (loaded.Count >= 10)
         {
             // Each end window is a sixth of the samples but never under 5. For example, 60 samples
             // give 10-sample windows, and 10 to 35 samples give 5, so 10 samples split into two
             // halves without overlap.
-            var chunk = Math.Max(5, cpu.Count / 6);
-            start = cpu.Take(chunk).Average(r => r.CpuMhz!.Value);
-            end = cpu.TakeLast(chunk).Average(r => r.CpuMhz!.Value);
+            var chunk = Math.Max(5, loaded.Count / 6);
+            start = loaded.Take(chunk).Average(r => r.CpuMhz!.Value);
+            end = loaded.TakeLast(chunk).Average(r => r.CpuMhz!.Value);
 
             // A drop of 12% or more warns. For example, starting at 4500 MHz and ending at 3900
             // gives 1 - 0.867 = 0.133.

@@ -105,7 +105,8 @@ public sealed class GameSessionStore
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "Drarimex", "game-sessions.json");
 
-    public List<GameSession> Load()
+    /// <summary>Add asks with throwIfUnreadable, so a locked file is never written over with a shorter list.</summary>
+    public List<GameSession> Load(bool throwIfUnreadable = false)
     {
         try
         {
@@ -114,7 +115,7 @@ public sealed class GameSessionStore
                 ? JsonSerializer.Deserialize<List<GameSession>>(File.ReadAllText(_file), Json) ?? new()
                 : new();
         }
-        catch (Exception ex) when (ex is JsonException or IOException)
+        catch (Exception ex) when (ex is JsonException || ex is IOException && !throwIfUnreadable)
         {
             // Only JSON and IO errors are swallowed; others, such as access being denied, reach
             // the caller.
@@ -124,7 +125,7 @@ public sealed class GameSessionStore
 
     public void Add(GameSession s)
     {
-        var all = Load();
+        var all = Load(throwIfUnreadable: true);
         // Index 0 keeps the list newest first, so Take(40) below drops the oldest.
         all.Insert(0, s);
 

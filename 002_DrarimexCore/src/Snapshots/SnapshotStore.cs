@@ -83,6 +83,11 @@ public sealed class SnapshotStore
             if (File.Exists(partial)) File.Delete(partial);
             return SnapshotOutcome.Busy;
         }
+        catch (OperationCanceledException)
+        {
+            if (File.Exists(partial)) File.Delete(partial);
+            throw;
+        }
         // The stamp is recorded only after a successful move, so a Busy result keeps the old stamp
         // and the next call copies again.
         await File.WriteAllTextAsync(stamp, written, ct);

@@ -49,6 +49,9 @@ public sealed class WorkModeController
     public PriorityQuestion? Question { get { lock (_gate) { return _question; } } }
     public IReadOnlyList<string> Contenders { get { lock (_gate) { return _contenders; } } }
     private PriorityQuestion? _question;
+    /// <summary>The last Tick's snapshot, read as one under the lock Tick writes it in.</summary>
+    private (IReadOnlyList<RunningProcess> Running, DateTimeOffset At, int? FullScreen) Last
+    { get { lock (_gate) { return (_lastRunning, _lastTick, _lastFullScreen); } } }
 
     /// <summary>The user's answer to the current question: remember which app takes the lead.</summary>
     public void Choose(IReadOnlyList<string> apps, IReadOnlyList<string> first)
@@ -60,7 +63,8 @@ public sealed class WorkModeController
         UpdateSettings(Settings with { PriorityChoices = choices });
         // Re-runs Tick on the last snapshot so the choice takes effect now; before any Tick,
         // _lastTick is default and the current time is used instead.
-        Tick(_lastRunning, _lastTick == default ? DateTimeOffset.Now : _lastTick, _lastFullScreen);
+        var last = Last;
+        Tick(last.Running, last.At == default ? DateTimeOffset.Now : last.At, last.FullScreen);
     }
 
     /// <summary>Forget the remembered answer so the conflict is asked again next time.</summary>
@@ -75,7 +79,8 @@ public sealed class WorkModeController
         UpdateSettings(Settings with { PriorityChoices = choices });
         // With the key removed, Pick finds no remembered choice and reports asked as false, so
         // this Tick puts a new question up.
-        Tick(_lastRunning, _lastTick == default ? DateTimeOffset.Now : _lastTick, _lastFullScreen);
+        var last = Last;
+        Tick(last.Running, last.At == default ? DateTimeOffset.Now : last.At, last.FullScreen);
     }
 
     /// <summary>The strongest of <see cref="Candidates"/>, or null when nothing running justifies a mode.</summary>
