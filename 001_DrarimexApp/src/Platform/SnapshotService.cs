@@ -505,7 +505,8 @@ public sealed class SnapshotService : IDisposable
             watcher.Error += (_, _) => _timer.Dispatcher.BeginInvoke(async () =>
             {
                 await Task.Delay(TimeSpan.FromSeconds(30));
-                Rewatch(); // the share often comes back
+                // the share often comes back; Dispose stops the timer, and then no watcher is made
+                if (_timer.IsEnabled) Rewatch();
             });
             watcher.EnableRaisingEvents = true;
             _watchers.Add(watcher);
@@ -731,9 +732,11 @@ public sealed class SnapshotService : IDisposable
             foreach (var path in due)
             {
                 bool keep;
+                DateTime queuedFor;
                 lock (_pending)
                 {
                     keep = _keepNow.Contains(path);
+                    queuedFor = _pending.GetValueOrDefault(path).Due;
                 }
 
                 // Kept copies skip the ownership test. Any other network path under OnlyMine must
@@ -766,15 +769,18 @@ public sealed class SnapshotService : IDisposable
                     // The entry may have been refreshed by a new change while the copy ran, so its
                     // current attempt count is used; a missing entry counts as zero.
                     var attempts = _pending.TryGetValue(path, out var p) ? p.Attempts : 0;
+                    // A save seen during the copy gave the entry a new due time: it stays queued.
+                    var refreshed = p.Due != queuedFor;
                     // A failed copy is retried every 15 seconds for up to 40 retries, about ten
-                    // minutes. The 41st failure drops the path, and so does any other outcome.
+                    // minutes. The 41st failure drops the path, and so does any other outcome unless
+                    // the entry was refreshed.
                     if (outcome == SnapshotOutcome.Busy && attempts < 40)
                     {
                         _pending[path] = (DateTime.Now.AddSeconds(15), attempts + 1); // still saving
                     }
                     else
                     {
-                        _pending.Remove(path);
+                        if (!refreshed) _pending.Remove(path);
                         _keepNow.Remove(path);
                     }
                 }

@@ -80,18 +80,21 @@ internal sealed class WindowsHeatSensors : IHeatSensors, IDisposable
 
     static PerformanceCounter? Counter(string category, string name, string instance)
     {
+        PerformanceCounter? c = null;
         try
         {
             // The counter is opened read-only. A rate counter's first NextValue has no earlier
             // sample to compare with, so that value is read and thrown away here. This first read
             // also throws for a counter that cannot be read, which drops it up front.
-            var c = new PerformanceCounter(category, name, instance, true);
+            c = new PerformanceCounter(category, name, instance, true);
             c.NextValue();
             return c;
         }
         catch (Exception ex) when (ex is InvalidOperationException or UnauthorizedAccessException
                                         or Win32Exception or FormatException)
         {
+            // A counter made but unreadable is let go here, as nothing else holds it.
+            c?.Dispose();
             return null;
         }
     }

@@ -60,7 +60,8 @@ public sealed class WindowsHomeNetwork : IHomeNetwork
         (maker, model) = HomeNetwork.ParseDescription(await Lan.GetStringAsync(description, ct));
         if (maker is not null || model is not null) break;
       }
-      catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
+      // A time-out moves on; the caller's cancellation ends the check.
+      catch (Exception e) when ((e is HttpRequestException or TaskCanceledException) && !ct.IsCancellationRequested)
       {
       }
     }
@@ -122,7 +123,7 @@ public sealed class WindowsHomeNetwork : IHomeNetwork
           if (brand.Item1 is not null) return brand;
         }
       }
-      catch (Exception e) when (e is HttpRequestException or TaskCanceledException or InvalidOperationException or IOException)
+      catch (Exception e) when ((e is HttpRequestException or TaskCanceledException or InvalidOperationException or IOException) && !ct.IsCancellationRequested)
       {
       }
       tries++;

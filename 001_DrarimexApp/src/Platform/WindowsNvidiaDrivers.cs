@@ -117,6 +117,8 @@ public sealed class WindowsNvidiaDrivers : INvidiaDrivers
         // The file name is the URL's last path segment, so a release always maps to the same file,
         // and DownloadAsync can reuse it on a retry.
         var file = Path.Combine(folder, Path.GetFileName(new Uri(release.Url).AbsolutePath));
+        // Set once the elevated process runs: from then on, stopping the wait doesn't stop the install.
+        var launched = false;
 
         try
         {
@@ -147,6 +149,7 @@ public sealed class WindowsNvidiaDrivers : INvidiaDrivers
             using var process = System.Diagnostics.Process.Start(start);
             if (process is null)
                 return new NvidiaInstallResult(false, "Windows didn't start the installation.", null);
+            launched = true;
 
             // waits at most 30 minutes, and passes on what the installer process says it is doing
             var started = DateTime.UtcNow;
@@ -203,7 +206,9 @@ public sealed class WindowsNvidiaDrivers : INvidiaDrivers
         }
         catch (OperationCanceledException)
         {
-            return new NvidiaInstallResult(false, "Stopped. Nothing was installed.", null);
+            return new NvidiaInstallResult(false, launched
+                ? "Stopped waiting. NVIDIA's installer may still be running and install the driver: check again in a few minutes."
+                : "Stopped. Nothing was installed.", null);
         }
         catch (Exception ex) when (ex is HttpRequestException or IOException or UnauthorizedAccessException or Win32Exception or InvalidOperationException)
         {
@@ -292,9 +297,15 @@ public sealed class WindowsNvidiaDrivers : INvidiaDrivers
         var result = WindowsDriverUpdates.Arg(args, "--result");
 
         NvidiaInstallResult outcome;
+        // The file is held open with writes, deletes and renames refused from the check below until
+        // this method returns, so the installer that runs is the file whose signature was checked.
+        FileStream? held = null;
+        try { if (file is not null) held = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        using var _ = held;
         // The signature is checked again here, so the elevated process does not rely on the check
         // made in the other process.
-        if (file is null || !File.Exists(file) || !SignedByNvidia(file))
+        if (file is null || !File.Exists(file) || held is null || !SignedByNvidia(file))
         {
             outcome = new NvidiaInstallResult(false, "The driver file is missing or not signed by NVIDIA. Nothing was installed.", null);
         }

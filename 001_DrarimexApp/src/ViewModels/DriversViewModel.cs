@@ -252,12 +252,12 @@ public sealed class DriversViewModel : ObservableObject
             if (!IsNvidia) return (null, Gpu is null ? "Not scanned yet" : "Kept current by Windows Update");
             string kind = NvidiaStudio ? "Studio" : "Game Ready";
             // The first item is null when the state is not known yet, false when an action is
-            // offered, and true when current. The order matters: a missing answer and a reported
-            // problem are matched before any step is read.
+            // offered, and true when current. The order matters: a missing answer, a reported
+            // problem and an answer without a release are matched before any step is read.
             return (Step, _check) switch
             {
                 (_, null) => (null, "Asking NVIDIA…"),
-                (_, { Problem: not null }) => (null, "NVIDIA had no answer"),
+                (_, { Problem: not null } or { Latest: null }) => (null, "NVIDIA had no answer"),
                 (NvidiaStep.Update, { Latest: { } latest }) => (false, $"{kind} {latest.Version} is out"),
                 (NvidiaStep.ChangeKind, { Latest: { } latest }) => (false, $"Switch to {kind} {latest.Version}"),
                 _ => (true, $"{kind} {Installed}, the newest"),

@@ -103,6 +103,8 @@ public sealed class FpsHistoryViewModel : ObservableObject
             .Concat(_demoMarkers.Where(m => m.Label.EndsWith(game, StringComparison.Ordinal))
                 .Select(m => m with { Label = "Game settings matched it" }))
             .ToList();
+        // A chip pressed during the await started a newer pass, which draws instead.
+        if (game != _game) return;
 
         var trend = FpsTrend.Of(points, markers);
         Title = game;

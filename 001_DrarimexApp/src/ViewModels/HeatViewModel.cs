@@ -108,8 +108,16 @@ public sealed class HeatViewModel : ObservableObject
 
     private async Task StartTimerAsync()
     {
-        // Open sets _sensors before calling this.
-        var sensors = await _sensors!;
+        // Open sets _sensors before calling this. A failed set-up shows as ReadError and is
+        // forgotten, so the next open tries again.
+        IHeatSensors sensors;
+        try { sensors = await _sensors!; }
+        catch (Exception ex)
+        {
+            _sensors = null;
+            ReadError = $"Could not read the sensors: {ex.Message}";
+            return;
+        }
         _timer.Interval = sensors.Interval;
         // _visible is checked after the await because the tab may have been left while the sensors
         // were being set up.

@@ -102,7 +102,12 @@ public sealed class StartupAppsViewModel : ObservableObject
     /// scheduling step, so the next save waits for the real write to finish.
     /// </summary>
     internal void Save(Drarimex.Core.Restore.RestorePoint point)
-        => _saving = _saving.ContinueWith(_ => s.Store.SaveAsync(point), TaskScheduler.Default).Unwrap();
+    {
+        _saving = _saving.ContinueWith(_ => s.Store.SaveAsync(point), TaskScheduler.Default).Unwrap();
+        // A save that fails is shown on the page, since the change then has nothing to undo it by.
+        _saving.ContinueWith(t => Error = "The change was made, but its restore point couldn't be saved: " + t.Exception!.GetBaseException().Message,
+            System.Threading.CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
+    }
 }
 
 /// <summary>

@@ -64,6 +64,8 @@ public sealed class PingViewModel : ObservableObject
       Status = "Ping is the time for a message to get there and back; jitter is how much it jumps between messages. "
              + "Lower is better for both.";
     }
+    // A failed probe says so, rather than leaving "Measuring…" on screen.
+    catch (Exception ex) { Status = "The check stopped: " + ex.Message; }
     finally
     {
       _busy = false;

@@ -264,11 +264,17 @@ public sealed partial class ProofViewModel : ObservableObject
         var last = _readings[^1].TakenAt;
         // Only points strictly between the first and latest reading and not undone, oldest first;
         // with readings at 10:00 and 18:00, a change at 12:00 is listed and one at 19:00 is not.
-        var changes = (await _services.Store.ListAsync())
-            .Where(p => p.CreatedAt > first && p.CreatedAt < last && p.UndoneAt == null)
-            .OrderBy(p => p.CreatedAt)
-            .Select(p => p.Change)
-            .ToList();
+        // A failed store read lists no changes, as the guarded count in CheckChangesAsync does.
+        List<string> changes;
+        try
+        {
+            changes = (await _services.Store.ListAsync())
+                .Where(p => p.CreatedAt > first && p.CreatedAt < last && p.UndoneAt == null)
+                .OrderBy(p => p.CreatedAt)
+                .Select(p => p.Change)
+                .ToList();
+        }
+        catch (Exception) { changes = []; }
 
         ChangesText = changes.Count == 0
             ? ""

@@ -192,9 +192,9 @@ public sealed class SettingsViewModel : ObservableObject
     {
         if (_demo || !Install.IsInstalled) return false;
 
-        // manual: true skips the 20-hour wait and the CheckForUpdates setting. A failed check
-        // catches its error and leaves Update as it was.
-        await CheckAsync(manual: true);
+        // An automatic check: it keeps the 20-hour wait and the CheckForUpdates setting. A failed
+        // check catches its error and leaves Update as it was.
+        await CheckAsync();
         var update = Update;
         if (update is null || !quiet()) return false;
 
@@ -224,6 +224,8 @@ public sealed class SettingsViewModel : ObservableObject
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException or InvalidDataException or System.ComponentModel.Win32Exception)
         {
+            // A failed download counts as tried too, so the same version isn't fetched every start.
+            Save(_s with { AutoUpdateTried = version });
             UpdateStatus = UpdateTitle + ".";
             return false;
         }
