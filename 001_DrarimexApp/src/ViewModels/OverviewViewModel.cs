@@ -121,8 +121,7 @@ public sealed class OverviewViewModel : ObservableObject
             if (_inUse is not null)
                 _lastSeen = (_inUse, DateTime.Now);
             _inUse = now;
-            // The badge update is posted to the dispatcher, after this change is handled.
-            Application.Current?.Dispatcher.BeginInvoke(UpdateWorkModeBadge);
+            UpdateWorkModeBadge();
         }
 
         // Without a profile there is no app list to update. During a scan, the scan's own result

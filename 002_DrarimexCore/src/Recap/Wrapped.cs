@@ -199,7 +199,8 @@ public static class Personas
         // Every other active year with a frame gain still gets Frame Chaser: its frames went up.
         if (active && w.FpsGain is not null)
             return FrameChaser;
-        // Reached by inactive years and by active ones with no frame gain; 10L << 30 is 10 × 2^30 bytes, or 10,737,418,240.
+        // Reached by inactive years and by active ones with no frame gain; 10L << 30 is 10 × 2^30
+        // bytes, or 10,737,418,240.
         if (w.BytesFreed >= 10L << 30 || w.Changes >= 5)
             return CleanFreak;
         return FreshStart;

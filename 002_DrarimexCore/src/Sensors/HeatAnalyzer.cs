@@ -2,8 +2,8 @@
  * Turns a recorded list of sensor readings into a HeatSummary of peaks, average CPU clocks at the
  * start and end, and plain-language HeatVerdicts. Graphics-card verdicts are judged only from
  * samples where the card was busy. Processor slowdown comes from comparing the average clock at
- * the start of the processor's busy samples with the end. A separate warning is added whenever any reading
- * carried a Windows CPU thermal limit.
+ * the start of the processor's busy samples with the end. A separate warning is added whenever
+ * any reading carried a Windows CPU thermal limit.
  */
 using System;
 using System.Collections.Generic;
