@@ -305,7 +305,7 @@ public sealed class WindowsNvidiaDrivers : INvidiaDrivers
         using var _ = held;
         // The signature is checked again here, so the elevated process does not rely on the check
         // made in the other process.
-        if (file is null || !File.Exists(file) || held is null || !SignedByNvidia(file))
+        if (file is null || held is null || !SignedByNvidia(file))
         {
             outcome = new NvidiaInstallResult(false, "The driver file is missing or not signed by NVIDIA. Nothing was installed.", null);
         }

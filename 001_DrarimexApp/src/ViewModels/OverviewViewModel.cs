@@ -88,10 +88,8 @@ public sealed class OverviewViewModel : ObservableObject
         _clock.Start();
 
         // Demo mode never subscribes, so the badge there comes from the scanned profile instead.
-        // The watcher raises on its own thread, so each change is handled on the UI thread, where
-        // the scan writes the same fields.
         if (!services.IsDemo)
-            services.Watcher.Changed += running => Application.Current?.Dispatcher.BeginInvoke(() => OnRunningChanged(running));
+            services.Watcher.Changed += OnRunningChanged;
         // Work mode settings may change while the Overview is open
         services.WorkModes.Changed += () => Application.Current?.Dispatcher.BeginInvoke(() =>
         {
@@ -121,7 +119,9 @@ public sealed class OverviewViewModel : ObservableObject
             if (_inUse is not null)
                 _lastSeen = (_inUse, DateTime.Now);
             _inUse = now;
-            UpdateWorkModeBadge();
+            // The watcher callback may not be on the UI thread, so the badge update is posted to
+            // the dispatcher.
+            Application.Current?.Dispatcher.BeginInvoke(UpdateWorkModeBadge);
         }
 
         // Without a profile there is no app list to update. During a scan, the scan's own result

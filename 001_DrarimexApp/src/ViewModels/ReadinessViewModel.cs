@@ -223,8 +223,8 @@ public sealed class WorldHomeViewModel : ObservableObject
         Projects.Clear();
         var history = _services.Snapshots.Store.List()
                                  .ToDictionary(f => f.Source, StringComparer.OrdinalIgnoreCase);
-        // Settings or a file list not there yet list no projects, as ProjectsText reads them.
-        var files = _services.Snapshots.Settings?.AutoSaveFiles ?? [];
+        // A settings file that holds no file list lists no projects, as ProjectsText reads it.
+        var files = _services.Snapshots.Settings.AutoSaveFiles ?? [];
         foreach (var file in files.Take(4))
         {
             Projects.Add(new ProjectLine(
