@@ -9,15 +9,16 @@ namespace Drarimex.Core.Audit;
 public static class StartupAdviceBook
 {
     private const string Opens = "Opens in a moment when you start it yourself.";
+    private const string Syncs = "Keeps your files in sync, which it can only do while it runs.";
 
     private static readonly Dictionary<string, (StartupAdvice Advice, string? Note)> Book = new(StringComparer.OrdinalIgnoreCase)
     {
         ["SecurityHealthSystray.exe"] = (StartupAdvice.Essential, "Windows Security's icon and warnings."),
         ["ctfmon.exe"] = (StartupAdvice.Essential, "Windows typing and input languages."),
         ["RtkAudUService64.exe"] = (StartupAdvice.Essential, "The sound card's driver service."),
-        ["OneDrive.exe"] = (StartupAdvice.Keep, "Keeps your files in sync, which it can only do while it runs."),
-        ["Dropbox.exe"] = (StartupAdvice.Keep, "Keeps your files in sync, which it can only do while it runs."),
-        ["GoogleDriveFS.exe"] = (StartupAdvice.Keep, "Keeps your files in sync, which it can only do while it runs."),
+        ["OneDrive.exe"] = (StartupAdvice.Keep, Syncs),
+        ["Dropbox.exe"] = (StartupAdvice.Keep, Syncs),
+        ["GoogleDriveFS.exe"] = (StartupAdvice.Keep, Syncs),
         ["Drarimex.exe"] = (StartupAdvice.Keep, "Runs work modes, copies and alerts from the tray."),
         ["Steam.exe"] = (StartupAdvice.CanWait, Opens),
         ["EpicGamesLauncher.exe"] = (StartupAdvice.CanWait, Opens),

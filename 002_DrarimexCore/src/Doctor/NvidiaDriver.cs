@@ -14,7 +14,6 @@ public static class NvidiaDriver
             return null;
         // The last field is padded to four digits: "32.0.15.0815" and "32.0.15.815" are one driver.
         var digits = parts[2] + parts[3].PadLeft(4, '0');
-        if (digits.Length < 5) return null;
         var release = digits[^5..];
         return $"{release[..3]}.{release[3..]}";
     }

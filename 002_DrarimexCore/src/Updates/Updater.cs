@@ -24,6 +24,7 @@ public static class Updater
         Uri.TryCreate(Environment.GetEnvironmentVariable("DRARIMEX_UPDATE_FEED"), UriKind.Absolute, out var feed) ? feed : null;
 
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
+    private static readonly JsonSerializerOptions Json = new() { PropertyNameCaseInsensitive = true };
 
     private sealed record FeedEntry(string? Version, string? Notes, string? Url, string? Sha256);
 
@@ -35,7 +36,7 @@ public static class Updater
     {
         if (Feed is null || Feed.Scheme != Uri.UriSchemeHttp && Feed.Scheme != Uri.UriSchemeHttps) return null;
         var json = await Http.GetStringAsync(Feed, ct);
-        var entry = JsonSerializer.Deserialize<FeedEntry>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true })
+        var entry = JsonSerializer.Deserialize<FeedEntry>(json, Json)
                     ?? throw new JsonException("The update feed is empty.");
         if (!Version.TryParse(entry.Version, out var version) || !Uri.TryCreate(Feed, entry.Url, out var installer))
             throw new JsonException("The update feed has no readable version or installer address.");
@@ -54,6 +55,8 @@ public static class Updater
         response.EnsureSuccessStatusCode();
         var total = response.Content.Headers.ContentLength;
 
+        // Hashed as it is written, so the installer isn't read a second time to check it.
+        using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         await using (var from = await response.Content.ReadAsStreamAsync(ct))
         await using (var to = File.Create(path))
         {
@@ -63,6 +66,7 @@ public static class Updater
             while ((read = await from.ReadAsync(buffer, ct)) > 0)
             {
                 await to.WriteAsync(buffer.AsMemory(0, read), ct);
+                sha.AppendData(buffer, 0, read);
                 done += read;
                 if (total > 0) progress?.Report((double)done / total.Value);
             }
@@ -70,11 +74,9 @@ public static class Updater
 
         if (update.Sha256 is { } expected)
         {
-            await using var file = File.OpenRead(path);
-            var actual = Convert.ToHexString(await SHA256.HashDataAsync(file, ct));
+            var actual = Convert.ToHexString(sha.GetHashAndReset());
             if (!actual.Equals(expected, StringComparison.OrdinalIgnoreCase))
             {
-                file.Close();
                 File.Delete(path);
                 throw new InvalidDataException("The downloaded installer is not the one the update feed names.");
             }
