@@ -120,7 +120,7 @@ public sealed class WindowsHomeNetwork : IHomeNetwork
           html = text.Length > 60000 ? text[..60000] : text;
           var brand = HomeNetwork.BrandIn(html, clues);
           // A maker found here ends the search at once; otherwise the next address is tried.
-          if (brand.Item1 is not null) return brand;
+          if (brand.Maker is not null) return brand;
         }
       }
       catch (Exception e) when ((e is HttpRequestException or TaskCanceledException or InvalidOperationException or IOException) && !ct.IsCancellationRequested)

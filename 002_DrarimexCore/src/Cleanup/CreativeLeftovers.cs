@@ -154,12 +154,12 @@ public static class CreativeLeftovers
         foreach (string root in roots.Distinct(StringComparer.OrdinalIgnoreCase))
         {
             if (string.IsNullOrEmpty(root) || !Directory.Exists(root) || IsLink(root)) continue;
-            IEnumerable<FileInfo> en;
-            try { en = new DirectoryInfo(root).EnumerateFiles("*", options); }
+            IEnumerable<FileInfo> files;
+            try { files = new DirectoryInfo(root).EnumerateFiles("*", options); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { continue; }
             // The enumerator is driven by hand because C# forbids yield return inside a try block
             // that has a catch clause, so only MoveNext sits in the try.
-            using var it = en.GetEnumerator();
+            using var it = files.GetEnumerator();
             while (true)
             {
                 // Checked before each file, so a cancelled scan throws OperationCanceledException

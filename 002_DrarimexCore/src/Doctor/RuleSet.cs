@@ -64,7 +64,7 @@ public static class Facts
     public static IEnumerable<FactScope> Scopes(string scope, HardwareProfile profile, DateTime today)
     {
         var machine = Machine(profile);
-        IEnumerable<FactScope> scopes = scope switch
+        return scope switch
         {
             "machine" => [new FactScope("machine", machine)],
             "gpu" => profile.Gpus.Select(g => new FactScope(g.Name, With(machine, Gpu(g, today)))),
@@ -72,7 +72,6 @@ public static class Facts
             "drive" => profile.Drives.Select(d => new FactScope(d.Letter, With(machine, Drive(d)))),
             _ => [],
         };
-        return scopes;
     }
 
     private static Dictionary<string, object> Machine(HardwareProfile p)

@@ -111,23 +111,23 @@ public static class NvidiaCatalog
 
         // String values come back unquoted, other kinds such as numbers as their raw JSON text,
         // and a missing key as null.
-        string? V(string key) => TryGet(info, key, out var v) && v.ValueKind == JsonValueKind.String
+        string? Field(string key) => TryGet(info, key, out var v) && v.ValueKind == JsonValueKind.String
             ? v.GetString()
             : TryGet(info, key, out var w) ? w.ToString()
             : null;
 
-        var version = V("Version");
-        var url = V("DownloadURL");
+        var version = Field("Version");
+        var url = Field("DownloadURL");
         if (string.IsNullOrWhiteSpace(version) || string.IsNullOrWhiteSpace(url)) return null;
 
         // The name arrives URL-encoded; UnescapeDataString leaves '+' alone, which is why pluses
         // become spaces afterwards, and a missing name falls back to the branch's generic title.
         return new NvidiaRelease(
             version.Trim(),
-            Uri.UnescapeDataString(V("Name") ?? (studio ? "NVIDIA Studio Driver" : "GeForce Game Ready Driver")).Replace('+', ' ').Trim(),
+            Uri.UnescapeDataString(Field("Name") ?? (studio ? "NVIDIA Studio Driver" : "GeForce Game Ready Driver")).Replace('+', ' ').Trim(),
             url.Trim(),
-            V("ReleaseDateTime"),
-            V("DownloadURLFileSize"),
+            Field("ReleaseDateTime"),
+            Field("DownloadURLFileSize"),
             studio);
     }
 

@@ -6,6 +6,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Text.Json;
 
 namespace Drarimex.Core.Games
 {
@@ -24,13 +25,13 @@ namespace Drarimex.Core.Games
         /// Keys are game ids and values are GamingPower.Signature strings; the default comparer
         /// makes game ids case-sensitive.
         /// </summary>
-        public System.Collections.Generic.Dictionary<string, string> Matched { get; init; } = new System.Collections.Generic.Dictionary<string, string>();
+        public Dictionary<string, string> Matched { get; init; } = new Dictionary<string, string>();
 
         public bool ShouldMatch(string gameId, GamingPower pc, GamePlan plan)
         {
             // For a game never seen, GetValueOrDefault gives null, which never equals a signature,
             // so it matches whenever auto-apply is on and the plan changes something.
-            return Enabled && plan.HasChanges && System.Collections.Generic.CollectionExtensions.GetValueOrDefault(Matched, gameId) != pc.Signature;
+            return Enabled && plan.HasChanges && Matched.GetValueOrDefault(gameId) != pc.Signature;
         }
 
         public GameAutoState With(string gameId, GamingPower pc)
@@ -39,7 +40,7 @@ namespace Drarimex.Core.Games
             // previous signature.
             return this with
             {
-                Matched = new System.Collections.Generic.Dictionary<string, string>(Matched) { [gameId] = pc.Signature }
+                Matched = new Dictionary<string, string>(Matched) { [gameId] = pc.Signature }
             };
         }
     }
@@ -57,7 +58,7 @@ namespace Drarimex.Core.Games
         {
             get
             {
-                return System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "Drarimex", "game-settings.json");
+                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Drarimex", "game-settings.json");
             }
         }
 
@@ -67,9 +68,9 @@ namespace Drarimex.Core.Games
             {
                 // A missing file, or JSON holding null, yields a fresh state; properties absent
                 // from the JSON keep their initializers, so Enabled stays true.
-                return System.IO.File.Exists(path) ? System.Text.Json.JsonSerializer.Deserialize<GameAutoState>(System.IO.File.ReadAllText(path), Json) ?? new GameAutoState() : new GameAutoState();
+                return File.Exists(path) ? JsonSerializer.Deserialize<GameAutoState>(File.ReadAllText(path), Json) ?? new GameAutoState() : new GameAutoState();
             }
-            catch (System.Exception ex) when (ex is System.Text.Json.JsonException || ex is System.IO.IOException)
+            catch (Exception ex) when (ex is JsonException || ex is IOException)
             {
                 // A corrupt or unreadable file resets to defaults, so every game matches again;
                 // other exception types, such as UnauthorizedAccessException, still propagate.
@@ -79,15 +80,15 @@ namespace Drarimex.Core.Games
 
         public void Save(GameAutoState s)
         {
-            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             string tmp = path + ".tmp";
             // Writing to a temporary file and then moving it over the target means a reader sees
             // either the old file or the complete new one, never half a write.
-            System.IO.File.WriteAllText(tmp, System.Text.Json.JsonSerializer.Serialize(s, Json));
-            System.IO.File.Move(tmp, path, overwrite: true);
+            File.WriteAllText(tmp, JsonSerializer.Serialize(s, Json));
+            File.Move(tmp, path, overwrite: true);
         }
 
-        private static readonly System.Text.Json.JsonSerializerOptions Json = new System.Text.Json.JsonSerializerOptions
+        private static readonly JsonSerializerOptions Json = new JsonSerializerOptions
         {
             WriteIndented = true,
         };

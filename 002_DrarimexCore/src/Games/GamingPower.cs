@@ -93,7 +93,7 @@ namespace Drarimex.Core.Games
             {
                 var m = Regex.Match(n, pattern);
                 // Returns the first captured number, or null when the pattern does not occur.
-                return m is { Success: true } ? int.Parse(m.Groups[1].Value) : (int?)null;
+                return m is { Success: true } ? int.Parse(m.Groups[1].Value) : null;
             }
 
             // Example: RTX 3070 Laptop gives 70 → 4, the 3070 rule keeps 4, and laptop lowers it

@@ -21,14 +21,14 @@ public class UnrealProfile : IGameProfile
 {
     private readonly string _id;
     private readonly string _name;
-    private readonly string[] _file;
+    private readonly string[] _relativeFile;
 
     /// <summary>The platform folder names a game's config may sit under.</summary>
     private static readonly string[] ConfigFolders = { "Windows", "WindowsClient", "WindowsNoEditor" };
 
     public UnrealProfile(string id, string name, string[] exeNames, string[] relativeFile)
     {
-        _id = id; _name = name; _file = relativeFile;
+        _id = id; _name = name; _relativeFile = relativeFile;
         ExeNames = exeNames;
     }
     public string Id => _id;
@@ -84,10 +84,10 @@ public class UnrealProfile : IGameProfile
     /// </summary>
     public string? FindFile(GamePlaces places)
     {
-        var platform = Array.FindIndex(_file, p => Array.IndexOf(ConfigFolders, p) >= 0);
+        var platform = Array.FindIndex(_relativeFile, p => Array.IndexOf(ConfigFolders, p) >= 0);
         var tries = platform < 0
-            ? new[] { _file }
-            : ConfigFolders.OrderBy(f => f != _file[platform]).Select(f => _file.Select((p, i) => i == platform ? f : p).ToArray());
+            ? new[] { _relativeFile }
+            : ConfigFolders.OrderBy(f => f != _relativeFile[platform]).Select(f => _relativeFile.Select((p, i) => i == platform ? f : p).ToArray());
         return tries.Select(parts => Path.Combine([places.LocalAppData, .. parts])).FirstOrDefault(File.Exists);
     }
 

@@ -27,12 +27,12 @@ public sealed record HardwareProfile
     /// </summary>
     public DateTimeOffset ScannedAt { get; init; } = DateTimeOffset.Now;
 
-    /// <summary>Die dedizierte GPU, falls vorhanden (z.B. NVIDIA), sonst die erste.</summary>
+    /// <summary>The discrete GPU if there is one (such as an NVIDIA card), otherwise the first.</summary>
     public GpuInfo PrimaryGpu => Gpus.FirstOrDefault(g => g.IsDiscrete) ?? Gpus.FirstOrDefault();
 
-    /// <summary>Das System-Laufwerk (meist C:).</summary>
+    /// <summary>The system drive (usually C:).</summary>
     public DriveInfo SystemDrive => Drives.FirstOrDefault(d => d.IsSystem);
 
-    /// <summary>Das Adobe-Hauptprogramm, falls installiert.</summary>
+    /// <summary>The main creative program, if one is installed.</summary>
     public InstalledApp MainCreativeApp => AppCatalog.MainCreativeApp(Apps, ScannedAt.LocalDateTime);
 }

@@ -15,9 +15,9 @@ public sealed record SystemInfo
     public bool OnBattery { get; init; }
     public string Manufacturer { get; init; } = "";
     public string Model { get; init; } = "";
-    /// <summary>Game-Modus in den Windows-Einstellungen.</summary>
+    /// <summary>Game Mode in the Windows settings.</summary>
     public bool? GameMode { get; init; }
-    /// <summary>Hardwarebeschleunigte GPU-Planung (Hardware-accelerated GPU scheduling).</summary>
+    /// <summary>Hardware-accelerated GPU scheduling.</summary>
     public bool? GpuScheduling { get; init; }
 }
 
@@ -41,7 +41,7 @@ public sealed record GpuInfo
     /// </summary>
     public DateTime? DriverDate { get; init; }
 
-    /// <summary>Alter des installierten Treibers in Tagen — null, wenn kein Treiberdatum bekannt ist.</summary>
+    /// <summary>Age of the installed driver in days, or null when no driver date is known.</summary>
     public int? DriverAgeDays(DateTime today) =>
         DriverDate is { } d ? (int)Math.Max(0, (today.Date - d.Date).TotalDays) : null;
 }

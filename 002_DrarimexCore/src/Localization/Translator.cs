@@ -102,8 +102,8 @@ public static class Translator
         }
         // The key is the parts joined with "|". Parts Save and Cancel look up "Save|Cancel", and
         // "Guardar|Cancelar" is returned only because it also splits into two.
-        return RunPairs.TryGetValue(string.Join("|", parts), out string[]? out_)
-            && out_.Length == parts.Count ? out_ : null;
+        return RunPairs.TryGetValue(string.Join("|", parts), out string[]? translated)
+            && translated.Length == parts.Count ? translated : null;
     }
 
     /// <summary>A whole string, with its surrounding white space kept, as an exact match, then
@@ -129,9 +129,9 @@ public static class Translator
     {
         // Exact matches come before the depth limit, so at depth 3 a known piece is still
         // translated, but nothing is taken apart further.
-        if (Exact.TryGetValue(text, out string? whole_))
+        if (Exact.TryGetValue(text, out string? exact))
         {
-            return whole_;
+            return exact;
         }
 
         // Past this point a line is being taken apart again and again; three levels is enough.

@@ -49,7 +49,7 @@ namespace Drarimex.Core.Network
                 k == "fast" ? Regex.IsMatch(text, @"\bf@?st\s?\d") : text.Contains(k)));
         }
 
-        public static (string, string) ParseDescription(string xml)
+        public static (string Maker, string Model) ParseDescription(string xml)
         {
             try
             {
@@ -100,12 +100,12 @@ namespace Drarimex.Core.Network
             if (!match.Success) { return null; }
             var title = WebUtility.HtmlDecode(match.Groups[1].Value).Trim();
             // The whole decoded title is returned, not a brand name, and only when GuideFor finds
-            // a guide keyword in it; with "" as maker, the search text is " " plus the lowercased
-            // title.
+            // a guide keyword in it; with the title as maker and no model, the search text is the
+            // lowercased title and a space.
             return Clean(GuideFor(new RouterInfo("", title, null)) == null ? null : title);
         }
 
-        public static (string, string) BrandIn(string html, IEnumerable<string> extra)
+        public static (string Maker, string Model) BrandIn(string html, IEnumerable<string> extra)
         {
             // The title check needs the page itself, so with null html only the extra strings are
             // scanned.

@@ -7,7 +7,7 @@ using System.Collections.Generic;
 
 namespace Drarimex.Core.Network;
 
-/// <summary>アイドル時と負荷時(ダウンロード・アップロード)の遅延と速度を測った結果。</summary>
+/// <summary>The delay and speed measured idle and under load (download and upload).</summary>
 public sealed record BusyTest(double IdlePing, double DownloadPing, double UploadPing, double DownloadMbps, double UploadMbps)
 {
     /// <summary>
@@ -27,8 +27,8 @@ public sealed record BusyTest(double IdlePing, double DownloadPing, double Uploa
     public bool Poor => Grade is "C" or "D" or "F";
 }
 
-/// <summary>ルーターのブランドごとの案内(見分けるキーワード、アプリ、チャネル・QoS・ファームウェアの助言)。</summary>
+/// <summary>Guidance for one router brand: the keywords that identify it, its app, and advice on channel, QoS and firmware.</summary>
 public sealed record RouterGuide(string Brand, string[] Keywords, string App, string Channel, string Qos, string Firmware, bool IspBox = false);
 
-/// <summary>家のネットワークの診断結果をまとめたもの。</summary>
+/// <summary>The results of a home network check, put together.</summary>
 public sealed record HomeNetworkReport(RouterInfo Router, BusyTest Busy, int? Devices, WifiLink Link, IReadOnlyList<WifiNeighbour> Around);

@@ -1,12 +1,11 @@
 /*
- * Times repeated TCP round trips and turns them into a diagnosis of lag. Each PingResult holds one
+ * Turns repeated TCP round-trip times into a diagnosis of lag. Each PingResult holds one
  * target's samples, with null for an attempt that got no answer, and derives median ping, jitter,
  * loss and a verdict from the answered samples every time they are read. PingDiagnosis.Of takes
  * the router, internet and region results together and checks them in a fixed order: router,
  * internet loss, internet speed, then region distance. It returns the first cause that applies.
  * Static lists supply the internet and region destinations.
  */
-using System.Net.Sockets;
 
 namespace Drarimex.Core.Network;
 
