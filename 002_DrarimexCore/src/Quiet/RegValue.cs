@@ -1,7 +1,7 @@
 namespace Drarimex.Core.Quiet;
 
 /// <summary>
-/// One Defender-class value: which hive path, which name, and the Quiet Mode
-/// number.
+/// One value in the current user's registry: the key path, the value name, and
+/// the number that makes Windows quiet.
 /// </summary>
 public sealed record RegValue(string Key, string Name, int Quiet);

@@ -69,7 +69,7 @@ public sealed record WeeklyRecap
                            && Copies == 0 && FocusTime < TimeSpan.FromMinutes(1);
 
     /// <summary>
-    /// Everything is (StartedAt, EndedAt]: an event AT the lower edge belongs
+    /// Everything is (From, To]: an event AT the lower edge belongs
     /// to the week it was counted in, once. Inclusive at both ends means
     /// edit one second off the boundary and it lands twice.
     /// </summary>

@@ -84,7 +84,7 @@ public static class WorldHome
         // beats their first by at least one frame, the largest gain wins: 62 then 71 gives a gain
         // of 9, while 62 then 62.5 is discarded. The cast to a nullable tuple makes an empty
         // result null instead of a default tuple.
-        var claim = sessions
+        return sessions
             .Where(s => s.Frames is { AvgFps: > 0 })
             .GroupBy(s => s.Game, StringComparer.OrdinalIgnoreCase)
             .Select(g => g.OrderBy(s => s.Started).ToList())
@@ -94,7 +94,5 @@ public static class WorldHome
             .OrderByDescending(c => c.After - c.Before)
             .Cast<(string Game, double Before, double After)?>()
             .FirstOrDefault();
-
-        return claim;
     }
 }

@@ -12,7 +12,7 @@ using Drarimex.Core.Restore;
 namespace Drarimex.Core.Recap;
 
 /// <summary>
-/// Wrapped (ROADMAP 1.12.0) — the year in review: the recap assembled into one
+/// Wrapped — the year in review: the recap assembled into one
 /// shareable card. It re-presents what the calendar holds for a year; it hoards
 /// nothing of its own, so the year's calendar reading is the sole authority.
 /// </summary>
@@ -46,7 +46,7 @@ public sealed record Wrapped
     /// <summary>First startup across the year → latest (seconds).</summary>
     public (double First, double Latest)? Startup { get; init; }
 
-    /// <summary>First media-render across the year → latest (seconds).</summary>
+    /// <summary>First render time across the year (app render, else processor render) → latest (seconds).</summary>
     public (double First, double Latest)? Render { get; init; }
 
     /// <summary>
@@ -133,7 +133,7 @@ public sealed record Wrapped
         }
 
         // The year's restore points feed both BytesFreed and Changes.
-        var cards = points.Where(p => InYear(p.CreatedAt)).ToList();
+        var yearPoints = points.Where(p => InYear(p.CreatedAt)).ToList();
 
         // Render uses cpu-render only when app-render has fewer than two readings. Copies compares
         // DateTime.Year directly instead of going through InYear.
@@ -149,10 +149,10 @@ public sealed record Wrapped
             FpsGain = topFps.Key is null ? null : (topFps.Key, topFps.Value.First, topFps.Value.Last),
             BestFps = bestFps.Key is null ? null : (bestFps.Key, bestFps.Value.Best),
             HotSessions = stats.HotSessions,
-            Startup = Series("startup"),
-            Render = Series("app-render") ?? Series("cpu-render"),
-            BytesFreed = cards.Sum(p => p.BytesFreed ?? 0),
-            Changes = cards.Count(p => p.CanUndo && p.UndoneAt is null),
+            Startup = Series(ProofMetric.Startup),
+            Render = Series(ProofMetric.AppRender) ?? Series(ProofMetric.CpuRender),
+            BytesFreed = yearPoints.Sum(p => p.BytesFreed ?? 0),
+            Changes = yearPoints.Count(p => p.CanUndo && p.UndoneAt is null),
             Copies = copies.Count(t => t.Year == year),
         };
 

@@ -5,6 +5,7 @@
  * YearStats is never changed in place: every With copies its dictionaries and returns a new
  * record.
  */
+using System.Text.Json;
 using Drarimex.Core.Sensors;
 using Drarimex.Core.WorkModes;
 
@@ -81,7 +82,7 @@ public sealed record YearStats
 /// </summary>
 public sealed class YearStatsStore
 {
-    private static readonly System.Text.Json.JsonSerializerOptions Json = new() { WriteIndented = true };
+    private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
     private string folder;
 
     public YearStatsStore(string folder)
@@ -89,7 +90,7 @@ public sealed class YearStatsStore
         this.folder = folder;
     }
 
-    private string File(int year) => Path.Combine(folder, $"year-{year}.json");
+    private string PathFor(int year) => Path.Combine(folder, $"year-{year}.json");
 
     /// <summary>
     /// A missing file, unreadable JSON, a JSON null or an I/O error all give an empty record for
@@ -100,11 +101,11 @@ public sealed class YearStatsStore
     {
         try
         {
-            return File(year) is var f && System.IO.File.Exists(f)
-                ? System.Text.Json.JsonSerializer.Deserialize<YearStats>(System.IO.File.ReadAllText(f), Json) ?? new() { Year = year }
+            return PathFor(year) is var f && File.Exists(f)
+                ? JsonSerializer.Deserialize<YearStats>(File.ReadAllText(f), Json) ?? new() { Year = year }
                 : new() { Year = year };
         }
-        catch (Exception ex) when (ex is System.Text.Json.JsonException || ex is IOException && !throwIfUnreadable)
+        catch (Exception ex) when (ex is JsonException || ex is IOException && !throwIfUnreadable)
         {
             return new() { Year = year };
         }
@@ -128,9 +129,9 @@ public sealed class YearStatsStore
             Directory.CreateDirectory(folder);
             // Writing to a side file and then moving it over the real one means a failed write
             // leaves the previous file in place rather than a half-written one.
-            var tmp = File(year) + ".tmp";
-            System.IO.File.WriteAllText(tmp, System.Text.Json.JsonSerializer.Serialize(next, Json));
-            System.IO.File.Move(tmp, File(year), overwrite: true);
+            var tmp = PathFor(year) + ".tmp";
+            File.WriteAllText(tmp, JsonSerializer.Serialize(next, Json));
+            File.Move(tmp, PathFor(year), overwrite: true);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { /* stats are best-effort */ }
     }

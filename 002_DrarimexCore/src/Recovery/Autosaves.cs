@@ -33,11 +33,11 @@ public static class Autosaves
         // …the same under the roaming profile…
         ("Rhino", p.RoamingAppData, new[] { "McNeel", "Rhinoceros", "*", "AutoSave" }, "*.3dm"),
         // …and autosave copies left directly in the temp folder.
-        ("Rhino", p.Temp,           System.Array.Empty<string>(),                      "*AutoSave*.3dm"),
+        ("Rhino", p.Temp,           Array.Empty<string>(),                      "*AutoSave*.3dm"),
         // ZBrush quick saves in the shared Public documents tree.
         ("ZBrush", p.PublicDocuments, new[] { "ZBrushData*", "QuickSave" }, "*.zpr"),
         // Blender copies left in the temp folder.
-        ("Blender", p.Temp,         System.Array.Empty<string>(), "*.blend"),
+        ("Blender", p.Temp,         Array.Empty<string>(), "*.blend"),
         // Photoshop's AutoRecover folders.
         ("Photoshop", p.RoamingAppData, new[] { "Adobe", "Adobe Photoshop*", "AutoRecover" }, "*.psb"),
         ("Photoshop", p.RoamingAppData, new[] { "Adobe", "Adobe Photoshop*", "AutoRecover" }, "*.psd"),
@@ -118,7 +118,7 @@ public static class Autosaves
     /// </summary>
     private static IEnumerable<string> Expand(string root, string[] dirs)
     {
-        if (!Directory.Exists(root)) return System.Array.Empty<string>();
+        if (!Directory.Exists(root)) return Array.Empty<string>();
 
         // Each part replaces the current set of directories with their matching children. For
         // Photoshop, the roaming folder becomes its Adobe child, then every Adobe Photoshop*
@@ -143,7 +143,7 @@ public static class Autosaves
                 {
                     // A directory that cannot be listed gives no children, so one locked branch
                     // does not end the rest of the source.
-                    return System.Array.Empty<string>();
+                    return Array.Empty<string>();
                 }
             });
         }

@@ -35,21 +35,21 @@ public sealed record FpsTrend(int Sessions, double Average, double Best, double 
         if (all.Count == 0)
             return new FpsTrend(0, 0, 0, 0, "No sessions measured yet.", null);
 
-        var now   = Avg(all);
+        var average = Avg(all);
         var half  = all.Count / 2;
         // The recent window holds at most five points and never more than half of them, so the
         // window before is at least as large: with 7 points recent is the last 3 and before is the
         // 4 ahead of them; with 12, each side is 5.
-        var mine  = Math.Min(5, half);
-        var recent = all.TakeLast(mine);
+        var recentCount = Math.Min(5, half);
+        var recent = all.TakeLast(recentCount);
         // The window "before" must not overlap the recent one.
-        var before = all.SkipLast(mine).TakeLast(5);
+        var before = all.SkipLast(recentCount).TakeLast(5);
 
         string summary = all.Count < 4
             ? $"{Plural(all.Count, "session")} so far. A few more and the trend shows."
             : Compare(Avg(recent), Avg(before),
-                $"Your last sessions ran {{0}} faster than the ones before.",
-                $"Your last sessions ran {{0}} slower than the ones before. Heat check and Game reports show what held it back.",
+                "Your last sessions ran {0} faster than the ones before.",
+                "Your last sessions ran {0} slower than the ones before. Heat check and Game reports show what held it back.",
                 "Steady: your last sessions ran about the same as the ones before.");
 
         // The latest marker with sittings on both sides of it is the one named.
@@ -68,7 +68,7 @@ public sealed record FpsTrend(int Sessions, double Average, double Best, double 
             break;
         }
 
-        return new FpsTrend(all.Count, Math.Round(now), all.Max(x => x.AvgFps),
+        return new FpsTrend(all.Count, Math.Round(average), all.Max(x => x.AvgFps),
             all.Min(x => x.LowFps), summary, since);
     }
 

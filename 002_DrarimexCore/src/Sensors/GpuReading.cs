@@ -47,7 +47,7 @@ namespace Drarimex.Core.Sensors
                 .FirstOrDefault();
             if (line is null) return null;
 
-            var value = line.Split(',').Select(s => s.Trim()).ToArray();
+            var fields = line.Split(',').Select(s => s.Trim()).ToArray();
 
             // Invariant culture means "." is the decimal point in any locale, and non-numeric text
             // becomes null.
@@ -56,23 +56,23 @@ namespace Drarimex.Core.Sensors
 
             // Seven numeric fields plus six reason fields make thirteen, and a shorter line is
             // treated as no reading.
-            if (value.Length < 13) return null;
-            if (N(value[0]) is null && N(value[1]) is null) return null;
+            if (fields.Length < 13) return null;
+            if (N(fields[0]) is null && N(fields[1]) is null) return null;
 
             var limits = GpuLimit.None;
-            if (Active(value[7]))  limits |= GpuLimit.Idle;
-            if (Active(value[8]))  limits |= GpuLimit.PowerCap;
+            if (Active(fields[7]))  limits |= GpuLimit.Idle;
+            if (Active(fields[8]))  limits |= GpuLimit.PowerCap;
             // Indexes 10 and 11 are the hardware and software thermal slowdowns, and both count as
             // Thermal.
-            if (Active(value[10]) || Active(value[11])) limits |= GpuLimit.Thermal;
-            if (Active(value[12])) limits |= GpuLimit.PowerBrake;
+            if (Active(fields[10]) || Active(fields[11])) limits |= GpuLimit.Thermal;
+            if (Active(fields[12])) limits |= GpuLimit.PowerBrake;
             // A hardware slowdown at index 9 counts as Other only when no thermal or power-brake
             // reason explains it, so with index 9 and index 12 both Active the result is
             // PowerBrake alone.
-            if (Active(value[9]) && !limits.HasFlag(GpuLimit.Thermal) && !limits.HasFlag(GpuLimit.PowerBrake))
+            if (Active(fields[9]) && !limits.HasFlag(GpuLimit.Thermal) && !limits.HasFlag(GpuLimit.PowerBrake))
                 limits |= GpuLimit.Other;
 
-            return new GpuReading(N(value[0]), N(value[1]), N(value[2]), N(value[3]), N(value[4]), N(value[5]), N(value[6]), limits);
+            return new GpuReading(N(fields[0]), N(fields[1]), N(fields[2]), N(fields[3]), N(fields[4]), N(fields[5]), N(fields[6]), limits);
         }
     }
 }

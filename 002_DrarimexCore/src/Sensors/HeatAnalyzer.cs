@@ -20,12 +20,12 @@ public static class HeatAnalyzer
 
     public static HeatSummary Summarise(IReadOnlyList<HeatReading> readings)
     {
-        var findings = new List<HeatVerdict>();
+        var verdicts = new List<HeatVerdict>();
 
-        // An empty list yields zero span, zero count, all-null figures and no findings.
+        // An empty list yields zero span, zero count, all-null figures and no verdicts.
         if (readings.Count == 0)
         {
-            return new HeatSummary(TimeSpan.Zero, 0, null, null, null, null, null, null, findings);
+            return new HeatSummary(TimeSpan.Zero, 0, null, null, null, null, null, null, verdicts);
         }
 
         // Duration comes only from the first and last readings, so the list is taken to be in time
@@ -50,27 +50,27 @@ public static class HeatAnalyzer
             // high peak temperature, which outranks the all-clear.
             if (thermal > 0)
             {
-                findings.Add(new HeatVerdict(
+                verdicts.Add(new HeatVerdict(
                     HeatTone.Warning,
                     $"The graphics card slowed itself down from heat {Share(thermal, busyGpu.Count)} of the time it was busy",
                     $"It reached {gpuPeakTemp:0} °C. Clean dust from its fans, give the case more airflow, or set a more aggressive fan curve."));
             }
             else if (gpuPeakTemp >= GpuHotC)
             {
-                findings.Add(new HeatVerdict(HeatTone.Note,
+                verdicts.Add(new HeatVerdict(HeatTone.Note,
                     $"The graphics card ran hot, up to {gpuPeakTemp:0} °C",
                     "It did not slow down, but it is near the point where it would. More case airflow helps."));
             }
             else
             {
-                findings.Add(new HeatVerdict(HeatTone.Ok,
+                verdicts.Add(new HeatVerdict(HeatTone.Ok,
                     $"The graphics card stayed cool: {gpuPeakTemp:0} °C at most",
                     "It never slowed down because of heat."));
             }
 
             if (power > 0)
             {
-                findings.Add(new HeatVerdict(HeatTone.Warning,
+                verdicts.Add(new HeatVerdict(HeatTone.Warning,
                     "The power supply asked the graphics card to slow down",
                     "This points at the power cable or power supply. Check the card's power connector is pushed fully in."));
             }
@@ -79,14 +79,14 @@ public static class HeatAnalyzer
             // least 3 of them.
             if (cap > busyGpu.Count / 2)
             {
-                findings.Add(new HeatVerdict(HeatTone.Ok,
+                verdicts.Add(new HeatVerdict(HeatTone.Ok,
                     "The graphics card spent its full power budget",
                     $"Up to {gpuPeakPower:0} W. That is how it is meant to run under full load, not a problem."));
             }
         }
         else if (gpu.Count > 0)
         {
-            findings.Add(new HeatVerdict(HeatTone.Note,
+            verdicts.Add(new HeatVerdict(HeatTone.Note,
                 "The graphics card was never busy",
                 $"It peaked at {gpuPeakTemp:0} °C. Record while rendering or playing to test it under load."));
         }
@@ -110,20 +110,20 @@ public static class HeatAnalyzer
             // gives 1 - 0.867 = 0.133.
             if ((1 - end.Value / start.Value) >= 0.12)
             {
-                findings.Add(new HeatVerdict(HeatTone.Warning,
+                verdicts.Add(new HeatVerdict(HeatTone.Warning,
                     $"The processor slowed from {start / 1000.0:0.0} to {end / 1000.0:0.0} GHz as it worked",
                     "That pattern usually means it is getting too hot. Check the CPU cooler is seated and its fans spin; on 13th and 14th gen Intel also keep the BIOS up to date."));
             }
             else
             {
-                findings.Add(new HeatVerdict(HeatTone.Ok,
+                verdicts.Add(new HeatVerdict(HeatTone.Ok,
                     $"The processor held its speed: about {end / 1000.0:0.0} GHz under load",
                     "No sign of slowing down from heat."));
             }
         }
         else
         {
-            findings.Add(new HeatVerdict(HeatTone.Note,
+            verdicts.Add(new HeatVerdict(HeatTone.Note,
                 "The processor was not busy for long enough to judge",
                 "Record for a few minutes while rendering, simulating or compiling."));
         }
@@ -131,7 +131,7 @@ public static class HeatAnalyzer
         // A null flag is ignored; only an explicit true warns.
         if (readings.Any(r => r.CpuThermalLimit == true))
         {
-            findings.Add(new HeatVerdict(HeatTone.Warning,
+            verdicts.Add(new HeatVerdict(HeatTone.Warning,
                 "Windows reported a thermal limit",
                 "The motherboard told Windows to slow the processor down because of heat."));
         }
@@ -139,7 +139,7 @@ public static class HeatAnalyzer
         // Peak CPU clock is null when no reading had one. Start and end stay null unless the
         // 10-sample comparison ran.
         return new HeatSummary(span, readings.Count, gpuPeakTemp, gpuPeakPower, gpuPeakClock,
-            cpu.Count > 0 ? cpu.Max(r => r.CpuMhz) : null, start, end, findings);
+            cpu.Count > 0 ? cpu.Max(r => r.CpuMhz) : null, start, end, verdicts);
     }
 
     /// <summary>

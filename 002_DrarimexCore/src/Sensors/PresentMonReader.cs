@@ -26,19 +26,19 @@ public sealed class PresentMonReader
     /// Stays -1 when the header has no SwapChainAddress column, and then every frame lands in one
     /// chain keyed by the empty string.
     /// </summary>
-    private int _swapChain = -1;
+    private int _swapChainColumn = -1;
     /// <summary>
     /// Doubles as the header-read flag: if the header lacks MsBetweenPresents, IndexOf gives -1 and
     /// the next non-blank line is taken as the header again.
     /// </summary>
-    private int _between = -1;
+    private int _msBetweenPresentsColumn = -1;
     /// <summary>
     /// Keyed by the swap-chain text exactly as written in the row.
     /// </summary>
     private readonly Dictionary<string, FrameStatsBuilder> _chains = new();
 
     /// <summary>Whether the header has been read; call this to see the columns are in.</summary>
-    public bool HasHeader => _between >= 0;
+    public bool HasHeader => _msBetweenPresentsColumn >= 0;
 
     /// <summary>
     /// Feed one line. The first non-blank line is taken as the header and says where the
@@ -51,26 +51,26 @@ public sealed class PresentMonReader
         if (string.IsNullOrWhiteSpace(line)) return;
         var p = line.Split(',');
 
-        if (_between < 0)
+        if (_msBetweenPresentsColumn < 0)
         {
             // Trimmed so spaces after commas don't stop the exact, case-sensitive IndexOf match.
             var h = p.Select(c => c.Trim()).ToList();
-            _between = h.IndexOf("MsBetweenPresents");
-            _swapChain = h.IndexOf("SwapChainAddress");
+            _msBetweenPresentsColumn = h.IndexOf("MsBetweenPresents");
+            _swapChainColumn = h.IndexOf("SwapChainAddress");
             _columns = h.Count;
             return;
         }
 
         // Both column indexes are below the header width, so passing this check makes the indexing
         // below in range.
-        if (p.Length < _columns || p.Length <= _between) return;
+        if (p.Length < _columns || p.Length <= _msBetweenPresentsColumn) return;
 
         // PresentMon writes times in milliseconds. Exactly that number of milliseconds,
         // between this frame and the last, is how long the frame took.
-        if (!double.TryParse(p[_between], NumberStyles.Float, CultureInfo.InvariantCulture, out var ms))
+        if (!double.TryParse(p[_msBetweenPresentsColumn], NumberStyles.Float, CultureInfo.InvariantCulture, out var ms))
             return;
 
-        var chain = _swapChain >= 0 ? p[_swapChain] : "";
+        var chain = _swapChainColumn >= 0 ? p[_swapChainColumn] : "";
         // The first frame seen on a chain creates its builder.
         if (!_chains.TryGetValue(chain, out var b)) _chains[chain] = b = new FrameStatsBuilder();
         b.Add(ms);

@@ -25,13 +25,13 @@ public sealed record AppSettings
     /// </summary>
     public string OverlayCorner { get; init; } = "TopLeft";
 
-    /// <summary>Weekly recap notice (refinement 18).</summary>
+    /// <summary>Weekly recap notice.</summary>
     public bool WeeklyRecap { get; init; } = true;
 
     /// <summary>Newest recap day already shown.</summary>
     public DateTime? LastRecapShown { get; init; }
 
-    /// <summary>Keep Wi-Fi steady while Drarimex is running (refinement 20).</summary>
+    /// <summary>Keep Wi-Fi steady while Drarimex is running.</summary>
     public bool SteadyWifi { get; init; }
 
     public bool NvidiaStudio { get; init; }

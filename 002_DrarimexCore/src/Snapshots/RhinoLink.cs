@@ -95,7 +95,7 @@ public static class RhinoLink {
     public static IReadOnlyList<Copy> Waiting(string folder) {
         var dir = Copies(folder);
         if (!Directory.Exists(dir)) return [];
-        var up = new List<Copy>();
+        var copies = new List<Copy>();
         foreach (var note in Directory.EnumerateFiles(dir, "*.txt")) {
             try {
                 var n = Parse(File.ReadAllText(note));
@@ -107,12 +107,12 @@ public static class RhinoLink {
                 // one, the model's last write time is used instead.
                 var at = DateTime.TryParse(n["at"].FirstOrDefault(), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var t)
                     ? t.ToLocalTime() : File.GetLastWriteTime(model);
-                up.Add(new Copy(model, n["source"].FirstOrDefault() ?? "", n["name"].FirstOrDefault() ?? "Untitled.3dm",
+                copies.Add(new Copy(model, n["source"].FirstOrDefault() ?? "", n["name"].FirstOrDefault() ?? "Untitled.3dm",
                     n["reason"].FirstOrDefault() ?? "", at));
             } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
         }
         // Sorted by that time so that older copies are handled first.
-        return up.OrderBy(c => c.At).ToList();
+        return copies.OrderBy(c => c.At).ToList();
     }
 
     /// <summary>Where the copy is to go - under its own folder when the model

@@ -17,10 +17,10 @@ namespace Drarimex.Core.Snapshots
     {
         public static bool IsMine(string path, IEnumerable<string> windowTitles, IEnumerable<string> recentNames)
         {
-            var name = System.IO.Path.GetFileName(path.Replace('\\', '/'));
+            var name = Path.GetFileName(path.Replace('\\', '/'));
             if (name.Length == 0) return false;
 
-            var bare = System.IO.Path.GetFileNameWithoutExtension(name);
+            var bare = Path.GetFileNameWithoutExtension(name);
 
             foreach (var t in windowTitles)
             {

@@ -48,7 +48,7 @@ namespace Drarimex.Core.Snapshots
             // slashes are turned forward first so GetFileName finds the last part of a Windows
             // path on any platform. "C:\Work\scene.blend" gives "scene.blend", and a path ending
             // in a separator gives an empty name, which is refused below.
-            var name = System.IO.Path.GetFileName(path.Replace('\\', '/'));
+            var name = Path.GetFileName(path.Replace('\\', '/'));
 
             // Office keeps a '~$name.docx' file saying who has the file open for
             // as long as it is, the person neither wrote nor saved it. a dot and a
@@ -58,7 +58,7 @@ namespace Drarimex.Core.Snapshots
 
             // ProjectTypes is a dictionary, so an extension comparison with
             // OrdinalIgnoreCase
-            if (!ProjectTypes.ContainsKey(System.IO.Path.GetExtension(name)))
+            if (!ProjectTypes.ContainsKey(Path.GetExtension(name)))
                 return false;
 
             // separators are made backslashes so the folder tests below hold for paths written

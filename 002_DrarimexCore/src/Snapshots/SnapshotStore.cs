@@ -26,7 +26,7 @@ public sealed class SnapshotStore
     private const string TimeFormat = "yyyy-MM-dd HH-mm-ss";
 
     /// <summary>Within-10-minutes saves overwrite the newest version instead of piling up
-    /// (refinement 13) — a computed rule, no timer state. Only applies when this save would
+    /// — a computed rule, no timer state. Only applies when this save would
     /// have been a fresh version (changed bytes); an unchanged file still takes no-op.</summary>
     public static readonly TimeSpan Burst = TimeSpan.FromMinutes(10);
 
@@ -145,7 +145,7 @@ public sealed class SnapshotStore
         return files.OrderByDescending(f => f.Versions[0].TakenAt).ToList();
     }
 
-    /// <summary>Graduated retention (refinement 13): everything ≤24h, one per day ≤30d, one
+    /// <summary>Graduated retention: everything ≤24h, one per day ≤30d, one
     /// per week after; then the oldest survivors go until the total fits the budget. The newest
     /// version of each file is never reaped, budget or not. Returns freed bytes.</summary>
     public long Prune(DateTime now, long budgetBytes)

@@ -38,8 +38,7 @@ public static class DuplicateFinder
         {
             IgnoreInaccessible = true,
             RecurseSubdirectories = true,
-            AttributesToSkip = FileAttributes.Offline | RecallOnOpen | RecallOnDataAccess |
-                               FileAttributes.ReparsePoint
+            AttributesToSkip = CloudOnly | FileAttributes.ReparsePoint
         };
 
         foreach (var root in roots.Where(Directory.Exists).Select(Full).Distinct(StringComparer.OrdinalIgnoreCase))

@@ -59,13 +59,13 @@ public static class StorageMap
 
         try
         {
-            var e = new FileSystemEnumerable<(string Name, string Path, bool IsFolder, long Bytes)>(
+            var entries = new FileSystemEnumerable<(string Name, string Path, bool IsFolder, long Bytes)>(
                 folder.Path,
                 static (ref FileSystemEntry e) => (e.FileName.ToString(), e.ToFullPath(),
                     e.IsDirectory, e.IsDirectory ? 0 : e.Length),
                 Options);
 
-            foreach (var (name, path, isFolder, bytes) in e)
+            foreach (var (name, path, isFolder, bytes) in entries)
             {
                 if (isFolder)
                 {

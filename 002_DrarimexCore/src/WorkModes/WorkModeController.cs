@@ -557,10 +557,10 @@ public sealed class WorkModeController
         // changed the plan themselves in the meantime.
         if (session.PreviousPlan is { } previous)
         {
-            var now2 = _system.ActivePowerPlan();
+            var active = _system.ActivePowerPlan();
             // A null reading of the active plan never equals SetPlan, so the previous plan is then
             // left unrestored.
-            if (string.Equals(now2?.Guid, session.SetPlan, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(active?.Guid, session.SetPlan, StringComparison.OrdinalIgnoreCase))
                 _system.SetPowerPlan(previous);
         }
 
