@@ -1,6 +1,8 @@
+using Drarimex.Core.Audit;
 using Drarimex.Core.Cleanup;
 using Drarimex.Core.Quiet;
 using Drarimex.Core.Restore;
+using Drarimex.Core.Startup;
 using Drarimex.Core.Storage;
 
 namespace Drarimex.Core.Tests;
@@ -154,5 +156,14 @@ public class CleanupTests : TempFolderTests
         Assert.Throws<UnauthorizedAccessException>(() => quiet.Apply(startAds));
 
         Assert.All(startAds.Values, v => Assert.Null(registry.Read(v.Key, v.Name)));
+    }
+
+    [Fact]
+    public void StartupAdviceComesFromTheExeName()
+    {
+        Assert.Equal(StartupAdvice.CanWait, StartupAdviceBook.For(@"C:\Program Files (x86)\Steam\steam.exe").Advice);
+        Assert.Equal(StartupAdvice.Essential, StartupAdviceBook.For(@"C:\Windows\System32\SecurityHealthSystray.exe").Advice);
+        Assert.Equal((StartupAdvice.Unknown, (string?)null), StartupAdviceBook.For(@"C:\Tools\something.exe"));
+        Assert.Equal((StartupAdvice.Unknown, (string?)null), StartupAdviceBook.For(null));
     }
 }

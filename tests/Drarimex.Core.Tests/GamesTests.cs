@@ -109,4 +109,18 @@ public class GamesTests : TempFolderTests
         File.WriteAllText(Path.Combine(Dir, "game-settings.json"), "{broken");
         Assert.Empty(store.Load().Matched);
     }
+
+    [Fact]
+    public void UnrealFindFileTriesThePlatformFolders()
+    {
+        var places = new GamePlaces(Dir, Dir, Dir);
+        var pubg = new PubgProfile();
+        Assert.Null(pubg.FindFile(places));
+
+        var moved = Write(Path.Combine("TslGame", "Saved", "Config", "Windows", "GameUserSettings.ini"), "[ScalabilityGroups]");
+        Assert.Equal(moved, pubg.FindFile(places));
+
+        var own = Write(Path.Combine("TslGame", "Saved", "Config", "WindowsNoEditor", "GameUserSettings.ini"), "[ScalabilityGroups]");
+        Assert.Equal(own, pubg.FindFile(places));
+    }
 }

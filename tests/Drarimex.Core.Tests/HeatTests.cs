@@ -1,3 +1,4 @@
+using Drarimex.Core.Recap;
 using Drarimex.Core.Sensors;
 
 namespace Drarimex.Core.Tests;
@@ -56,12 +57,12 @@ public class HeatTests : TempFolderTests
         using (File.Open(Path.Combine(Dir, "game-sessions.json"), FileMode.Open, FileAccess.Read, FileShare.None))
             Assert.Throws<IOException>(() => sessions.Add(first));
         using (File.Open(Path.Combine(Dir, "year-2026.json"), FileMode.Open, FileAccess.Read, FileShare.None))
-            new Drarimex.Core.Recap.YearStatsStore(Dir).Add(first);
+            new YearStatsStore(Dir).Add(first);
         using (File.Open(Path.Combine(Dir, "fps-history.json"), FileMode.Open, FileAccess.Read, FileShare.None))
             Assert.Throws<IOException>(() => fps.Add([first with { Ended = Start.AddDays(1) }]));
         Assert.Equal(2, sessions.Load().Count);
         Assert.Single(fps.Load());
-        Assert.Equal(2, new Drarimex.Core.Recap.YearStatsStore(Dir).Load(2026).Sessions);
+        Assert.Equal(2, new YearStatsStore(Dir).Load(2026).Sessions);
 
         File.WriteAllText(Path.Combine(Dir, "game-sessions.json"), "{broken");
         Assert.Empty(sessions.Load());

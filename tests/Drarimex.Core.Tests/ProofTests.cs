@@ -47,7 +47,7 @@ public class ProofTests : TempFolderTests
         var pc = SampleProfiles.CreatorDesktop(new DateTime(2026, 6, 1));
         var steps = new List<string>();
 
-        var reading = await new ProofRunner(probe).TakeAsync(pc, new Inline(steps.Add), startupApps: 5);
+        var reading = await new ProofRunner(probe).TakeAsync(pc, new InlineProgress(steps.Add), startupApps: 5);
 
         Assert.Equal(38.4, reading["startup"]);
         Assert.Equal("2026-06-01T08:00:00.0000000+00:00", reading.Context["bootAt"]);
@@ -85,7 +85,7 @@ public class ProofTests : TempFolderTests
     }
 
     /// <summary>Reports progress straight away, so the steps are all in by the time the reading returns.</summary>
-    private sealed class Inline(Action<string> report) : IProgress<string>
+    private sealed class InlineProgress(Action<string> report) : IProgress<string>
     {
         public void Report(string value) => report(value);
     }

@@ -1,6 +1,7 @@
 using Drarimex.Core.Localization;
 using Drarimex.Core.Network;
 using Drarimex.Core.Settings;
+using Drarimex.Core.Visual;
 
 namespace Drarimex.Core.Tests;
 
@@ -50,5 +51,16 @@ public class ShellTests : TempFolderTests
         finally { Translator.SetLanguage("en"); }
 
         Assert.Equal("Your games at a glance", Translator.T("Your games at a glance"));
+    }
+
+    [Fact]
+    public void MarbleIsTheSameForTheSameSeed()
+    {
+        var a = MarbleGenerator.Generate(64, 36, null);
+
+        Assert.Equal(64 * 36 * 4, a.Length);
+        Assert.Equal(a, MarbleGenerator.Generate(64, 36, null));
+        Assert.NotEqual(a, MarbleGenerator.Generate(64, 36, 7));
+        Assert.All(Enumerable.Range(0, 64 * 36), i => Assert.Equal(255, a[i * 4 + 3]));
     }
 }

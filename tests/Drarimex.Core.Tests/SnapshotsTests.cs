@@ -99,4 +99,35 @@ public sealed class SnapshotsTests : TempFolderTests
 
         Assert.Equal([("Blender", "scene.blend"), ("Rhino", "facade.3dm")], found.Select(a => (a.App, a.Name)));
     }
+
+    [Fact]
+    public void AutoSaveIntervalsSnapToTheLadderAndWaitAWholeInterval()
+    {
+        Assert.Equal([10, 15, 60], AutoSaveIntervals.Minutes);
+        Assert.Equal(10, AutoSaveIntervals.Normalize(0));
+        Assert.Equal(15, AutoSaveIntervals.Normalize(20));
+        Assert.Equal(60, AutoSaveIntervals.Normalize(45));
+        Assert.Equal(60, AutoSaveIntervals.Normalize(600));
+
+        var then = new DateTime(2026, 5, 1, 12, 0, 0);
+        Assert.False(AutoSaveIntervals.IsDue(then, then.AddMinutes(14), 15));
+        Assert.True(AutoSaveIntervals.IsDue(then, then.AddMinutes(15), 15));
+        Assert.False(AutoSaveIntervals.IsDue(then, then.AddMinutes(30), 45));
+    }
+
+    [Fact]
+    public void CrashGuardSaysWhyInPlainWords()
+    {
+        var guard = new CrashGuard();
+        var start = new DateTime(2026, 5, 1, 12, 0, 0);
+        var system = new SystemSample(16L << 30, 8L << 30, false);
+        var busy = new List<GuardEvent>();
+
+        for (var s = 0; s <= 180; s += 10)
+            busy.AddRange(guard.Feed(start.AddSeconds(s), [new AppSample("Rhino", 1.0, 1L << 30, false)], system));
+        var hot = guard.Feed(start.AddSeconds(190), [new AppSample("Blender", 0.1, 1L << 30, false)], system with { HeatThrottling = true });
+
+        Assert.Equal("Rhino had been working much longer than usual", Assert.Single(busy).Why);
+        Assert.Equal("This computer was running hot with Blender open", Assert.Single(hot).Why);
+    }
 }
