@@ -36,7 +36,7 @@ public sealed record KnownApp(
     public bool MatchesExe(string fileName) =>
         ExeNames.Any(e => string.Equals(
             e,
-            System.IO.Path.GetFileName(fileName.Replace('\\', '/')),
+            Path.GetFileName(fileName.Replace('\\', '/')),
             StringComparison.OrdinalIgnoreCase));
 }
 
