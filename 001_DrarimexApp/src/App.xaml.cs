@@ -71,7 +71,7 @@ public class App : Application
         {
             _instance = SingleInstance.Claim(
                 () => Dispatcher.BeginInvoke(ShowWindow),
-                () => Dispatcher.BeginInvoke((Action)Quit));
+                () => Dispatcher.BeginInvoke(Quit));
             if (_instance is null) { Shutdown(); return; }
         }
 
@@ -310,7 +310,7 @@ public class App : Application
         catch (Exception) { /* system state may already be gone; nothing further to do */ }
     }
 
-    private static void OnUnhandled(object? sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
+    private static void OnUnhandled(object? sender, DispatcherUnhandledExceptionEventArgs e)
     {
         MessageBox.Show(Drarimex.Core.Localization.Translator.T("Something went wrong, and Drarimex stopped what it was doing. Nothing was changed without a restore point.") + "\n\n" + e.Exception.Message,
                         "Drarimex", MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -75,7 +75,7 @@ public sealed class AppServices
         {
             // The process id keeps two demo instances from sharing files; restore points, proof,
             // work modes, games, sessions, FPS history and snapshots all write under this folder.
-            var folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "Drarimex-demo-" + Environment.ProcessId);
+            var folder = Path.Combine(Path.GetTempPath(), "Drarimex-demo-" + Environment.ProcessId);
             var store = new RestorePointStore(folder);
 
             // The in-memory registry starts with "TaskbarDa" in its Protected set.
@@ -86,7 +86,7 @@ public sealed class AppServices
             var startup = new SampleStartupApps();
             // Passed to GameSettingsService.Undo, and its Boost goes to RobloxBoostService.Undo,
             // so both handlers work on this one service.
-            var games = new GameSettingsService(demo: true, System.IO.Path.Combine(folder, "Games"));
+            var games = new GameSettingsService(demo: true, Path.Combine(folder, "Games"));
             // Shared by WifiPowerFix and the Network property, so a Wi-Fi power change made by the
             // fix is seen by the network view.
             var probe = new DemoNetworkProbe();
@@ -121,20 +121,20 @@ public sealed class AppServices
                 HeatWatch   = new HeatWatchService(() => new DemoHeatSensors(), demo: true),
                 Cleaner     = new SampleCleaner(),
                 RecycleBin  = new DemoRecycleBin(),
-                Proof       = new ProofStore(System.IO.Path.Combine(folder, "proof.json")),
+                Proof       = new ProofStore(Path.Combine(folder, "proof.json")),
                 ProofProbe  = new DemoProofProbe(),
                 WorkModes   = new WorkModeController(new DemoWorkModeSystem(), new WorkModeStore(folder)),
                 Watcher     = new ProcessWatcher(demo: true),
                 Sessions    = new GameSessionService(
                                  () => new DemoHeatSensors(),
-                                 new GameSessionStore(System.IO.Path.Combine(folder, "game-sessions.json")),
+                                 new GameSessionStore(Path.Combine(folder, "game-sessions.json")),
                                  new DemoFpsAccess(),
                                  demo: true,
-                                 new FpsHistoryStore(System.IO.Path.Combine(folder, "fps-history.json"))),
+                                 new FpsHistoryStore(Path.Combine(folder, "fps-history.json"))),
                 Windows     = new DemoWindowInfo(),
                 Leftovers   = new SampleLeftoverCleaner(),
-                Snapshots   = new SnapshotService(new SnapshotSettingsStore(System.IO.Path.Combine(folder, "snapshot-settings.json")),
-                                                  demo: true, System.IO.Path.Combine(folder, "Snapshots")),
+                Snapshots   = new SnapshotService(new SnapshotSettingsStore(Path.Combine(folder, "snapshot-settings.json")),
+                                                  demo: true, Path.Combine(folder, "Snapshots")),
             };
         }
 
@@ -207,9 +207,9 @@ public sealed class AppServices
         /// Passing ct to Task.Delay means a cancelled scan throws TaskCanceledException and returns
         /// no profile.
         /// </summary>
-        public async System.Threading.Tasks.Task<HardwareProfile> ScanAsync(System.Threading.CancellationToken ct = default)
+        public async Task<HardwareProfile> ScanAsync(CancellationToken ct = default)
         {
-            await System.Threading.Tasks.Task.Delay(900, ct); // let the view show its reading state
+            await Task.Delay(900, ct); // let the view show its reading state
             return SampleProfiles.CreatorDesktop(DateTime.Today);
         }
     }
@@ -222,7 +222,7 @@ public sealed class AppServices
         /// CleanupCatalog.ForWindows returns must have an entry here or a KeyNotFoundException is
         /// thrown.
         /// </summary>
-        private readonly System.Collections.Generic.Dictionary<string, (long bytes, int files)> _sizes = new()
+        private readonly Dictionary<string, (long bytes, int files)> _sizes = new()
         {
             ["adobe-media-cache"] = (7_301_444_403L, 2_184),
             ["temp"]              = (2_254_857_830L, 11_920),
@@ -234,9 +234,9 @@ public sealed class AppServices
         /// <summary>
         /// Cancellation during the delay throws before any estimate is built.
         /// </summary>
-        public async System.Threading.Tasks.Task<System.Collections.Generic.IReadOnlyList<CleanupEstimate>> EstimateAsync(System.Threading.CancellationToken ct = default)
+        public async Task<IReadOnlyList<CleanupEstimate>> EstimateAsync(CancellationToken ct = default)
         {
-            await System.Threading.Tasks.Task.Delay(700, ct);
+            await Task.Delay(700, ct);
             // Fixed example paths stand for the user's AppData and Temp folders; each estimate
             // shows the category's first root with "*" replaced by "Default".
             var categories = CleanupCatalog.ForWindows(@"C:\Users\you\AppData\Local", @"C:\Users\you\AppData\Roaming", @"C:\Users\you\AppData\Local\Temp");
@@ -249,16 +249,16 @@ public sealed class AppServices
         /// Ids not present in _sizes are ignored, so an empty or unknown set frees 0 bytes and 0
         /// files.
         /// </summary>
-        public async System.Threading.Tasks.Task<CleanupResult> CleanAsync(System.Collections.Generic.IReadOnlyCollection<string> ids, System.Threading.CancellationToken ct = default)
+        public async Task<CleanupResult> CleanAsync(IReadOnlyCollection<string> ids, CancellationToken ct = default)
         {
-            await System.Threading.Tasks.Task.Delay(1200, ct);
+            await Task.Delay(1200, ct);
             // ToList copies the matches before the loop below writes to _sizes; enumerating the
             // dictionary while changing it would throw InvalidOperationException.
             var cleaned = _sizes.Where(s => ids.Contains(s.Key)).ToList();
             // Names come from the catalogue entries whose Id is in ids. For example, cleaning
             // "temp" and "crash" reports 2,254,857,830 + 398,458,880 = 2,653,316,710 bytes and
             // 11,920 + 37 = 11,957 files.
-            var freed = new CleanupResult(cleaned.Sum(s => (long) s.Value.bytes), cleaned.Sum(s => s.Value.files),
+            var freed = new CleanupResult(cleaned.Sum(s => s.Value.bytes), cleaned.Sum(s => s.Value.files),
                 0,
                 CleanupCatalog.ForWindows("a","b","c").Where(c => ids.Contains(c.Id)).Select(c => c.Name).ToList());
             // The result is built before zeroing, so it reports the sizes as they were; cleaning

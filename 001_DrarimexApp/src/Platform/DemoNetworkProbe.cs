@@ -25,8 +25,8 @@ public sealed class DemoNetworkProbe : INetworkProbe
         {
             new(new PingTarget("router", "Your router", "192.168.1.1", 0, PingKind.Router),
                 [2, 3, 41, 2, 4, 3, 38, 2, 3, 29]),      // the hop: worst-ever 41 — hogged wifi
-            new(Internet[0], Wc(14, 30, 1)),             // the world's fine
-            new(Internet[1], Wc(16, 30, 2)),
+            new(Internet[0], SteadyLine(14, 30, 1)),     // the world's fine
+            new(Internet[1], SteadyLine(16, 30, 2)),
         };
         var basis = new Dictionary<string, double>
         {
@@ -37,7 +37,7 @@ public sealed class DemoNetworkProbe : INetworkProbe
         // Regions missing from the table get a base of 90; seeds start at 10 plus position, so
         // they never reuse seeds 1 and 2 above and each region keeps its own repeatable series.
         list.AddRange(regions.Select((t, i) =>
-            new PingResult(t, Wc(basis.GetValueOrDefault(t.Id, 90), 30, 10 + i))));
+            new PingResult(t, SteadyLine(basis.GetValueOrDefault(t.Id, 90), 30, 10 + i))));
         return list;
     }
 
@@ -76,11 +76,11 @@ public sealed class DemoNetworkProbe : INetworkProbe
     int _powerSaving = 2;                        // "Medium power saving" — what a new tablet has
 
     /// <summary>A steady line with room to move between lows and highs.</summary>
-    internal static double?[] Wc(double basis, double spread, int seed)
+    internal static double?[] SteadyLine(double basis, double spread, int seed)
     {
         // A fixed seed repeats the same numbers every run; each value is basis plus up to spread,
-        // rounded to one decimal, so Wc(14, 30, 1) gives ten readings between 14.0 and 44.0.
+        // rounded to one decimal, so SteadyLine(14, 30, 1) gives ten readings between 14.0 and 44.0.
         var r = new Random(seed);
-        return [..Enumerable.Range(0, 10).Select(_ => (double?)Math.Round(basis + r.NextDouble() * spread, 1))];
+        return [..Enumerable.Range(0, 10).Select(_ => Math.Round(basis + r.NextDouble() * spread, 1))];
     }
 }

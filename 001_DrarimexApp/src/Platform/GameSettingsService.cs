@@ -119,9 +119,9 @@ public sealed class GameSettingsService
     /// Matches every installed game that isn't running and isn't yet matched to this PC's
     /// hardware signature. A game that can't be read or written is left for the next time.
     /// </summary>
-    public IReadOnlyList<(IGameProfile, RestorePoint)> MatchAutomatically(GamingPower power, IReadOnlySet<string> running)
+    public IReadOnlyList<(IGameProfile Game, RestorePoint Point)> MatchAutomatically(GamingPower power, IReadOnlySet<string> running)
     {
-        var matched = new List<(IGameProfile, RestorePoint)>();
+        var matched = new List<(IGameProfile Game, RestorePoint Point)>();
         var auto = Auto;
         foreach (var game in Profiles.Where(p => !p.ExeNames.Any(running.Contains)))
         {

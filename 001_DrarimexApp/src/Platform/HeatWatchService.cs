@@ -19,7 +19,7 @@ public sealed class HeatWatchService : IDisposable
 {
     static readonly TimeSpan Every = TimeSpan.FromSeconds(20);
     readonly Func<IHeatSensors> _factory;
-    readonly bool Demo;
+    readonly bool _demo;
     readonly HeatWatch _watch = new();
     IHeatSensors? _sensors;
     System.Threading.Timer? _timer;
@@ -31,7 +31,7 @@ public sealed class HeatWatchService : IDisposable
     public HeatWatchService(Func<IHeatSensors> sensors, bool demo)
     {
         _factory = sensors;
-        Demo = demo;
+        _demo = demo;
         if (demo)
         {
             // A demo build shows the section, the toast and the throttle diagnosis without
@@ -50,7 +50,7 @@ public sealed class HeatWatchService : IDisposable
 
     public void Start()
     {
-        if (Demo || _timer != null) return;
+        if (_demo || _timer != null) return;
         // The first tick comes after 30 s, then one every 20 s.
         _timer = new System.Threading.Timer(_ => Tick(), null, TimeSpan.FromSeconds(30), Every);
     }

@@ -18,7 +18,7 @@ namespace Drarimex.App.Platform;
 /// <summary>Reads what the week and the year were, off to one side of the UI thread.</summary>
 public static class Recaps
 {
-    /// <summary>This week. Honest about missing sources (docs/11) — a store we cannot read reads as empty.</summary>
+    /// <summary>This week. Honest about missing sources: a store we cannot read reads as empty.</summary>
     public static async Task<WeeklyRecap> BuildAsync(AppServices s)
     {
         var points = await s.Store.ListAsync();
@@ -41,7 +41,7 @@ public static class Recaps
 
     /// <summary>
     /// Your year. "Copies I could not write" comes from the proof of <paramref name="year"/> — a daily
-    /// count no longer holds a month of days (docs/10 §5).
+    /// count no longer holds a month of days.
     /// </summary>
     public static async Task<Wrapped> BuildWrappedAsync(AppServices s, int year)
     {

@@ -15,7 +15,7 @@ namespace Drarimex.App.Platform;
 
 /// <summary>
 /// The part of Drarimex that lives inside Rhino — its snapshot plug-in, kept with the app and put in
-/// place when the snapshot engine comes up (docs/08 §2): the two always match, there is no store to fetch
+/// place when the snapshot engine comes up: the two always match, there is no store to fetch
 /// from, and a machine that cannot reach anything still gets it. Updates with the app.
 /// </summary>
 public static class RhinoPlugIn
@@ -50,7 +50,7 @@ public static class RhinoPlugIn
             catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException) { }
 
             // Either signal counts: the registry can be absent on a per-user build, the binary
-            // can be absent on a broken one. Missing both == not installed (docs/05 §1).
+            // can be absent on a broken one. Missing both == not installed.
             if (registered || File.Exists(exe)) found.Add(v);
         }
         return found;
@@ -92,8 +92,8 @@ public static class RhinoPlugIn
             // version gets one subfolder per target framework.
             if (rhino == "7.0")
             {
-                // Rhino 7's loader only looks for a .dll or a flat .rhp — a kit layout is
-                // invisible to it, so the piece sits flat.
+                // Rhino 7's loader only looks for a .dll or a flat .rhp — a subfolder per target
+                // framework is invisible to it, so the plug-in sits flat.
                 Extract("Drarimex.Rhino.net48.rhp", Path.Combine(into, file + ".rhp"));
             }
             else

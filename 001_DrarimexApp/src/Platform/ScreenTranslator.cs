@@ -57,10 +57,10 @@ public static class ScreenTranslator
         var hooks = new List<(DependencyObject, DependencyProperty)>();
         if (e is TextBlock tb && RunMode(tb)) hooks.AddRange(Runs(tb.Inlines).Select(r => ((DependencyObject)r, Run.TextProperty)));
         else if (e is TextBlock) hooks.Add((e, TextBlock.TextProperty));
-        if (e is ContentControl) Maybe(e, ContentControl.ContentProperty, hooks);
-        if (e is HeaderedContentControl) Maybe(e, HeaderedContentControl.HeaderProperty, hooks);
-        if (e is HeaderedItemsControl) Maybe(e, HeaderedItemsControl.HeaderProperty, hooks);
-        Maybe(e, FrameworkElement.ToolTipProperty, hooks);
+        if (e is ContentControl) HookIfText(e, ContentControl.ContentProperty, hooks);
+        if (e is HeaderedContentControl) HookIfText(e, HeaderedContentControl.HeaderProperty, hooks);
+        if (e is HeaderedItemsControl) HookIfText(e, HeaderedItemsControl.HeaderProperty, hooks);
+        HookIfText(e, FrameworkElement.ToolTipProperty, hooks);
         if (hooks.Count == 0) return;
 
         Live[e] = hooks;
@@ -70,7 +70,7 @@ public static class ScreenTranslator
     }
 
     /// <summary>A property that holds text now, or is bound and may later.</summary>
-    private static void Maybe(FrameworkElement e, DependencyProperty property, List<(DependencyObject, DependencyProperty)> hooks)
+    private static void HookIfText(FrameworkElement e, DependencyProperty property, List<(DependencyObject, DependencyProperty)> hooks)
     {
         if (e.GetValue(property) is string || BindingOperations.IsDataBound(e, property)) hooks.Add((e, property));
     }

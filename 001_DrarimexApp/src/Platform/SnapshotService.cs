@@ -28,7 +28,7 @@ namespace Drarimex.App.Platform;
 /// </summary>
 public sealed class SnapshotService : IDisposable
 {
-    private readonly Drarimex.Core.Snapshots.SnapshotSettingsStore _settingsStore;
+    private readonly SnapshotSettingsStore _settingsStore;
     private readonly bool _demo;
     private readonly string _demoRoot;
     private readonly List<FileSystemWatcher> _watchers = [];
@@ -85,7 +85,7 @@ public sealed class SnapshotService : IDisposable
     /// Settings are loaded here so they can be shown before Start; nothing is watched and the timer
     /// does not run yet.
     /// </summary>
-    internal SnapshotService(Drarimex.Core.Snapshots.SnapshotSettingsStore settingsStore, bool demo, string demoRoot)
+    internal SnapshotService(SnapshotSettingsStore settingsStore, bool demo, string demoRoot)
     {
         _settingsStore = settingsStore;
         _demo = demo;
@@ -165,7 +165,7 @@ public sealed class SnapshotService : IDisposable
     {
         // Collects folders that are in the new list but not in the old one, compared without case;
         // dropping a folder adds nothing here.
-        var removed = settings.Folders.Except(Settings.Folders, StringComparer.OrdinalIgnoreCase).ToList();
+        var added = settings.Folders.Except(Settings.Folders, StringComparer.OrdinalIgnoreCase).ToList();
         var turnedOn = settings.Enabled && !Settings.Enabled;
         // True only when the new settings are on and everywhere while the old ones were off or not
         // everywhere. For example, going from on and everywhere to on and everywhere gives false,
@@ -178,7 +178,7 @@ public sealed class SnapshotService : IDisposable
             Rewatch();
             // Turning on searches every chosen folder; otherwise only the newly listed ones are
             // searched. ToList copies the list before the background task runs.
-            var toSearch = (turnedOn ? settings.Folders : removed).ToList();
+            var toSearch = (turnedOn ? settings.Folders : added).ToList();
             // Walking folders can take long, so it runs off the dispatcher; this is why
             // QueueRecent locks _pending.
             Task.Run(() =>
@@ -875,13 +875,13 @@ public sealed class SnapshotService : IDisposable
 
             // Settings files of 8,000,000 bytes or more are skipped, so one huge file is never
             // read whole.
-            foreach (var drawing in Directory.GetFiles(profiles, "*.xml", SearchOption.AllDirectories).Where(f => new FileInfo(f).Length < 8_000_000))
+            foreach (var settingsFile in Directory.GetFiles(profiles, "*.xml", SearchOption.AllDirectories).Where(f => new FileInfo(f).Length < 8_000_000))
             {
                 // ProjectPath matches lazily up to the first .3dm, .gh or .ghx that is not
                 // followed by a letter or digit, and it cannot cross quotes, angle brackets or
                 // line breaks. In C:\p\a.ghx the .gh is followed by x, so the match extends to
                 // .ghx.
-                foreach (System.Text.RegularExpressions.Match match in ProjectPath.Matches(File.ReadAllText(drawing)))
+                foreach (System.Text.RegularExpressions.Match match in ProjectPath.Matches(File.ReadAllText(settingsFile)))
                 {
                     // Matches are HTML-decoded because they come from XML text: C:\A &amp; B.3dm
                     // becomes C:\A & B.3dm.

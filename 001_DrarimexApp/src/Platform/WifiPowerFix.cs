@@ -22,7 +22,7 @@ public sealed class WifiPowerFix : IFixHandler
         "Maximum performance", "Low power saving", "Medium power saving", "Maximum power saving",
     ];
 
-    public WifiPowerFix(INetworkProbe network) => wd = network;
+    public WifiPowerFix(INetworkProbe network) => _network = network;
 
     public string Action => Id;
 
@@ -32,7 +32,7 @@ public sealed class WifiPowerFix : IFixHandler
     {
         // Example: a previous level of 2 gives the change text "Medium power saving → Maximum
         // performance" and a stored value of "2".
-        var was = wd.SetPowerSaving(0) ??
+        var was = _network.SetPowerSaving(0) ??
                   throw new InvalidOperationException("Windows didn't let Drarimex change the Wi-Fi power setting.");
         return new RestorePoint
         {
@@ -50,10 +50,10 @@ public sealed class WifiPowerFix : IFixHandler
     {
         // Parsing with the invariant culture matches how Apply wrote the value; a missing key or a
         // non-number throws before the setting is touched.
-        if (wd.SetPowerSaving(int.Parse(point.Previous["value"],
+        if (_network.SetPowerSaving(int.Parse(point.Previous["value"],
                 System.Globalization.CultureInfo.InvariantCulture)) is null)
             throw new InvalidOperationException("Windows didn't let Drarimex change the Wi-Fi power setting back.");
     }, ct);
 
-    readonly INetworkProbe wd;
+    readonly INetworkProbe _network;
 }

@@ -59,7 +59,7 @@ public sealed class WindowsDriverUpdates : IDriverUpdates
     {
         // A null value, a COM failure or a missing property all become an empty string, so one
         // unreadable field blanks that field instead of dropping the whole update.
-        static string S(Func<string?> get)
+        static string ReadText(Func<string?> get)
         {
             try { return get() ?? ""; }
             catch (Exception ex) when (ex is COMException or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException) { return ""; }
@@ -73,8 +73,8 @@ public sealed class WindowsDriverUpdates : IDriverUpdates
         try { size = Convert.ToInt64(u.MaxDownloadSize); }
         catch (Exception ex) when (ex is COMException or InvalidCastException or OverflowException or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException) { }
 
-        return new DriverUpdate(S(() => u.Identity.UpdateID), S(() => u.Title), S(() => u.DriverClass),
-            S(() => u.DriverManufacturer), S(() => u.DriverModel), date, size);
+        return new DriverUpdate(ReadText(() => u.Identity.UpdateID), ReadText(() => u.Title), ReadText(() => u.DriverClass),
+            ReadText(() => u.DriverManufacturer), ReadText(() => u.DriverModel), date, size);
     }
 
     public async Task<DriverInstallResult> InstallAsync(IReadOnlyList<string> ids)

@@ -412,7 +412,7 @@ public sealed class WindowsHomeNetwork : IHomeNetwork
   private static IPAddress FromUInt(uint v) { var buf = new byte[4] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v }; return new IPAddress(buf); }
 
   /// <summary>The neighbour cache, read with GetIpNetTable in iphlpapi.</summary>
-  [System.Runtime.InteropServices.DllImport("iphlpapi.dll", SetLastError = false)]
+  [DllImport("iphlpapi.dll", SetLastError = false)]
   private static extern int GetIpNetTable(nint table, ref int size, bool order);
 
   /// <summary>Every dynamic or static entry of the neighbour cache, with its MAC as hex.</summary>

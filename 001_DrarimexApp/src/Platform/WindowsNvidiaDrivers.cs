@@ -164,17 +164,17 @@ public sealed class WindowsNvidiaDrivers : INvidiaDrivers
                 await Task.WhenAny(exited, Task.Delay(2000, ct));
                 if (exited.IsCompleted) break;
 
-                string? safe = null;
+                string? stageText = null;
                 // The elevated process may be writing the file at that moment, so an IOException
                 // here is skipped and the next poll tries again.
-                try { if (File.Exists(result + ".stage")) safe = (await File.ReadAllTextAsync(result + ".stage", ct)).Trim(); }
+                try { if (File.Exists(result + ".stage")) stageText = (await File.ReadAllTextAsync(result + ".stage", ct)).Trim(); }
                 catch (IOException) { }
 
                 // For example, 90 seconds in gives min=1, so the text gets "Time so far: 1 min."
                 // added. Under a minute, the text is passed on unchanged.
                 var min = (int)(DateTime.UtcNow - started).TotalMinutes;
-                if (safe is { Length: > 0 })
-                    stage?.Report(min < 1 ? safe : $"{safe} Time so far: {min} min.");
+                if (stageText is { Length: > 0 })
+                    stage?.Report(min < 1 ? stageText : $"{stageText} Time so far: {min} min.");
             }
 
             // Surfaces any cancellation of the wait as an exception, which the catch blocks below

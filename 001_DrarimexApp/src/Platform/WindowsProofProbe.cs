@@ -79,10 +79,9 @@ internal sealed class WindowsProofProbe : IProofProbe
             var data = XDocument.Parse(record.ToXml()).Descendants()
                 .Where(e => e.Name.LocalName == "Data")
                 .ToDictionary(e => (string)e.Attribute("Name")! ?? "", e => e.Value);
-            // BootTime is parsed as milliseconds despite the variable name. For example, "38400"
-            // means 38.4 seconds.
-            if (!data.TryGetValue("BootTime", out var seconds)
-                || !double.TryParse(seconds, CultureInfo.InvariantCulture, out var boot)) return null;
+            // BootTime is in milliseconds. For example, "38400" means 38.4 seconds.
+            if (!data.TryGetValue("BootTime", out var bootTime)
+                || !double.TryParse(bootTime, CultureInfo.InvariantCulture, out var boot)) return null;
 
             // The recorded start is converted to local time so it matches the event's own local
             // timestamp used as the fallback.

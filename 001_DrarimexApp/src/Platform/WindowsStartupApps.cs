@@ -80,8 +80,8 @@ internal sealed class WindowsStartupApps : IStartupApps
         }
         else
         {
-            var exe = text.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
-            path = exe >= 0 ? text[..(exe + 4)] : text.Split(' ')[0];
+            var exeAt = text.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
+            path = exeAt >= 0 ? text[..(exeAt + 4)] : text.Split(' ')[0];
         }
         return path.Length > 0 ? path : null;
     }

@@ -27,9 +27,7 @@ internal sealed class WmiHardwareScanner : IHardwareScanner
     // WMI is blocking COM; run it off the caller's thread.
     public Task<HardwareProfile> ScanAsync(CancellationToken ct = default) => Task.Run(() =>
     {
-        // The cast gives the empty collection expression a target type, so Safe's T is inferred as
-        // the list interface rather than being left unresolvable.
-        var gpus = Safe(ReadGpus, (IReadOnlyList<GpuInfo>)[]);
+        var gpus = Safe(ReadGpus, []);
 
         // ct only stops Task.Run from starting; the section readers take no token, so a scan that
         // has already begun runs to the end.
@@ -39,9 +37,9 @@ internal sealed class WmiHardwareScanner : IHardwareScanner
             Cpu = Safe(ReadCpu, new CpuInfo()),
             Gpus = gpus,
             Memory = Safe(ReadMemory, new MemoryInfo()),
-            Drives = Safe(ReadDrives, (IReadOnlyList<DriveInfo>)[]),
-            Displays = Safe(() => ReadDisplays(), []),
-            Apps = Safe(ReadApps, (IReadOnlyList<InstalledApp>)[]),
+            Drives = Safe(ReadDrives, []),
+            Displays = Safe(ReadDisplays, []),
+            Apps = Safe(ReadApps, []),
             ScannedAt = DateTimeOffset.Now
         };
     }, ct);
@@ -268,7 +266,7 @@ internal sealed class WmiHardwareScanner : IHardwareScanner
         // n advances as Select runs after the ordering, and ToList enumerates once, so the primary
         // is number 1 and the others follow. For example, three displays give "your main display",
         // "display 2" and "display 3"; a single display is always "your display".
-        var list = displays.OrderByDescending(d => d.IsPrimary).Select(d =>
+        return displays.OrderByDescending(d => d.IsPrimary).Select(d =>
         {
             n++;
             return new DisplayInfo
@@ -281,7 +279,6 @@ internal sealed class WmiHardwareScanner : IHardwareScanner
                 Width = d.Width, Height = d.Height, CurrentHz = d.CurrentHz, MaxHz = d.MaxHz
             };
         }).ToList();
-        return list;
     }
 
     // Uninstall holds what the user sees in Settings -> Apps: HKLM machine-wide, HKCU per user.

@@ -226,12 +226,12 @@ public sealed class GamesViewModel : ObservableObject
         {
             // Off the dispatcher, so a slow save cannot stall the window.
             var power = GamingPower.Of(h);
-            // Each returned pair holds the game (Item1, whose Name is reported) and the result
-            // that Item2 saves to the store.
+            // Each returned pair holds the game, whose Name is reported, and the restore point
+            // that is saved to the store.
             var changed = await Task.Run(() => services.Games.MatchAutomatically(power, now));
             if (changed.Count == 0) return;
-            foreach (var d in changed) await services.Store.SaveAsync(d.Item2);
-            AutoMatched?.Invoke(changed.Select(d => d.Item1.Name).ToList());
+            foreach (var d in changed) await services.Store.SaveAsync(d.Point);
+            AutoMatched?.Invoke(changed.Select(d => d.Game.Name).ToList());
             // The timer runs only while the screen is open, so the cards are rebuilt only when
             // someone can see them.
             if (_watch.IsEnabled) Open(); // show what each one now has

@@ -113,7 +113,7 @@ internal sealed class WindowsFpsAccess : IFpsAccess
 			return "Nothing changed: the administrator prompt was cancelled.";
 		}
 		catch (Exception ex) when (ex is System.ComponentModel.Win32Exception
-			or System.Security.Principal.IdentityNotMappedException or SystemException)
+			or IdentityNotMappedException or SystemException)
 		{
 			return "Windows couldn't make the change: " + ex.Message;
 		}
@@ -186,22 +186,22 @@ internal sealed class PresentMonMeter : IFpsMeter
 			};
 			_process.ErrorDataReceived += (_, e) =>
 			{
-				string? l = e.Data;
-				if (l == null || l.Length == 0) return;
+				string? line = e.Data;
+				if (line == null || line.Length == 0) return;
 				lock (_lock)
 				{
 					// Counts every non-empty line but writes only the first 200, which caps the
 					// log's size when the tool repeats errors.
 					if (_logged++ < 200)
-						try { File.AppendAllText(Log, l + Environment.NewLine); }
+						try { File.AppendAllText(Log, line + Environment.NewLine); }
 						catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
 				}
 				// A rights message replaces any earlier problem text; a line starting with "error"
 				// sets the text only when none is recorded yet.
-				if (l.Contains("access denied", StringComparison.OrdinalIgnoreCase)
-					|| l.Contains("Performance Log Users", StringComparison.OrdinalIgnoreCase))
+				if (line.Contains("access denied", StringComparison.OrdinalIgnoreCase)
+					|| line.Contains("Performance Log Users", StringComparison.OrdinalIgnoreCase))
 					_problem = "Windows refused frame-rate measurement. Sign out and back in once after turning it on.";
-				else if (l.StartsWith("error", StringComparison.OrdinalIgnoreCase) && _problem == null)
+				else if (line.StartsWith("error", StringComparison.OrdinalIgnoreCase) && _problem == null)
 					_problem = "The frame-rate tool couldn't read this game.";
 			};
 			// Reading starts only after both handlers are attached, so no early line is missed.
