@@ -1,301 +1,296 @@
 /*
- * Builds one expandable card per game profile: on construction it looks for the game's settings
- * file, reads it and asks the profile for a plan, which fills Settings with before and after rows.
- * For a RobloxProfile it also offers three BoostOption cards, and choosing one rereads the file
- * and plans again, adding the boost's own preview rows so the list shows everything Apply writes.
- * CheckRunning offers Apply only while there is work left and the game is closed. ApplyAsync does
- * the apply on a worker thread, saves the restore point it returns and records the game with the
- * current power in the auto set.
+ * Turns finished game sessions into report rows, and runs the Games screen. GamesViewModel listens
+ * to the process watcher. On each change it re-applies the gaming boost at most every 30 seconds
+ * and records which known game executables are running. When one of them disappears, it schedules
+ * an automatic match eight seconds later. The match runs off the dispatcher, saves each changed
+ * result and raises AutoMatched. Open rebuilds the game cards from the hardware profile and starts
+ * a two-second timer that has each card check whether it is running, until Leave stops it.
  */
-using Drarimex.App.Platform;
-using Drarimex.Core.Games;
 using System.Collections.ObjectModel;
-using System.Windows.Input;
+using Drarimex.Core;
+using Drarimex.Core.Games;
+using Drarimex.Core.Hardware;
+using Drarimex.Core.Restore;
+using Drarimex.Core.Sensors;
+using Drarimex.Core.WorkModes;
 
 namespace Drarimex.App.ViewModels;
 
-/// <summary>One game, shown as an expander. It counts as found as soon as its settings file exists.</summary>
-public sealed class GameItem : ObservableObject
+/// <summary>
+/// What a finished session looks like on the report: the verdict, and the measured
+/// frame rate, load and heat behind it.
+/// </summary>
+/// <param name="S">What you played, and the verdict on how it went.</param>
+public sealed record GameReportItem(GameSession S)
 {
-    private readonly IGameProfile _game;
-    private readonly AppServices _services;
-    private readonly Action _reload;
-    /// <summary>
-    /// Set owned by the caller and shared by all items. IsExpanded writes into it and the
-    /// constructor reads it, so a new GameItem for the same Id starts open or closed as before.
-    /// </summary>
-    private readonly ISet<string> _expandedIds;
-    private GamePlan? _plan;
-    private string? _message;
-    private bool _canApply;
-    /// <summary>
-    /// Last running state CheckRunning acted on. Null means not yet checked, so the next check
-    /// always sets Status and CanApply, and Plan resets it for that reason.
-    /// </summary>
-    private bool? _wasRunning;
-    private bool _expanded;
-    private readonly GamingPower _power;
+    /// <summary>The game that was played.</summary>
+    public string Title => S.Game;
 
-    public GameItem(IGameProfile game, GamingPower power, AppServices services, Action reload, ISet<string> expandedIds)
+    /// <summary>When it was played, and for how long.</summary>
+    public string When =>
+        $"{S.Started.LocalDateTime:ddd d MMM, HH:mm} · played {Format.Duration(S.Length)}";
+
+    /// <summary>The one-line verdict given after a session.</summary>
+    public string Headline => S.Headline;
+
+    /// <summary>The fuller answer under it.</summary>
+    public string Explanation => S.Explanation;
+
+    /// <summary>How the verdict reads: <c>Warning</c>, <c>Okay</c> or <c>Good</c>.</summary>
+    public string Tone => S.Rating switch
     {
-        _game = game;
-        _services = services;
-        _reload = reload;
-        _power = power;
-        _expandedIds = expandedIds;
-        _expanded = expandedIds.Contains(game.Id);
+        GameRating.TooHot or GameRating.Struggling => "Warning",
+        GameRating.GpuMaxed or GameRating.CpuLimited => "Okay",
+        _ => "Good"
+    };
 
-        // CanApply is read on every requery, and its setter asks for a requery, so the button
-        // follows it.
-        ApplyCommand = new AsyncCommand(ApplyAsync, () => CanApply);
-        ToggleCommand = new RelayCommand(_ => IsExpanded = !IsExpanded);
-
-        if (game is RobloxProfile roblox)
+    /// <summary>Frame rate, load and heat, each in the same plain words the live screens use —
+    /// the same three signals with the same thresholds, now about a session that is over.</summary>
+    public IReadOnlyList<GameReportFact> Facts
+    {
+        get
         {
-            // From here on _level is the level that Plan previews and ApplyAsync writes.
-            _level = roblox.Level;
-            Levels = new[]
-            {
-                new BoostOption(RobloxBoostLevel.Optimal, "Optimal", "The best looks this PC holds smoothly.", Choose),
-                new BoostOption(RobloxBoostLevel.Balanced, "Balanced", "A step lighter, if Optimal still stutters.", Choose),
-                new BoostOption(RobloxBoostLevel.MaxFps, "Max FPS", "The most frames. Looks plainest.", Choose),
-            };
-            Recommendation = RobloxBoost.Helps(power)
-                ? "This PC is short on processor, graphics memory or memory for Roblox: if Optimal stutters in busy " +
-                  "experiences, Balanced is the next step."
-                : "This PC runs Roblox comfortably at Optimal. Balanced and Max FPS trade looks for even more frames.";
-            var found = services.Games.Boost.LaunchersFound();
-            if (found.Count > 0)
-                Launchers = string.Join(" and ", found) + " found: its own Fast Flag list is changed too, as it copies " +
-                    "that list over Roblox's at every start.";
-        }
+            // A measurement the session never recorded adds no row, so a session with no readings
+            // gives an empty list.
+            List<GameReportFact> rows = [];
 
-        // Load runs last because Plan reads _level and marks the selected card in Levels, and both
-        // are set above.
-        Load(power);
+            if (S.Frames is { } frames)
+            {
+                rows.Add(new("Frame rate", $"{frames.AvgFps:0} FPS", $"dipped to {frames.LowFps:0} FPS at its lowest"));
+                // The stutter count picks the wording: 0 gives "no noticeable stutters", 1 gives
+                // the singular, and 3 gives "3 noticeable stutters".
+                rows.Add(new("Smoothness", frames.Smoothness,
+                    frames.Stutters switch
+                    {
+                        0 => "no noticeable stutters",
+                        1 => "1 noticeable stutter",
+                        var count => $"{count} noticeable stutters"
+                    }));
+            }
+
+            if (S.GpuUseAvg is { } gpu) rows.Add(new("Graphics card", Effort(gpu), $"{gpu:0}% busy on average"));
+            if (S.BusiestThreadAvg is { } cpu) rows.Add(new("Processor", Effort(cpu), $"busiest thread {cpu:0}% busy on average"));
+
+            if (S.GpuTempPeak is { } temp)
+                rows.Add(new("Temperature", temp < 70 ? "Cool" : temp < 80 ? "Warm" : temp < 87 ? "Hot" : "Very hot", $"{temp:0} °C at its hottest"));
+
+            return rows;
+        }
     }
 
-    public string Name => _game.Name;
-    public string Note => _game.Note;
-    public string ApplyName => $"Apply {Name} settings";
-    public string ToggleName => $"{(IsExpanded ? "Hide" : "Show")} {Name} settings";
-    public bool HasSettings => Settings.Count > 0;
+    /// <summary>
+    /// How hard a part worked, in the plain words the live screens use (the same readings,
+    /// the same thresholds, now about a session that is over).
+    /// </summary>
+    static string Effort(double percent)
+        => percent < 40 ? "Light work" : percent < 75 ? "Moderate" : percent < 90 ? "Busy" : "Flat out";
+}
 
-    public ObservableCollection<SettingRow> Settings { get; } = new();
+/// <summary>
+/// One row on the report: what the session measured.
+/// </summary>
+/// <param name="Label">What is being measured.</param>
+/// <param name="Word">How it went, in a few plain words.</param>
+/// <param name="Detail">The number behind the words.</param>
+public sealed record GameReportFact(string Label, string Word, string Detail);
 
-    // Roblox offers three ways of drawing. Nothing is written until you apply one.
-    public IReadOnlyList<BoostOption> Levels { get; } = Array.Empty<BoostOption>();
-    public string Recommendation { get; } = "";
-    public string Launchers { get; } = "";
-
-    public string? Status { get => _status; private set => Set(ref _status, value); } private string _status = "";
-
-    /// <summary>What happened when this game was applied.</summary>
-    public string? Message { get => _message; private set { Set(ref _message, value); Raise(nameof(HasMessage)); } }
-    public bool HasMessage => Message is not null;
-
-    public bool IsFound { get; private set; }
+/// <summary>
+/// The Games screen: each game Drarimex knows, and what it will do for it. One
+/// <see cref="GameItem"/> per game that is actually installed; the rest are named once,
+/// in a line, rather than as cards that would say nothing.
+/// </summary>
+public sealed class GamesViewModel : ObservableObject
+{
+    readonly AppServices services;
+    readonly Func<HardwareProfile?> profile;
+    /// <summary>
+    /// The same set instance is handed to every GameItem that Open creates, so it outlives each
+    /// rebuild of Games.
+    /// </summary>
+    readonly HashSet<string> _expanded = ["roblox"];
+    /// <summary>
+    /// Ticks on the UI thread every two seconds, only between Open and Leave.
+    /// </summary>
+    readonly System.Windows.Threading.DispatcherTimer _watch = new() { Interval = TimeSpan.FromSeconds(2) };
+    /// <summary>
+    /// WatchGamesAsync can be entered again while an earlier call is still awaiting; this flag
+    /// keeps a second match from starting meanwhile.
+    /// </summary>
+    bool _matching;
+    /// <summary>Last time the boost in force was checked, so it is re-applied at most every 30 seconds.</summary>
+    DateTime _boostChecked;
+    string _powerTitle = "", _powerWhy = "";
+    public ObservableCollection<GameItem> Games { get; } = [];
+    public string OtherGames { get; private set; } = "";
 
     /// <summary>
-    /// Both command types raise CanExecuteChanged only through CommandManager.RequerySuggested, so
-    /// a change here must ask for a requery or the button keeps its old state.
+    /// Fires once games have been matched automatically, with their names.
     /// </summary>
-    public bool CanApply { get => _canApply; private set { Set(ref _canApply, value); CommandManager.InvalidateRequerySuggested(); } }
-    public ICommand ApplyCommand { get; }
-    public ICommand ToggleCommand { get; }
+    public event Action<IReadOnlyList<string>>? AutoMatched;
 
-    public bool IsExpanded
+    /// <summary>Game processes running as of the last tick, to notice one leaving.</summary>
+    HashSet<string> _gamesRunning = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>
+    /// When the next match is due. Starts at once: a session that was running when
+    /// Drarimex opened counts as a launch.
+    /// </summary>
+    DateTime? _due = DateTime.UtcNow;
+
+    public GamesViewModel(AppServices services, Func<HardwareProfile?> profile)
     {
-        get => _expanded;
+        this.services = services;
+        this.profile = profile;
+        _watch.Tick += (_, _) =>
+        {
+            foreach (var l in Games) l.CheckRunning();
+        };
+
+        // Watches the running processes for a game, and matches a few seconds after one
+        // has closed again.
+        services.Watcher.Changed += running => _ = WatchGamesAsync(running);
+    }
+
+    /// <summary>
+    /// Matching when games start is on by default, and this is the switch.
+    /// Off, only the buttons match.
+    /// </summary>
+    public bool MatchAutomatically
+    {
+        get => services.Games.Auto.Enabled;
         set
         {
-            // Set returns false when the value is unchanged, so the shared set and ToggleName are
-            // touched only on a real toggle.
-            if (!Set(ref _expanded, value)) return;
-            if (value) _expandedIds.Add(_game.Id);
-            else _expandedIds.Remove(_game.Id);
-            Raise(nameof(ToggleName));
+            // Saves a copy of the current automatic settings with only Enabled changed; the getter
+            // reads the saved value back.
+            services.Games.SaveAuto(services.Games.Auto with { Enabled = value });
+            Raise(nameof(MatchAutomatically));
+            Raise(nameof(AutoText));
+            // Switching on makes a match due at once, though it only runs on the next watcher
+            // change.
+            if (value) _due = DateTime.UtcNow; // a game may already be running
         }
     }
 
-    /// <summary>Whether this is Roblox.</summary>
-    private bool IsRoblox => _game is RobloxProfile;
-
-    public bool HasLevels => Levels.Count > 0;
-    public bool HasLaunchers => Launchers.Length > 0;
-
-    /// <summary>Whether the level you have chosen differs from the one Roblox is set to now.</summary>
-    private bool LevelChanges => IsRoblox && _level != _services.Games.Boost.Level;
-
-    /// <summary>Whether the plan asks for anything at all, in the settings or in the level.</summary>
-    private bool HasChanges => _plan is { HasChanges: true } || Settings.Any(s => s.Changes) || LevelChanges;
+    public string AutoText => MatchAutomatically
+        ? "Automatic. Each game is matched once, a few seconds after it closes. Settings you change in a game yourself are kept; a new graphics card or screen matches it again."
+        : "Off. Nothing changes until you press Apply.";
 
     /// <summary>
-    /// With no file, _plan stays null, so CheckRunning and ApplyAsync do nothing and CanApply stays
-    /// false.
+    /// Nothing else calls this; it runs only on watcher changes, so a due match waits for the next
+    /// change after its time.
     /// </summary>
-    private void Load(GamingPower power)
+    async Task WatchGamesAsync(IReadOnlyList<RunningProcess> running)
     {
-        var file = _game.FindFile(_services.Games.Places);
-        IsFound = file is not null;
-        if (file is null)
+        // Keep the gaming boost applied, checked at most every 30 seconds.
+        if (DateTime.UtcNow - _boostChecked > TimeSpan.FromSeconds(30) && profile() is { } confirmedProfile)
         {
-            Status = $"Not found. Start {Name} once, so it creates its settings, then come back.";
+            // The timestamp is set before the await, so a call arriving during the boost does not
+            // start another one.
+            _boostChecked = DateTime.UtcNow;
+            var confirmedPower = GamingPower.Of(confirmedProfile);
+            try
+            {
+                await Task.Run(() => services.Games.Boost.KeepApplied(confirmedPower));
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                // The next check, 30 seconds on, tries again.
+            }
+        }
+
+        // Every executable name of every game profile, compared without regard to case.
+        var known = services.Games.Profiles.SelectMany(p => p.ExeNames)
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
+        // Only running processes that belong to a known game are kept.
+        var now = running.Select(p => p.ExeName).Where(known.Contains)
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
+
+        // A game left: allow a few seconds for it to finish writing its settings out
+        // before matching.
+        if (_gamesRunning.Any(e => !now.Contains(e)))
+            _due = DateTime.UtcNow.AddSeconds(8);
+        // For example, if the last tick had game.exe and this one does not, the match becomes due
+        // eight seconds from now.
+        _gamesRunning = now;
+
+        // The match is skipped if one is already running, nothing is due, the time has not come,
+        // automatic matching is off, or the PC has not been read yet.
+        if (_matching || _due is not { } due || DateTime.UtcNow < due
+            || !MatchAutomatically || profile() is not { } h)
+            return;
+        // Clearing the due time means each due time is used once; another match needs another game
+        // to close or the switch to be turned on again.
+        _due = null;
+        _matching = true;
+        try
+        {
+            // Off the dispatcher, so a slow save cannot stall the window.
+            var power = GamingPower.Of(h);
+            // Each returned pair holds the game, whose Name is reported, and the restore point
+            // that is saved to the store.
+            var changed = await Task.Run(() => services.Games.MatchAutomatically(power, now));
+            if (changed.Count == 0) return;
+            foreach (var d in changed) await services.Store.SaveAsync(d.Point);
+            AutoMatched?.Invoke(changed.Select(d => d.Game.Name).ToList());
+            // The timer runs only while the screen is open, so the cards are rebuilt only when
+            // someone can see them.
+            if (_watch.IsEnabled) Open(); // show what each one now has
+        }
+        finally
+        {
+            // Reset even on the early return for no changes or on an exception, so later matches
+            // are not blocked.
+            _matching = false;
+        }
+    }
+
+    /// <summary>Stop watching for a launch while Games is not on screen.</summary>
+    public void Leave() => _watch.Stop();
+
+    public bool HasOtherGames => OtherGames.Length > 0;
+    /// <summary>
+    /// While the profile is still unknown this stays false, so the empty state does not show before
+    /// the PC has been read.
+    /// </summary>
+    public bool NoGames => Games.Count == 0 && profile() is not null;
+    public string PowerTitle { get => _powerTitle; private set => Set(ref _powerTitle, value); }
+    public string PowerWhy { get => _powerWhy; private set => Set(ref _powerWhy, value); }
+
+    public void Open()
+    {
+        Raise(nameof(MatchAutomatically));
+        Raise(nameof(AutoText));
+        // Without a profile, the existing cards stay as they are and the timer is not started.
+        if (profile() is not { } h)
+        {
+            PowerTitle = "Reading this PC…";
             return;
         }
-        try
-        {
-            // File path and text are kept so Choose can plan again and ApplyAsync can pass the
-            // same text to Apply.
-            _file = file;
-            _read = GameSettingsService.Read(file);
-            Plan();
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or FormatException or System.Xml.XmlException)
-        {
-            Status = $"Could not read {Name}'s settings: {ex.Message}";
-        }
+        var power = GamingPower.Of(h);
+        PowerTitle = $"{power.TierName} for games · aiming for {power.TargetFps} frames a second";
+        PowerWhy = $"{power.Why} Your screen is {power.Width}×{power.Height} at {power.RefreshHz} Hz, so frames beyond {power.TargetFps} would never be seen: the rest goes into how games look.";
+        // Every card is rebuilt from scratch. Open itself is passed in, so a card can ask for the
+        // whole screen to be rebuilt.
+        Games.Clear();
+        var items = services.Games.Profiles.Select(game => new GameItem(game, power, services, Open, _expanded)).ToList();
+        foreach (var g in items.Where(i => i.IsFound)) Games.Add(g);
+        var absent = items.Where(i => !i.IsFound).Select(i => i.Name).ToList();
+        // For example, two missing games give "A, B", and none gives an empty string, which hides
+        // the line through HasOtherGames.
+        OtherGames = absent.Count == 0 ? "" : string.Join(", ", absent);
+        Raise(nameof(OtherGames));
+        Raise(nameof(HasOtherGames));
+        Raise(nameof(NoGames));
+        _watch.Start();
     }
-
-    private string _file = "";
-    private string _read = "";
-
-    /// <summary>
-    /// A RobloxProfile plans with the chosen level, and any other profile plans only from the file,
-    /// its text and the power. Settings is cleared and rebuilt on every call.
-    /// </summary>
-    private void Plan()
-    {
-        _plan = _game is RobloxProfile roblox
-            ? roblox.PlanFor(_file, _read, _power, _level)
-            : _game.Plan(_file, _read, _power);
-        Settings.Clear();
-        foreach (var s in _plan.Settings)
-            Settings.Add(new SettingRow(s.Setting, s.Before, s.After, s.Why, s.Changes));
-        if (IsRoblox)
-            // What the level itself writes as well as the settings above, so the numbers match what Apply
-            // will actually do.
-            foreach (var flag in _services.Games.Boost.Preview(_level, _power))
-                Settings.Add(new SettingRow(flag.Setting, flag.Before, flag.After, flag.Why, flag.Changes));
-        // Exactly one card ends up selected, the one whose level matches _level.
-        foreach (var option in Levels) option.IsSelected = option.Level == _level;
-        Raise(nameof(HasSettings));
-        // Forgetting the last state makes CheckRunning set Status and CanApply for the new plan
-        // even if the game's running state has not changed.
-        _wasRunning = null;
-        CheckRunning();
-    }
-
-    private RobloxBoostLevel _level;
-
-    /// <summary>The level you have chosen. Nothing is written until you apply it.</summary>
-    private void Choose(RobloxBoostLevel level)
-    {
-        // Choosing the level already chosen does nothing, so the file is not reread.
-        if (_level == level) return;
-        _level = level;
-        // Clearing _applied lets CheckRunning offer Apply again for a new level after an earlier
-        // apply.
-        _applied = false;
-        Message = null;
-        IsExpanded = true;
-        try
-        {
-            // The file is read again because an apply may have changed it since the last read.
-            _read = GameSettingsService.Read(_file);
-            Plan();
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or FormatException or System.Xml.XmlException)
-        {
-            Status = $"Could not read {Name}'s settings: {ex.Message}";
-        }
-    }
-
-    /// <summary>Said once there is nothing left to do.</summary>
-    private string Matched => IsRoblox
-        ? $"{RobloxBoost.NameOf(_level)}: matched to this PC."
-        : "Already matched to this PC.";
-
-    /// <summary>Offers Apply only while the game is closed: a game saves its own settings when it closes,
-    /// so an apply made while it runs would be undone by it.</summary>
-    public void CheckRunning()
-    {
-        // Returns early with no plan, nothing to change, or after a successful apply. Only the
-        // nothing-to-change case sets Matched, so after an apply the status ApplyAsync set stays.
-        if (_plan is null || !HasChanges || _applied)
-        {
-            if (_plan is not null && !HasChanges && !_applied) { Status = Matched; CanApply = false; }
-            return;
-        }
-        var running = _services.Games.IsRunning(_game);
-        // Status and CanApply change only when the running state flips, for example from running
-        // to closed.
-        if (running == _wasRunning) return;
-        _wasRunning = running;
-        if (running)
-        {
-            Status = $"Close {Name} to apply: it saves its own settings when it closes and would undo these.";
-            CanApply = false;
-        }
-        else
-        {
-            Status = IsRoblox
-                ? $"{RobloxBoost.NameOf(_level)}: nothing changes until you apply."
-                : "Ready. Nothing changes until you apply.";
-            CanApply = true;
-        }
-    }
-
-    private async Task ApplyAsync()
-    {
-        if (_plan is null) return;
-        try
-        {
-            // The plan and level are taken into locals before the worker thread starts, so a
-            // Choose during the apply cannot change what is written.
-            var plan = _plan;
-            // Non-Roblox games pass no level.
-            var level = IsRoblox ? _level : (RobloxBoostLevel?)null;
-            var restore = await Task.Run(() => _services.Games.Apply(_game, plan, _read, level, _power));
-            // The restore point is saved only after Apply has returned without an exception.
-            await _services.Store.SaveAsync(restore);
-            // Records this game with the power it was matched to.
-            _services.Games.SaveAuto(_services.Games.Auto.With(_game.Id, _power));
-            _applied = true;
-            CanApply = false;
-            Message = IsRoblox && _level != RobloxBoostLevel.Optimal
-                ? $"Applied. Start {Name} to see it; Drarimex keeps {RobloxBoost.NameOf(_level)} after Roblox updates. " +
-                  "FPS history marks the change. To go back, use Tune-up › History › Undo changes."
-                : $"Applied. Start {Name} to see it. To go back, use Tune-up › History › Undo changes.";
-            Status = IsRoblox ? Matched : "Matched to this PC.";
-        }
-        catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException or FormatException)
-        {
-            // On failure only Message changes. CanApply keeps its value, so Apply can be tried
-            // again.
-            Message = ex.Message;
-        }
-    }
-
-    /// <summary>
-    /// Set after a successful apply and cleared by Choose. While it is true, CheckRunning leaves
-    /// Status and CanApply alone.
-    /// </summary>
-    private bool _applied;
 }
 
-/// <summary>One of Roblox's three ways of drawing, as a radio-style card.</summary>
-public sealed class BoostOption(RobloxBoostLevel level, string name, string text, Action<RobloxBoostLevel> choose) : ObservableObject
-{
-    public RobloxBoostLevel Level => level;
-    public string Name => name;
-    public string Text => text;
-    public string AutomationName => $"Roblox {name}";       // announced as "Roblox Optimal" etc.
-    public bool IsSelected { get => _selected; set => Set(ref _selected, value); } private bool _selected;
-
-    /// <summary>
-    /// Calls the owning GameItem's Choose with this card's level. IsSelected is set by that item's
-    /// Plan, not here.
-    /// </summary>
-    public ICommand ChooseCommand { get; } = new RelayCommand(_ => choose(level));
-}
+/// <summary>
+/// One row of what applying a game's settings would change.
+/// </summary>
+/// <param name="Setting">What would change.</param>
+/// <param name="Before">What the game has now.</param>
+/// <param name="After">What it would have.</param>
+/// <param name="Why">Why that is the choice to make.</param>
+/// <param name="Changes">Whether this setting is actually moving.</param>
+public sealed record SettingRow(string Setting, string Before, string After, string Why, bool Changes);
