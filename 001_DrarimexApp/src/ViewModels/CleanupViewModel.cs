@@ -90,7 +90,7 @@ public sealed class CleanupViewModel : ObservableObject
             Raise(nameof(StatusText));
             // Command predicates depend on Stage, so WPF is told to re-evaluate CanExecute for
             // every command.
-            System.Windows.Input.CommandManager.InvalidateRequerySuggested();
+            CommandManager.InvalidateRequerySuggested();
         }
     }
 
@@ -113,8 +113,8 @@ public sealed class CleanupViewModel : ObservableObject
 
     public string CleanLabel => "REMOVE " + Format.Bytes(SelectedBytes).ToUpperInvariant();
 
-    private string? _result = "";
-    public string Result { get => _result!; private set => Set(ref _result, value); }
+    private string _result = "";
+    public string Result { get => _result; private set => Set(ref _result, value); }
 
     private string? _error;
     public string? Error { get => _error; private set { Set(ref _error, value); Raise(nameof(HasError)); } }
@@ -285,7 +285,7 @@ public sealed class CleanupViewModel : ObservableObject
         // Changing the selection after a clean up drops Done back to Ready, so the result message
         // gives way to the selection count.
         if (Stage == CleanupStage.Done) Stage = CleanupStage.Ready;
-        System.Windows.Input.CommandManager.InvalidateRequerySuggested();
+        CommandManager.InvalidateRequerySuggested();
     }
 }
 

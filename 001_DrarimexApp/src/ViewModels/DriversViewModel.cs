@@ -11,6 +11,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Windows.Input;
 using Drarimex.App.Platform;
 using Drarimex.Core.Doctor;
 using Drarimex.Core.Drivers;
@@ -78,9 +79,9 @@ public sealed class DriversViewModel : ObservableObject
     public bool HasResult => Result != null;
     public bool HasUpdates => Updates.Count > 0;
 
-    public System.Windows.Input.ICommand SearchCommand { get; }
-    public System.Windows.Input.ICommand InstallCommand { get; }
-    public System.Windows.Input.ICommand VendorCommand { get; }
+    public ICommand SearchCommand { get; }
+    public ICommand InstallCommand { get; }
+    public ICommand VendorCommand { get; }
     public string SearchText => _searched ? "CHECK AGAIN" : "CHECK NOW";
 
     // --- graphics drivers -------------------------------------------------
@@ -164,7 +165,7 @@ public sealed class DriversViewModel : ObservableObject
     /// </summary>
     private string? Installed => _installedNow ?? NvidiaDriver.Release(Gpu?.DriverVersion);
 
-    private string? _nvidiaStatus = "";
+    private string _nvidiaStatus = "";
     public string NvidiaStatus { get => _nvidiaStatus; private set => Set(ref _nvidiaStatus, value); }
 
     public string? NvidiaResult { get => _nvidiaResult; private set { Set(ref _nvidiaResult, value); Raise(nameof(HasNvidiaResult)); } }
@@ -229,7 +230,7 @@ public sealed class DriversViewModel : ObservableObject
         // Raises the properties that depend on the kind or on _check, which was just cleared.
         foreach (var p in new[] { nameof(NvidiaStudio), nameof(StudioText), nameof(CanUpdateNvidia), nameof(NvidiaUpdateText) })
             Raise(p);
-        System.Windows.Input.CommandManager.InvalidateRequerySuggested();
+        CommandManager.InvalidateRequerySuggested();
         // Fire-and-forget; if a check is already running, CheckNvidiaAsync sets _recheck and the
         // running loop asks again for the new kind.
         if (IsNvidia) CheckNvidiaAsync();
@@ -265,13 +266,13 @@ public sealed class DriversViewModel : ObservableObject
         }
     }
 
-    public System.Windows.Input.ICommand NvidiaUpdateCommand { get; }
+    public ICommand NvidiaUpdateCommand { get; }
 
     private void NvidiaBusy(bool busy)
     {
         _nvidiaBusy = busy;
         Raise(nameof(CanUpdateNvidia));
-        System.Windows.Input.CommandManager.InvalidateRequerySuggested();
+        CommandManager.InvalidateRequerySuggested();
     }
 
     private async Task UpdateNvidiaAsync()
@@ -322,7 +323,7 @@ public sealed class DriversViewModel : ObservableObject
         await CheckNvidiaAsync();
     }
 
-    public System.Windows.Input.ICommand NvidiaCheckCommand { get; }
+    public ICommand NvidiaCheckCommand { get; }
 
     public async Task<NvidiaRelease?> CheckNvidiaAsync()
     {
@@ -398,7 +399,7 @@ public sealed class DriversViewModel : ObservableObject
     private void Busy(bool busy)
     {
         _busy = busy;
-        System.Windows.Input.CommandManager.InvalidateRequerySuggested();
+        CommandManager.InvalidateRequerySuggested();
     }
 
     private async Task SearchAsync()
@@ -412,7 +413,7 @@ public sealed class DriversViewModel : ObservableObject
             // search and is kept if the search fails.
             Updates.Clear();
             // Each item starts ticked and requeries the commands when its tick changes.
-            foreach (var d in found) Updates.Add(new DriverItem(d, () => System.Windows.Input.CommandManager.InvalidateRequerySuggested()));
+            foreach (var d in found) Updates.Add(new DriverItem(d, () => CommandManager.InvalidateRequerySuggested()));
             Status = found.Count == 0
                 ? "Up to date: Windows Update has no newer drivers for this PC."
                 : $"{(found.Count == 1 ? "One driver" : $"{found.Count} drivers")} from Windows Update. Each is signed by Microsoft and made for a device in this PC. Choose which to install.";
@@ -457,10 +458,10 @@ public sealed class DriversViewModel : ObservableObject
 /// <summary>One driver offered by Windows Update, with a tick box.</summary>
 public sealed class DriverItem : ObservableObject
 {
-    private readonly Drarimex.Core.Drivers.DriverUpdate _update;
+    private readonly DriverUpdate _update;
     private readonly Action _changed;
 
-    public DriverItem(Drarimex.Core.Drivers.DriverUpdate update, Action changed)
+    public DriverItem(DriverUpdate update, Action changed)
     {
         _update = update;
         _changed = changed;

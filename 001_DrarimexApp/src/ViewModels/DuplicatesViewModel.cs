@@ -22,7 +22,7 @@ using Drarimex.Core.Storage;
 namespace Drarimex.App.ViewModels;
 
 /// <summary>
-/// Runs one search at a time and holds the groups it found; groups report back through Removed
+/// Runs one search at a time and holds the groups it found; groups report back through Recount
 /// whenever a copy is recycled.
 /// </summary>
 public sealed class DuplicatesViewModel : ObservableObject
@@ -126,19 +126,19 @@ public sealed class DuplicatesViewModel : ObservableObject
             // The snapshot store's own folder is skipped, so the app's stored copies are never
             // reported as duplicates.
             var skip = new[] { _snapshots.Store.Root };
-            // 1L << 20 is 1,048,576 bytes, the 1 MB minimum named in the status text.
+            // DefaultMinimum is 1,048,576 bytes, the 1 MB minimum named in the status text.
             var sets = _demo ? await DemoAsync()
-                             : await Task.Run(() => DuplicateFinder.Find(roots, skip, 1L << 20, progress, cts.Token), cts.Token);
+                             : await Task.Run(() => DuplicateFinder.Find(roots, skip, DuplicateFinder.DefaultMinimum, progress, cts.Token), cts.Token);
 
             // Only the first 60 sets are shown.
-            foreach (var set in sets.Take(60)) Groups.Add(new DuplicateGroup(set, _demo, Removed));
+            foreach (var set in sets.Take(60)) Groups.Add(new DuplicateGroup(set, _demo, Recount));
             _searched = true;
             Status = sets.Count > 0
                 ? "The oldest copy of each is marked as the original. Recycle the others, or keep any you need where they are: nothing is removed by itself."
                 : "No duplicates. Every file of 1 MB or more in these folders is one of a kind.";
             // The summary counts only the groups shown, which is at most 60 even when more sets
             // were found.
-            Removed();
+            Recount();
         }
         catch (OperationCanceledException) { }
         finally
@@ -151,7 +151,7 @@ public sealed class DuplicatesViewModel : ObservableObject
     }
 
     /// <summary>Called after any copy is recycled: recounts and always states what is left to act on.</summary>
-    private void Removed()
+    private void Recount()
     {
         // Groups with two or more copies left. With 3 copies of 4300 MB and 2 copies of 96 MB,
         // both groups count: 8600 MB + 96 MB = 8696 MB, shown as "Two files are kept more than
@@ -272,7 +272,7 @@ public sealed class DuplicateCopy : ObservableObject
                 Process.Start(new ProcessStartInfo("explorer.exe", $"/select,\"{file.Path}\"") { UseShellExecute = true });
             }
             catch (Win32Exception) { }
-        }, null);
+        });
         RecycleCommand = new RelayCommand(_ => Recycle(), _ => CanRecycle);
     }
 

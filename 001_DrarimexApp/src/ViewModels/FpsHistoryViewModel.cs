@@ -17,7 +17,7 @@ using Drarimex.Core.Sensors;
 
 namespace Drarimex.App.ViewModels;
 
-/// <summary>Each game's average frame rate over the sessions measured. Chip-filtered like Repair history.</summary>
+/// <summary>Each game's average frame rate over the sessions measured. One chip per game picks the game charted.</summary>
 public sealed class FpsHistoryViewModel : ObservableObject
 {
     public const double ChartWidth = 640, ChartHeight = 150;

@@ -148,7 +148,7 @@ public sealed class GameItem : ObservableObject
             // File path and text are kept so Choose can plan again and ApplyAsync can pass the
             // same text to Apply.
             _file = file;
-            _read = GameSettingsService.Read(file);
+            _content = GameSettingsService.Read(file);
             Plan();
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or FormatException or System.Xml.XmlException)
@@ -158,7 +158,7 @@ public sealed class GameItem : ObservableObject
     }
 
     private string _file = "";
-    private string _read = "";
+    private string _content = "";
 
     /// <summary>
     /// A RobloxProfile plans with the chosen level, and any other profile plans only from the file,
@@ -167,8 +167,8 @@ public sealed class GameItem : ObservableObject
     private void Plan()
     {
         _plan = _game is RobloxProfile roblox
-            ? roblox.PlanFor(_file, _read, _power, _level)
-            : _game.Plan(_file, _read, _power);
+            ? roblox.PlanFor(_file, _content, _power, _level)
+            : _game.Plan(_file, _content, _power);
         Settings.Clear();
         foreach (var s in _plan.Settings)
             Settings.Add(new SettingRow(s.Setting, s.Before, s.After, s.Why, s.Changes));
@@ -202,7 +202,7 @@ public sealed class GameItem : ObservableObject
         try
         {
             // The file is read again because an apply may have changed it since the last read.
-            _read = GameSettingsService.Read(_file);
+            _content = GameSettingsService.Read(_file);
             Plan();
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or FormatException or System.Xml.XmlException)
@@ -256,7 +256,7 @@ public sealed class GameItem : ObservableObject
             var plan = _plan;
             // Non-Roblox games pass no level.
             var level = IsRoblox ? _level : (RobloxBoostLevel?)null;
-            var restore = await Task.Run(() => _services.Games.Apply(_game, plan, _read, level, _power));
+            var restore = await Task.Run(() => _services.Games.Apply(_game, plan, _content, level, _power));
             // The restore point is saved only after Apply has returned without an exception.
             await _services.Store.SaveAsync(restore);
             // Records this game with the power it was matched to.

@@ -16,7 +16,7 @@ using Drarimex.Core.Sensors;
 
 namespace Drarimex.App.ViewModels;
 
-/// <summary>Drarimex's own record of how long Roblox and Fortnite were running, by day and in total.</summary>
+/// <summary>The Game reports page: recent session reports, the game being recorded now, frame-rate measurement and the overlay corner.</summary>
 public sealed class GameReportsViewModel : ObservableObject
 {
     private readonly GameSessionService _service;

@@ -20,24 +20,24 @@ namespace Drarimex.App.ViewModels;
 /// What a finished session looks like on the report: the verdict, and the measured
 /// frame rate, load and heat behind it.
 /// </summary>
-/// <param name="S">What you played, and the verdict on how it went.</param>
-public sealed record GameReportItem(GameSession S)
+/// <param name="Session">What you played, and the verdict on how it went.</param>
+public sealed record GameReportItem(GameSession Session)
 {
     /// <summary>The game that was played.</summary>
-    public string Title => S.Game;
+    public string Title => Session.Game;
 
     /// <summary>When it was played, and for how long.</summary>
     public string When =>
-        $"{S.Started.LocalDateTime:ddd d MMM, HH:mm} · played {Format.Duration(S.Length)}";
+        $"{Session.Started.LocalDateTime:ddd d MMM, HH:mm} · played {Format.Duration(Session.Length)}";
 
     /// <summary>The one-line verdict given after a session.</summary>
-    public string Headline => S.Headline;
+    public string Headline => Session.Headline;
 
     /// <summary>The fuller answer under it.</summary>
-    public string Explanation => S.Explanation;
+    public string Explanation => Session.Explanation;
 
     /// <summary>How the verdict reads: <c>Warning</c>, <c>Okay</c> or <c>Good</c>.</summary>
-    public string Tone => S.Rating switch
+    public string Tone => Session.Rating switch
     {
         GameRating.TooHot or GameRating.Struggling => "Warning",
         GameRating.GpuMaxed or GameRating.CpuLimited => "Okay",
@@ -54,7 +54,7 @@ public sealed record GameReportItem(GameSession S)
             // gives an empty list.
             List<GameReportFact> rows = [];
 
-            if (S.Frames is { } frames)
+            if (Session.Frames is { } frames)
             {
                 rows.Add(new("Frame rate", $"{frames.AvgFps:0} FPS", $"dipped to {frames.LowFps:0} FPS at its lowest"));
                 // The stutter count picks the wording: 0 gives "no noticeable stutters", 1 gives
@@ -68,10 +68,10 @@ public sealed record GameReportItem(GameSession S)
                     }));
             }
 
-            if (S.GpuUseAvg is { } gpu) rows.Add(new("Graphics card", Effort(gpu), $"{gpu:0}% busy on average"));
-            if (S.BusiestThreadAvg is { } cpu) rows.Add(new("Processor", Effort(cpu), $"busiest thread {cpu:0}% busy on average"));
+            if (Session.GpuUseAvg is { } gpu) rows.Add(new("Graphics card", Effort(gpu), $"{gpu:0}% busy on average"));
+            if (Session.BusiestThreadAvg is { } cpu) rows.Add(new("Processor", Effort(cpu), $"busiest thread {cpu:0}% busy on average"));
 
-            if (S.GpuTempPeak is { } temp)
+            if (Session.GpuTempPeak is { } temp)
                 rows.Add(new("Temperature", temp < 70 ? "Cool" : temp < 80 ? "Warm" : temp < 87 ? "Hot" : "Very hot", $"{temp:0} °C at its hottest"));
 
             return rows;
@@ -143,7 +143,7 @@ public sealed class GamesViewModel : ObservableObject
         this.profile = profile;
         _watch.Tick += (_, _) =>
         {
-            foreach (var l in Games) l.CheckRunning();
+            foreach (var game in Games) game.CheckRunning();
         };
 
         // Watches the running processes for a game, and matches a few seconds after one

@@ -88,7 +88,7 @@ public sealed class MainViewModel : ObservableObject
       : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Drarimex", "suggestions.json"));
     // The real sender is used only outside the demo.
     Suggestions = new SuggestionsViewModel(outbox, services.IsDemo ? new DemoSuggestionSender()
-      : new Drarimex.App.Platform.GoogleFormSender());
+      : new GoogleFormSender());
     // Proof starts loading here, and the constructor goes on without waiting for it.
     Overview.Proof = Proof;
     Proof.LoadAsync();
@@ -224,7 +224,7 @@ public sealed class MainViewModel : ObservableObject
       {
         // First throws if the group was not recorded, so every SubPages placed in a tab must come
         // from Sub.
-        var side = _pendingSub.First(p => (object)p.Sub == sub).Side;
+        var side = _pendingSub.First(p => ReferenceEquals(p.Sub, sub)).Side;
         foreach (var item in sub.Items)
         {
           // Example: "drivers" gets Gaming → "a-health" when arena-tune is added, then Creative →
@@ -383,7 +383,7 @@ public sealed class MainViewModel : ObservableObject
       {
         if (sub is not null) { g.Select(sub); }
         // With no sub key given, the group's current member is the one opened.
-        target = g.CurrentPage!;
+        target = g.CurrentPage;
       }
     }
     // Arriving at Undo changes reloads the list from the disk, since it is added to every time anything runs.

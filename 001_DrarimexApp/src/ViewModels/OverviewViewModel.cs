@@ -74,7 +74,7 @@ public sealed class OverviewViewModel : ObservableObject
         // Enabled only when some finding can be applied now and no scan is in progress.
         RefineAllCommand = new AsyncCommand(RefineAllAsync, () => !IsScanning && Findings.Any(f => f.CanRefineNow));
         GoCommand = new RelayCommand(p => navigate(p as string ?? "overview"));
-        TakeAnotherCommand = new RelayCommand(a =>
+        TakeAnotherCommand = new RelayCommand(_ =>
         {
             navigate("proof");
             // Fire-and-forget; the navigation happens first, and nothing awaits the capture here.
@@ -474,8 +474,8 @@ public sealed class OverviewViewModel : ObservableObject
     {
         if (_profile is null) return;
         // Counts only restore entries that have not been undone and can still be undone.
-        var created = (await _services.Store.ListAsync()).Count(p => p.UndoneAt is null && p.CanUndo);
-        var data = PcCardData.From(_profile, _services.Sessions.History, created);
+        var changes = (await _services.Store.ListAsync()).Count(p => p.UndoneAt is null && p.CanUndo);
+        var data = PcCardData.From(_profile, _services.Sessions.History, changes);
         new PcCardWindow(await PcCard.RenderAsync(data), _services.IsDemo, "Hallmark", "YOUR HALLMARK") { Owner = Application.Current.MainWindow }.Show();
     }
 
@@ -484,7 +484,7 @@ public sealed class OverviewViewModel : ObservableObject
     {
         // True when any finding's rule ID starts with one of the prefixes; used to flag a spec
         // line.
-        bool Note(params string[] prefixes) =>
+        bool HasFinding(params string[] prefixes) =>
             findings.Any(f => prefixes.Any(f.RuleId.StartsWith));
 
         Specs.Clear();
@@ -495,14 +495,14 @@ public sealed class OverviewViewModel : ObservableObject
         var gpu = p.PrimaryGpu;
         var age = gpu?.DriverAgeDays(DateTime.Today);
         Specs.Add(new SpecItem("GRAPHICS", gpu is null ? "Not found" : Format.GpuName(gpu.Name),
-            GpuNote(gpu, age), Note("gpu-"), isFirst: false));
+            GpuNote(gpu, age), HasFinding("gpu-"), isFirst: false));
 
         var m = p.Memory;
         // Trim drops the trailing space when the memory type is empty. Math.Max keeps the slot
         // count from showing fewer slots than fitted modules.
         Specs.Add(new SpecItem("MEMORY", $"{m.TotalGb:0} GB {m.Type}".Trim(),
             m.ConfiguredMts > 0 ? $"{m.ConfiguredMts} MT/s · {m.ModuleCount} of {Math.Max(m.SlotCount, m.ModuleCount)} slots" : "",
-            Note("ddr", "single-channel", "low-memory"), isFirst: false));
+            HasFinding("ddr", "single-channel", "low-memory"), isFirst: false));
 
         // The system drive comes first, then the rest by letter. A drive is flagged when it is the
         // system drive, at least 90% full or reported unhealthy. It is also flagged when any drive
@@ -511,7 +511,7 @@ public sealed class OverviewViewModel : ObservableObject
             new SpecItem.Page(
                 $"{Format.Size(d.SizeGb)} {Format.Media(d.Media)}",
                 $"{d.Letter} {d.UsedPercent:0}% full",
-                d.IsSystem || d.UsedPercent >= 90 || d.Health is "Warning" or "Unhealthy" || Note("drive-", "system-drive")))
+                d.IsSystem || d.UsedPercent >= 90 || d.Health is "Warning" or "Unhealthy" || HasFinding("drive-", "system-drive")))
             .ToList();
         Specs.Add(new SpecItem("STORAGE", drives, isFirst: false));
 
@@ -519,7 +519,7 @@ public sealed class OverviewViewModel : ObservableObject
         var display = p.Displays.FirstOrDefault(d => d.IsPrimary) ?? p.Displays.FirstOrDefault();
         Specs.Add(new SpecItem("DISPLAY", display is null ? "Not found" : $"{display.Width} × {display.Height}",
             display is null ? "" : display.CurrentHz < display.MaxHz ? $"{display.CurrentHz} of {display.MaxHz} Hz" : $"{display.CurrentHz} Hz, full refresh",
-            Note("display-"), isFirst: false));
+            HasFinding("display-"), isFirst: false));
     }
 
     private void UpdateClock()

@@ -26,13 +26,13 @@ public sealed class PriorityViewModel : ObservableObject
         {
             // The handler can fire on any thread, so Refresh is queued on the UI dispatcher; with
             // no current application nothing runs.
-            System.Windows.Application.Current?.Dispatcher.BeginInvoke(new Action(Refresh));
+            System.Windows.Application.Current?.Dispatcher.BeginInvoke(Refresh);
         };
 
         // Sharing needs at least two ticked apps. All apps start ticked, and ticking re-queries
         // this check.
         ShareCommand = new RelayCommand(_ => Share(), _ => Apps.Count(b => b.Share) >= 2);
-        AskAgainCommand = new RelayCommand(AskAgain, null);
+        AskAgainCommand = new RelayCommand(AskAgain);
         Refresh();
     }
 
@@ -116,7 +116,7 @@ public sealed class PriorityAppItem : ObservableObject
     public PriorityAppItem(string name, Action<string> first)
     {
         Name = name;
-        FirstCommand = new RelayCommand(() => first(Name), null);
+        FirstCommand = new RelayCommand(() => first(Name));
     }
 
     public string Name { get; }

@@ -83,25 +83,25 @@ public sealed class RecoverViewModel : ObservableObject
 /// <summary>One row on the Recover page.</summary>
 public sealed class AutosaveItem : ObservableObject
 {
-    private readonly Autosave _a;
+    private readonly Autosave _autosave;
     private readonly string _keepFolder;
     private string? _message;
 
-    public AutosaveItem(Autosave a, string keepFolder)
+    public AutosaveItem(Autosave autosave, string keepFolder)
     {
-        _a = a;
+        _autosave = autosave;
         _keepFolder = keepFolder;
-        OpenCommand = new RelayCommand(_ => Run(() => Process.Start(new ProcessStartInfo(_a.Path) { UseShellExecute = true })));
+        OpenCommand = new RelayCommand(_ => Run(() => Process.Start(new ProcessStartInfo(_autosave.Path) { UseShellExecute = true })));
         // The /select, switch opens the containing folder with the file highlighted, and the path
         // is quoted so that spaces survive.
-        ShowCommand = new RelayCommand(_ => Run(() => Process.Start(new ProcessStartInfo("explorer.exe", "/select,\"" + _a.Path + "\"") { UseShellExecute = true })));
+        ShowCommand = new RelayCommand(_ => Run(() => Process.Start(new ProcessStartInfo("explorer.exe", "/select,\"" + _autosave.Path + "\"") { UseShellExecute = true })));
         KeepCommand = new RelayCommand(_ => Run(Keep));
     }
 
-    public string App => _a.App;
-    public string Name => _a.Name;
-    public string When => Format.Ago(_a.SavedAt) + " · " + Format.Bytes(_a.Bytes);
-    public string Folder => Path.GetDirectoryName(_a.Path) ?? "";
+    public string App => _autosave.App;
+    public string Name => _autosave.Name;
+    public string When => Format.Ago(_autosave.SavedAt) + " · " + Format.Bytes(_autosave.Bytes);
+    public string Folder => Path.GetDirectoryName(_autosave.Path) ?? "";
     public string KeepName => "Keep a copy of " + Name;
     public string OpenName => "Open " + Name;
 
@@ -115,15 +115,15 @@ public sealed class AutosaveItem : ObservableObject
     /// <summary>Copy the autosave to the recovered folder, keeping both it and the newer autosave the app will write next.</summary>
     private void Keep()
     {
-        var dir = Path.Combine(_keepFolder, _a.App);
+        var dir = Path.Combine(_keepFolder, _autosave.App);
         Directory.CreateDirectory(dir);
         // The save time becomes part of the copy's name, so Scene.3dm turns into "Scene
         // (yyyy-MM-dd HH.mm).3dm". Keeping the same autosave twice overwrites that copy, while
         // saves made at other minutes get their own files.
-        var stamp = _a.SavedAt.ToString("yyyy-MM-dd HH.mm");
-        var name = Path.GetFileNameWithoutExtension(_a.Name) + " (" + stamp + ")" + Path.GetExtension(_a.Name);
+        var stamp = _autosave.SavedAt.ToString("yyyy-MM-dd HH.mm");
+        var name = Path.GetFileNameWithoutExtension(_autosave.Name) + " (" + stamp + ")" + Path.GetExtension(_autosave.Name);
         var target = Path.Combine(dir, name);
-        File.Copy(_a.Path, target, overwrite: true);
+        File.Copy(_autosave.Path, target, overwrite: true);
         Message = "Copied to " + target;
     }
 

@@ -28,7 +28,7 @@ public sealed class SettingsViewModel : ObservableObject
 {
     private readonly AppSettingsStore _store;
     private readonly bool _demo;
-    private AppSettings _s;
+    private AppSettings _current;
     private AvailableUpdate? _update;
     private bool _busy;
     private string? _error;
@@ -38,7 +38,7 @@ public sealed class SettingsViewModel : ObservableObject
     {
         _store = store;
         _demo = demo;
-        _s = store.Load();
+        _current = store.Load();
 
         // CanExecute reads _busy and _demo, which raise no notifications, so the
         // InvalidateRequerySuggested calls below are what refresh the buttons.
@@ -46,7 +46,7 @@ public sealed class SettingsViewModel : ObservableObject
         InstallCommand = new AsyncCommand(InstallAsync, () => !_busy && _update is not null);
         OpenDataFolderCommand = new RelayCommand(() => Process.Start(new ProcessStartInfo("explorer.exe", "\"" + Path.GetDirectoryName(AppSettingsStore.DefaultFile)! + "\"") { UseShellExecute = true }));
 
-        UpdateStatus = _demo ? "Not checked in demo mode." : _s.LastUpdateCheck is { } last ? "Last checked " + Format.Ago(last) + "." : "Not checked yet.";
+        UpdateStatus = _demo ? "Not checked in demo mode." : _current.LastUpdateCheck is { } last ? "Last checked " + Format.Ago(last) + "." : "Not checked yet.";
     }
 
     /// <summary>The app's version as shown in Settings, with the full three-part version on hover.</summary>
@@ -88,24 +88,24 @@ public sealed class SettingsViewModel : ObservableObject
     /// <summary>Whether starting with Windows can be changed (not in demo mode).</summary>
     public bool CanChangeStartup => !_demo;
 
-    public AppSettings Current => _s;
+    public AppSettings Current => _current;
     public bool IsDemo => _demo;
 
     /// <summary>
     /// Each setter hands a copy made with `with` to Save, which stores it and raises every bound
     /// flag.
     /// </summary>
-    public bool CloseToTray { get => _s.CloseToTray; set => Save(_s with { CloseToTray = value }); }
-    public bool WeeklyRecap { get => _s.WeeklyRecap; set => Save(_s with { WeeklyRecap = value }); }
-    public bool CheckForUpdates { get => _s.CheckForUpdates; set => Save(_s with { CheckForUpdates = value }); }
+    public bool CloseToTray { get => _current.CloseToTray; set => Save(_current with { CloseToTray = value }); }
+    public bool WeeklyRecap { get => _current.WeeklyRecap; set => Save(_current with { WeeklyRecap = value }); }
+    public bool CheckForUpdates { get => _current.CheckForUpdates; set => Save(_current with { CheckForUpdates = value }); }
 
     /// <summary>Which language Drarimex is shown in. Takes effect right away, without restarting.</summary>
     public bool IsSpanish
     {
-        get => _s.Language == "es";
-        // The language is saved first and then applied from _s. IsEnglish is raised here because
+        get => _current.Language == "es";
+        // The language is saved first and then applied from _current. IsEnglish is raised here because
         // Save only raises IsSpanish.
-        set { Save(_s with { Language = value ? "es" : "en" }); Translator.SetLanguage(_s.Language); Raise(nameof(IsEnglish)); }
+        set { Save(_current with { Language = value ? "es" : "en" }); Translator.SetLanguage(_current.Language); Raise(nameof(IsEnglish)); }
     }
 
     public bool IsEnglish { get => !IsSpanish; set => IsSpanish = !value; }
@@ -141,12 +141,12 @@ public sealed class SettingsViewModel : ObservableObject
     public ICommand InstallCommand { get; }
     public ICommand OpenDataFolderCommand { get; }
 
-    public void Save(AppSettings s)
+    public void Save(AppSettings settings)
     {
         // The in-memory settings change even when writing fails, so this session keeps the new
         // values and shows the error.
-        _s = s;
-        try { _store.Save(s); }
+        _current = settings;
+        try { _store.Save(settings); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { Error = "Could not save settings: " + ex.Message; }
         Raise(nameof(CloseToTray));
         Raise(nameof(WeeklyRecap));
@@ -160,7 +160,7 @@ public sealed class SettingsViewModel : ObservableObject
         if (_demo || _busy) return;
         // An automatic check stops here when checks are off or the last one was under 20 hours
         // ago. For example, 19 hours returns and 21 hours goes on. Manual checks skip both tests.
-        if (!manual && (!_s.CheckForUpdates || _s.LastUpdateCheck is { } last && DateTimeOffset.Now - last < TimeSpan.FromHours(20))) return;
+        if (!manual && (!_current.CheckForUpdates || _current.LastUpdateCheck is { } last && DateTimeOffset.Now - last < TimeSpan.FromHours(20))) return;
 
         _busy = true;
         Error = null;
@@ -171,7 +171,7 @@ public sealed class SettingsViewModel : ObservableObject
             Update = found;
             // The time is stamped only after a successful request, so a failed one doesn't push
             // back the next automatic check.
-            Save(_s with { LastUpdateCheck = DateTimeOffset.Now });
+            Save(_current with { LastUpdateCheck = DateTimeOffset.Now });
             UpdateStatus = found is null ? "Up to date. Checked " + Format.Ago(DateTimeOffset.Now) + "." : UpdateTitle + ".";
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
@@ -199,7 +199,7 @@ public sealed class SettingsViewModel : ObservableObject
         if (update is null || !quiet()) return false;
 
         var version = update.Version.ToString(3);
-        if (_s.AutoUpdateTried == version) return false;   // a failed download shouldn't loop the same version every start
+        if (_current.AutoUpdateTried == version) return false;   // a failed download shouldn't loop the same version every start
 
         _busy = true;
         try
@@ -215,7 +215,7 @@ public sealed class SettingsViewModel : ObservableObject
 
             // The version is recorded before the installer starts, so a later start skips this
             // version but still tries any newer one.
-            Save(_s with { AutoUpdateTried = version });
+            Save(_current with { AutoUpdateTried = version });
             Updater.RunInstaller(path, true, true, reopenInTray);
             // Shutting down right after the installer starts lets it replace the running file, and
             // true tells the caller the app is closing.
@@ -225,7 +225,7 @@ public sealed class SettingsViewModel : ObservableObject
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException or InvalidDataException or System.ComponentModel.Win32Exception)
         {
             // A failed download counts as tried too, so the same version isn't fetched every start.
-            Save(_s with { AutoUpdateTried = version });
+            Save(_current with { AutoUpdateTried = version });
             UpdateStatus = UpdateTitle + ".";
             return false;
         }

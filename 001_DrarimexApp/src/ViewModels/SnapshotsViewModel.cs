@@ -35,8 +35,8 @@ public sealed class SnapshotsViewModel : ObservableObject
         // The can-execute checks compare against the two ends of the Budgets ladder, so More is
         // disabled at 500 and Less at 5. A stored budget that is not on the ladder, such as 30,
         // leaves both enabled.
-        MoreSpaceCommand = new RelayCommand(() => StepBudget(1), () => S.BudgetGb < Budgets[^1]);
-        LessSpaceCommand = new RelayCommand(() => StepBudget(-1), () => S.BudgetGb > Budgets[0]);
+        MoreSpaceCommand = new RelayCommand(() => StepBudget(1), () => Settings.BudgetGb < Budgets[^1]);
+        LessSpaceCommand = new RelayCommand(() => StepBudget(-1), () => Settings.BudgetGb > Budgets[0]);
         OpenRootCommand = new RelayCommand(() => Open(_service.Store.Root), () => !_demo);
         AddFilesCommand = new RelayCommand(AddFiles);
         AddToRhinoCommand = new RelayCommand(AddToRhino);
@@ -50,22 +50,22 @@ public sealed class SnapshotsViewModel : ObservableObject
     /// Read fresh on every access, so the REMOVE lambdas built in Refresh filter the settings that
     /// are current when clicked, not the ones from when the row was built.
     /// </summary>
-    private SnapshotSettings S => _service.Settings;
+    private SnapshotSettings Settings => _service.Settings;
 
     public bool Enabled
     {
-        get => S.Enabled;
-        set => _service.Update(S with { Enabled = value });
+        get => Settings.Enabled;
+        set => _service.Update(Settings with { Enabled = value });
     }
 
     public bool Everywhere
     {
-        get => S.Everywhere;
+        get => Settings.Everywhere;
         set
         {
             // Turning Everywhere on also forces Enabled on, while turning it off leaves Enabled as
             // it was.
-            _service.Update(S with { Everywhere = value, Enabled = value || S.Enabled });
+            _service.Update(Settings with { Everywhere = value, Enabled = value || Settings.Enabled });
             if (value)
                 Message = "Watching every drive. Project files opened in the last three days are being copied now, and every save from here on.";
         }
@@ -73,11 +73,11 @@ public sealed class SnapshotsViewModel : ObservableObject
 
     public bool OnlyMine
     {
-        get => S.OnlyMine;
-        set => _service.Update(S with { OnlyMine = value });
+        get => Settings.OnlyMine;
+        set => _service.Update(Settings with { OnlyMine = value });
     }
 
-    public string FoldersHeading => S.Everywhere ? "ALSO THESE FOLDERS" : "ONLY THESE FOLDERS";
+    public string FoldersHeading => Settings.Everywhere ? "ALSO THESE FOLDERS" : "ONLY THESE FOLDERS";
 
     /// <summary>
     /// Drive roots lose their trailing backslash, so roots such as C:\ and D:\ read as "Watching C:
@@ -97,12 +97,12 @@ public sealed class SnapshotsViewModel : ObservableObject
     /// _looked stays false until the first suggestion scan in Open completes, so the empty-state
     /// hint cannot show before the scan has run.
     /// </summary>
-    public bool NoSuggestions => _looked && Suggestions.Count == 0 && Folders.Count == 0 && !S.Everywhere;
+    public bool NoSuggestions => _looked && Suggestions.Count == 0 && Folders.Count == 0 && !Settings.Everywhere;
     public bool HasFiles => Files.Count > 0;
     public string Summary { get; private set; } = "";
 
     public string RootText => _demo ? @"C:\Users\you\AppData\Local\Drarimex\Snapshots" : _service.Store.Root;
-    public string BudgetText => $"{S.BudgetGb} GB";
+    public string BudgetText => $"{Settings.BudgetGb} GB";
 
     /// <summary>
     /// Space limits in GB that StepBudget moves along. The list must stay in ascending order,
@@ -145,14 +145,14 @@ public sealed class SnapshotsViewModel : ObservableObject
         // Both read and write go through AutoSaveIntervals.Normalize, so the value that
         // IntervalItem compares against follows the same rule whether it was stored earlier or
         // chosen just now.
-        get => AutoSaveIntervals.Normalize(S.IntervalMinutes);
-        set => _service.Update(S with { IntervalMinutes = AutoSaveIntervals.Normalize(value) });
+        get => AutoSaveIntervals.Normalize(Settings.IntervalMinutes);
+        set => _service.Update(Settings with { IntervalMinutes = AutoSaveIntervals.Normalize(value) });
     }
 
     public bool CrashGuard
     {
-        get => S.CrashGuard;
-        set => _service.Update(S with { CrashGuard = value });
+        get => Settings.CrashGuard;
+        set => _service.Update(Settings with { CrashGuard = value });
     }
 
     /// <summary>
@@ -277,7 +277,7 @@ public sealed class SnapshotsViewModel : ObservableObject
                     // A faulted or cancelled scan leaves Suggestions empty, but it still sets
                     // _looked, so the empty-state hint can show.
                     if (t.IsCompletedSuccessfully)
-                        foreach (var folder in t.Result.Where(f => !S.Folders.Any(x => IsInside(f, x))))
+                        foreach (var folder in t.Result.Where(f => !Settings.Folders.Any(x => IsInside(f, x))))
                             Suggestions.Add(new FolderItem(folder, "ADD", () => AddPath(folder)));
                     _looked = true;
                     Raise(nameof(HasSuggestions));
@@ -291,15 +291,15 @@ public sealed class SnapshotsViewModel : ObservableObject
     private void Refresh()
     {
         Folders.Clear();
-        foreach (var folder in S.Folders)
+        foreach (var folder in Settings.Folders)
             Folders.Add(new(folder, "REMOVE", () =>
-                _service.Update(S with { Folders = S.Folders.Where(x => x != folder).ToList() })));
+                _service.Update(Settings with { Folders = Settings.Folders.Where(x => x != folder).ToList() })));
         Raise(nameof(NoSuggestions));
 
         AutoFiles.Clear();
-        foreach (var file in S.AutoSaveFiles)
+        foreach (var file in Settings.AutoSaveFiles)
             AutoFiles.Add(new(file, "REMOVE", () =>
-                _service.Update(S with { AutoSaveFiles = S.AutoSaveFiles.Where(x => x != file).ToList() })));
+                _service.Update(Settings with { AutoSaveFiles = Settings.AutoSaveFiles.Where(x => x != file).ToList() })));
         foreach (var item in Intervals) item.Refresh();
         RefreshRhino();
 
@@ -314,9 +314,9 @@ public sealed class SnapshotsViewModel : ObservableObject
         var copies = held.Sum(f => f.Versions.Count);
         // Off takes precedence. Being on with no folders and Everywhere off is reported
         // separately, because nothing would be copied in that state.
-        Summary = !S.Enabled
+        Summary = !Settings.Enabled
             ? "Off. No copies are being saved."
-            : S.Folders.Count == 0 && !S.Everywhere
+            : Settings.Folders.Count == 0 && !Settings.Everywhere
                 ? "On, but nothing is chosen yet. Turn on All my projects, or add a folder."
                 : $"On. {copies} copies of {Format.Count(held.Count).ToLowerInvariant()} files, using {Format.Bytes(size)}.";
 
@@ -383,7 +383,7 @@ public sealed class SnapshotsViewModel : ObservableObject
         Error = null;
         // Existing entries keep their place, and new ones are appended. Paths that differ only in
         // case count as duplicates.
-        _service.Update(S with { AutoSaveFiles = S.AutoSaveFiles.Concat(chosen).Distinct(StringComparer.OrdinalIgnoreCase).ToList() });
+        _service.Update(Settings with { AutoSaveFiles = Settings.AutoSaveFiles.Concat(chosen).Distinct(StringComparer.OrdinalIgnoreCase).ToList() });
         Message = $"Copying {(chosen.Count == 1 ? Path.GetFileName(chosen[0]) : $"{chosen.Count} files")} every {IntervalText(IntervalMinutes)} while {(chosen.Count == 1 ? "it changes" : "they change")}.";
     }
 
@@ -413,10 +413,10 @@ public sealed class SnapshotsViewModel : ObservableObject
             return;
         }
         Error = null;
-        _service.Update(S with
+        _service.Update(Settings with
         {
             Enabled = true,
-            Folders = S.Folders.Where(x => !IsInside(x, folder)).Append(folder).ToList(),
+            Folders = Settings.Folders.Where(x => !IsInside(x, folder)).Append(folder).ToList(),
         });
         Message = "Watching " + folder + ". Files saved there in the last three days are being copied now.";
 
@@ -456,7 +456,7 @@ public sealed class SnapshotsViewModel : ObservableObject
             return "That folder holds the snapshots themselves. Choose another.";
         // A folder equal to one already watched also matches, because IsInside counts a path as
         // inside itself.
-        if (S.Folders.Any(x => IsInside(full, x)))
+        if (Settings.Folders.Any(x => IsInside(full, x)))
             return "That folder is already watched.";
         return null;
     }
@@ -484,13 +484,13 @@ public sealed class SnapshotsViewModel : ObservableObject
             Title = "Choose where snapshots are kept (another drive is safest)",
         };
         if (dialog.ShowDialog() != true) return;
-        if (S.Folders.Any(f => IsInside(dialog.FolderName, f)))
+        if (Settings.Folders.Any(f => IsInside(dialog.FolderName, f)))
         {
             Error = "Keep snapshots outside the folders being watched.";
             return;
         }
         Error = null;
-        _service.Update(S with { Root = Path.Combine(dialog.FolderName, "Drarimex Snapshots") });
+        _service.Update(Settings with { Root = Path.Combine(dialog.FolderName, "Drarimex Snapshots") });
         Message = "New snapshots go to the new place. Earlier ones stay where they were.";
     }
 
@@ -500,10 +500,10 @@ public sealed class SnapshotsViewModel : ObservableObject
     /// </summary>
     private void StepBudget(int step)
     {
-        var index = Array.IndexOf(Budgets, S.BudgetGb);
+        var index = Array.IndexOf(Budgets, Settings.BudgetGb);
         if (index < 0)
             index = 2;
-        _service.Update(S with { BudgetGb = Budgets[Math.Clamp(index + step, 0, Budgets.Length - 1)] });
+        _service.Update(Settings with { BudgetGb = Budgets[Math.Clamp(index + step, 0, Budgets.Length - 1)] });
     }
 
     private void Restore(SnapshotFile file, SnapshotVersion version)

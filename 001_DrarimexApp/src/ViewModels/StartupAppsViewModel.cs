@@ -9,6 +9,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Drarimex.App.Platform;
 using Drarimex.Core.Audit;
+using Drarimex.Core.Restore;
 using Drarimex.Core.Startup;
 
 namespace Drarimex.App.ViewModels;
@@ -19,8 +20,8 @@ namespace Drarimex.App.ViewModels;
 /// </summary>
 public sealed class StartupAppsViewModel : ObservableObject
 {
-    AppServices s;
-    public StartupAppsViewModel(AppServices services) { s = services; Items = new(); _saving = Task.CompletedTask; }
+    AppServices _services;
+    public StartupAppsViewModel(AppServices services) { _services = services; Items = new(); _saving = Task.CompletedTask; }
     public ObservableCollection<StartupItem> Items { get; }
 
     /// <summary>
@@ -40,9 +41,9 @@ public sealed class StartupAppsViewModel : ObservableObject
         get
         {
             int on = Items.Count(i => i.IsOn), off = Items.Count - on;
-            int urgent = Items.Count(i => i.IsOn && i.Advice == StartupAdvice.CanWait);
+            int canWait = Items.Count(i => i.IsOn && i.Advice == StartupAdvice.CanWait);
             var text = $"{on} start with Windows" + (off > 0 ? $" · {off} turned off" : "");
-            return urgent > 0 ? text + $" · {urgent} could wait until you open {(urgent == 1 ? "it" : "them")}" : text;
+            return canWait > 0 ? text + $" · {canWait} could wait until you open {(canWait == 1 ? "it" : "them")}" : text;
         }
     }
 
@@ -54,14 +55,14 @@ public sealed class StartupAppsViewModel : ObservableObject
             // Rows are ranked by advice: CanWait first, then Keep, then everything else. Within a
             // rank they are sorted by name, ignoring case, so the apps most worth deferring head
             // the list.
-            var rows = s.StartupApps.List()
-                .OrderBy(e => StartupAdviceBook.For(e.ExePath).Item1 switch
+            var rows = _services.StartupApps.List()
+                .OrderBy(e => StartupAdviceBook.For(e.ExePath).Advice switch
                 {
                     StartupAdvice.CanWait => 0, StartupAdvice.Keep => 1, _ => 2,
-                }).ThenBy(e => e.Name, System.StringComparer.CurrentCultureIgnoreCase);
-            foreach (var r in rows) Items.Add(new StartupItem(r, this, s));
+                }).ThenBy(e => e.Name, StringComparer.CurrentCultureIgnoreCase);
+            foreach (var r in rows) Items.Add(new StartupItem(r, this, _services));
         }
-        catch (System.Exception ex) { Error = "Could not read the start-up list: " + ex.Message; }
+        catch (Exception ex) { Error = "Could not read the start-up list: " + ex.Message; }
         // Raised after a failure as well, so the summary matches the cleared list.
         Raise(nameof(Summary));
     }
@@ -76,12 +77,12 @@ public sealed class StartupAppsViewModel : ObservableObject
     /// save succeeded or faulted. Unwrap makes _saving track the inner save rather than the
     /// scheduling step, so the next save waits for the real write to finish.
     /// </summary>
-    internal void Save(Drarimex.Core.Restore.RestorePoint point)
+    internal void Save(RestorePoint point)
     {
-        _saving = _saving.ContinueWith(_ => s.Store.SaveAsync(point), TaskScheduler.Default).Unwrap();
+        _saving = _saving.ContinueWith(_ => _services.Store.SaveAsync(point), TaskScheduler.Default).Unwrap();
         // A save that fails is shown on the page, since the change then has nothing to undo it by.
         _saving.ContinueWith(t => Error = "The change was made, but its restore point couldn't be saved: " + t.Exception!.GetBaseException().Message,
-            System.Threading.CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
+            CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
     }
 }
 
@@ -149,11 +150,11 @@ public sealed class StartupItem : ObservableObject
                 _entry = _entry with { Enabled = value };
                 _page.Error = null;
             }
-            catch (System.UnauthorizedAccessException)
+            catch (UnauthorizedAccessException)
             {
                 _page.Error = Name + " starts for every user of this PC, so Windows needs administrator rights to change it. Turn it off in Task Manager › Startup apps.";
             }
-            catch (System.Exception ex) { _page.Error = "Could not change " + Name + ": " + ex.Message; }
+            catch (Exception ex) { _page.Error = "Could not change " + Name + ": " + ex.Message; }
             finally { _busy = false; }
             // Raised on success and on failure alike, so after a failure the bound switch re-reads
             // the unchanged entry and snaps back.

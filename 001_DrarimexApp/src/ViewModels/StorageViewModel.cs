@@ -26,18 +26,18 @@ public sealed class StorageViewModel : ObservableObject
 {
     readonly bool _demo;
     readonly string[] _guarded;
-    System.Threading.CancellationTokenSource _scan;
+    CancellationTokenSource _scan;
     StorageNode _current;
 
     public StorageViewModel(bool demo)
     {
         _demo = demo;
-        var user = System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile);
+        var user = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         _guarded =
         [
-            System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFiles),
-            System.Environment.GetFolderPath(System.Environment.SpecialFolder.ProgramFilesX86),
-            System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
+            Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),
+            Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
             Path.Combine(user, "AppData"),
         ];
         // Up is enabled only while the shown node has a parent; Show asks for a re-query after
@@ -46,7 +46,7 @@ public sealed class StorageViewModel : ObservableObject
         // Demo mode offers two fixed names; otherwise only fixed drives that are ready are listed.
         // Each button shows the name without its trailing backslash, such as "C:", but scans the
         // full root.
-        var roots = demo ? new[] { "C:\\", "D:\\" } : System.IO.DriveInfo.GetDrives().Where(d => d.DriveType == System.IO.DriveType.Fixed && d.IsReady).Select(d => d.Name);
+        var roots = demo ? new[] { "C:\\", "D:\\" } : DriveInfo.GetDrives().Where(d => d.DriveType == DriveType.Fixed && d.IsReady).Select(d => d.Name);
         foreach (var r in roots) Drives.Add(new StorageDrive(r.TrimEnd('\\'), () => ScanAsync(r)));
     }
 
@@ -63,20 +63,20 @@ public sealed class StorageViewModel : ObservableObject
     {
         // Cancels any earlier scan so that only the newest one reports progress or shows its map.
         _scan?.Cancel();
-        var cts = _scan = new System.Threading.CancellationTokenSource();
+        var cts = _scan = new CancellationTokenSource();
         // Button names lack the trailing backslash, so the root "C:\" starts with "C:" and only
         // that drive is marked selected.
-        foreach (var d in Drives) d.IsSelected = root.StartsWith(d.Name, System.StringComparison.OrdinalIgnoreCase);
+        foreach (var d in Drives) d.IsSelected = root.StartsWith(d.Name, StringComparison.OrdinalIgnoreCase);
         Status = "Measuring " + root.TrimEnd('\\') + "… This reads every folder once and can take a minute on a large drive.";
         _current = null; Items.Clear(); Raise(nameof(Where)); Raise(nameof(HasMap));
 
         // Raised from the scanner's worker thread, which is why the
         // dispatcher re-reads the token instead of trusting the capture: the
         // message must not overwrite the message that replaced it.
-        System.Action<long> progress = n => Application.Current?.Dispatcher.BeginInvoke(new System.Action(() =>
+        Action<long> progress = n => Application.Current?.Dispatcher.BeginInvoke(() =>
         {
             if (!cts.IsCancellationRequested) Status = $"Measuring {root.TrimEnd('\\')}… {n:N0} files so far.";
-        }));
+        });
         try
         {
             // The token also goes to Task.Run, so a scan cancelled before it starts never runs. A
@@ -85,7 +85,7 @@ public sealed class StorageViewModel : ObservableObject
             Status = "Largest first. Open a folder to look inside. Windows, installed programs and app data are shown but not offered for deletion: uninstall programs instead, and use Clean up for caches.";
             Show(map);
         }
-        catch (System.OperationCanceledException) { }
+        catch (OperationCanceledException) { }
     }
 
     /// <summary>
@@ -97,7 +97,7 @@ public sealed class StorageViewModel : ObservableObject
         _current = node; Items.Clear();
         foreach (var child in node.Children.Take(40))
             Items.Add(new StorageItem(child, node.Bytes,
-                StorageMap.CanRecycle(child.Path, System.Environment.GetFolderPath(System.Environment.SpecialFolder.Windows), _guarded),
+                StorageMap.CanRecycle(child.Path, Environment.GetFolderPath(Environment.SpecialFolder.Windows), _guarded),
                 Show, Recycle));
         Raise(nameof(Where)); Raise(nameof(HasMap));
         // Up's enabled state depends on _current, which WPF does not observe, so commands are
@@ -141,16 +141,16 @@ public sealed class StorageViewModel : ObservableObject
         // Users and Alex are added at 0 GB and take their size from what goes inside them: 212 +
         // 96 + 74 + 18 = 400 GB. That puts Users ahead of Program Files (140) and Windows (38).
         // Children[0] is read before the sort, while Users is still the first child.
-        Up(map, "Users", 0);
+        AddChild(map, "Users", 0);
         var user = map.Children[0];
-        Up(user, "Alex", 0);
+        AddChild(user, "Alex", 0);
         var me = user.Children[0];
-        Up(me, "KeyShot renders", 212, true, 3400);
-        Up(me, "Downloads", 96, true, 880);
-        Up(me, "Rhino projects", 74, true, 5200);
-        Up(me, "Old exports.zip", 18, false);
-        Up(map, "Program Files", 140, true, 90000);
-        Up(map, "Windows", 38, true, 210000);
+        AddChild(me, "KeyShot renders", 212, true, 3400);
+        AddChild(me, "Downloads", 96, true, 880);
+        AddChild(me, "Rhino projects", 74, true, 5200);
+        AddChild(me, "Old exports.zip", 18, false);
+        AddChild(map, "Program Files", 140, true, 90000);
+        AddChild(map, "Windows", 38, true, 210000);
         map.Children.Sort((a, b) => b.Bytes.CompareTo(a.Bytes));
         return map;
     }
@@ -159,7 +159,7 @@ public sealed class StorageViewModel : ObservableObject
     /// to every ancestor, so each folder's total covers everything beneath it. gb is a long, so 212
     /// × 1024³ = 227,633,266,688 is computed without overflow.
     /// </summary>
-    internal static void Up(StorageNode parent, string name, long gb, bool folder = true, long files = 1200)
+    internal static void AddChild(StorageNode parent, string name, long gb, bool folder = true, long files = 1200)
     {
         var n = new StorageNode(name, Path.Combine(parent.Path, name), folder) { Bytes = gb * 1024 * 1024 * 1024, Files = folder ? files : 1, Parent = parent };
         parent.Children.Add(n);
@@ -172,7 +172,7 @@ public sealed class StorageViewModel : ObservableObject
 /// </summary>
 public sealed class StorageDrive : ObservableObject
 {
-    public StorageDrive(string name, System.Action scan) { Name = name; ScanCommand = new RelayCommand(_ => scan()); }
+    public StorageDrive(string name, Action scan) { Name = name; ScanCommand = new RelayCommand(_ => scan()); }
     public string Name { get; }
     bool _isSelected; public bool IsSelected { get => _isSelected; set => Set(ref _isSelected, value); }
     public ICommand ScanCommand { get; }
@@ -185,9 +185,9 @@ public sealed class StorageDrive : ObservableObject
 public sealed class StorageItem : ObservableObject
 {
     readonly StorageNode _node;
-    readonly System.Func<StorageNode, string> _recycle;
+    readonly Func<StorageNode, string> _recycle;
 
-    public StorageItem(StorageNode node, long parentBytes, bool canRecycle, System.Action<StorageNode> open, System.Func<StorageNode, string> recycle)
+    public StorageItem(StorageNode node, long parentBytes, bool canRecycle, Action<StorageNode> open, Func<StorageNode, string> recycle)
     {
         _node = node; _recycle = recycle;
         CanRecycle = canRecycle;
@@ -220,7 +220,7 @@ public sealed class StorageItem : ObservableObject
     /// A full share gives a bar 260 wide, and the bar never drops below 2. A share of 0.25 gives
     /// 65, and a tiny share stays visible.
     /// </summary>
-    public double BarWidth => System.Math.Max(2, Share * 260);
+    public double BarWidth => Math.Max(2, Share * 260);
     public string Percent => $"{Share:P0}";
     public bool CanRecycle { get; }
 

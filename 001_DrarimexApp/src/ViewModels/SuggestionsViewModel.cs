@@ -6,6 +6,7 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using Drarimex.Core.Suggestions;
 
 namespace Drarimex.App.ViewModels;
 
@@ -20,34 +21,34 @@ public sealed class SuggestionsViewModel : ObservableObject
     /// </summary>
     public const int MaxLength = 4_000;
 
-    readonly Drarimex.Core.Suggestions.SuggestionOutbox _outbox;
-    readonly Drarimex.Core.Suggestions.ISuggestionSender _sender;
+    readonly SuggestionOutbox _outbox;
+    readonly ISuggestionSender _sender;
     bool _sending;
 
-    public SuggestionsViewModel(Drarimex.Core.Suggestions.SuggestionOutbox outbox, Drarimex.Core.Suggestions.ISuggestionSender sender)
+    public SuggestionsViewModel(SuggestionOutbox outbox, ISuggestionSender sender)
     {
         _outbox = outbox; _sender = sender;
         SendCommand = new AsyncCommand(SendAsync, () => CanSend);
         // The command parameter names a SuggestionKind; anything that doesn't parse, null
         // included, selects Suggestion.
-        PickCommand = new RelayCommand(p => Kind = System.Enum.TryParse<Drarimex.Core.Suggestions.SuggestionKind>(p as string, out var k) ? k : Drarimex.Core.Suggestions.SuggestionKind.Suggestion);
+        PickCommand = new RelayCommand(p => Kind = Enum.TryParse<SuggestionKind>(p as string, out var k) ? k : SuggestionKind.Suggestion);
         // Returns from the finished view to the form.
         AnotherCommand = new RelayCommand(() => Done = false);
     }
 
-    Drarimex.Core.Suggestions.SuggestionKind _kind;
-    public Drarimex.Core.Suggestions.SuggestionKind Kind
+    SuggestionKind _kind;
+    public SuggestionKind Kind
     {
         get => _kind;
-        set { Set(ref _kind, value); Raise(nameof(IsIdea)); Raise(nameof(IsProblem)); Raise(nameof(IsOther)); Raise(nameof(Prompt)); }
+        set { Set(ref _kind, value); Raise(nameof(IsSuggestion)); Raise(nameof(IsProblem)); Raise(nameof(IsOther)); Raise(nameof(Prompt)); }
     }
-    public bool IsIdea => Kind == Drarimex.Core.Suggestions.SuggestionKind.Suggestion;
-    public bool IsProblem => Kind == Drarimex.Core.Suggestions.SuggestionKind.Problem;
-    public bool IsOther => Kind == Drarimex.Core.Suggestions.SuggestionKind.Other;
+    public bool IsSuggestion => Kind == SuggestionKind.Suggestion;
+    public bool IsProblem => Kind == SuggestionKind.Problem;
+    public bool IsOther => Kind == SuggestionKind.Other;
     public string Prompt => Kind switch
     {
-        Drarimex.Core.Suggestions.SuggestionKind.Suggestion => "What would make Drarimex better for you?",
-        Drarimex.Core.Suggestions.SuggestionKind.Problem => "What happened, and what did you expect instead?",
+        SuggestionKind.Suggestion => "What would make Drarimex better for you?",
+        SuggestionKind.Problem => "What happened, and what did you expect instead?",
         _ => "What's on your mind?",
     };
 
@@ -86,9 +87,9 @@ public sealed class SuggestionsViewModel : ObservableObject
     {
         // Built before Sending flips: the text is trimmed, a blank contact is sent as null and the
         // version is cut to three parts.
-        var item = new Drarimex.Core.Suggestions.Suggestion(
-            Kind, Text.Trim(), System.String.IsNullOrWhiteSpace(Contact) ? null : Contact.Trim(),
-            AppInfo.Version.ToString(3), System.DateTimeOffset.Now);
+        var item = new Suggestion(
+            Kind, Text.Trim(), string.IsNullOrWhiteSpace(Contact) ? null : Contact.Trim(),
+            AppInfo.Version.ToString(3), DateTimeOffset.Now);
         Sending = true;
         try
         {
@@ -100,7 +101,7 @@ public sealed class SuggestionsViewModel : ObservableObject
                 ? "Saved. It will be sent on its own the next time Drarimex can."
                 : "Sent. Every suggestion is read.";
         }
-        catch (System.Exception ex) when (ex is System.IO.IOException or System.UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             // Only an IO or access failure lands here; the text and contact are kept, so the user
             // can try again.

@@ -19,12 +19,12 @@ public static class Theme
     //
     //   Gold / GoldLight     255   // wordmark, modes, active stripe, toast dot, switches
     //   Hairline              36   // rules, switch tracks, separators
-    //   HairlineSoft          26   // the page-02 grid
+    //   HairlineSoft          26   // list row separators
     //   HairlineStrong        89   // push and secondary button borders
     //   GoldWash              20   // badge interiors, the "can wait" badge
     //
     // Exactly five opacities above 15.
-    static readonly System.ValueTuple<string, byte, bool>[] Brushes =
+    static readonly (string Key, byte Alpha, bool UseLight)[] Brushes =
     {
         ("Gold", 255, false), ("GoldLight", 255, true),
         ("Hairline", 36, false), ("HairlineSoft", 26, false), ("HairlineStrong", 89, false),
@@ -39,13 +39,13 @@ public static class Theme
     {
         var d = Application.Current?.Resources;
         if (d is null) return;
-        var (mint, light) = side == Side.Gaming
-            ? (System.Windows.Media.Color.FromRgb(0xBC, 0xB7, 0xA2), System.Windows.Media.Color.FromRgb(0xE2, 0xDE, 0xCF)) // graphite
-            : (System.Windows.Media.Color.FromRgb(0xC8, 0xB4, 0x8A), System.Windows.Media.Color.FromRgb(0xE6, 0xD6, 0xB3)); // burnished gold
-        foreach (var (key, intensity, light2) in Brushes)
+        var (main, light) = side == Side.Gaming
+            ? (Color.FromRgb(0xBC, 0xB7, 0xA2), Color.FromRgb(0xE2, 0xDE, 0xCF)) // graphite
+            : (Color.FromRgb(0xC8, 0xB4, 0x8A), Color.FromRgb(0xE6, 0xD6, 0xB3)); // burnished gold
+        foreach (var (key, alpha, useLight) in Brushes)
         {
-            var c = light2 ? light : mint;
-            var b = new SolidColorBrush(System.Windows.Media.Color.FromArgb(intensity, c.R, c.G, c.B));
+            var c = useLight ? light : main;
+            var b = new SolidColorBrush(Color.FromArgb(alpha, c.R, c.G, c.B));
             // Frozen brushes are immutable and can be shared by every element that uses the key.
             b.Freeze();
             d[key] = b;

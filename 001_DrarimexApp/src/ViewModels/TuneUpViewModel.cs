@@ -27,7 +27,7 @@ public sealed class TuneUpViewModel : ObservableObject
     /// Replaced whole through Save with record copies and never changed in place, so Enabled and
     /// Text always read one consistent snapshot.
     /// </summary>
-    private TuneUpState _s;
+    private TuneUpState _state;
     private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromMinutes(30) };
     /// <summary>
     /// Set before the first await, so a timer tick or switch change arriving mid-run returns at
@@ -45,7 +45,7 @@ public sealed class TuneUpViewModel : ObservableObject
         _store = new TuneUpStore(services.IsDemo
             ? Path.Combine(Path.GetTempPath(), $"Drarimex-demo-{Environment.ProcessId}", "tune-up.json")
             : TuneUpStore.DefaultFile);
-        _s = _store.Load();
+        _state = _store.Load();
 
         // The interval only bounds how soon after becoming due a run can begin; IsDue decides
         // whether it is due.
@@ -64,28 +64,28 @@ public sealed class TuneUpViewModel : ObservableObject
 
     public bool Enabled
     {
-        get => _s.Enabled;
+        get => _state.Enabled;
         set
         {
             // Fire-and-forget: the run still returns early if one is already going or the PC is
             // busy.
-            Save(_s with { Enabled = value });
+            Save(_state with { Enabled = value });
             if (value) _ = RunIfDueAsync();
         }
     }
 
-    public string Text => _s.Enabled
-        ? _s.LastRun is { } last
-            ? $"Every week. Last run {Format.Ago(last).ToLowerInvariant()}: {_s.LastSummary}."
+    public string Text => _state.Enabled
+        ? _state.LastRun is { } last
+            ? $"Every week. Last run {Format.Ago(last).ToLowerInvariant()}: {_state.LastSummary}."
             : "Every week. The first run is a few minutes from now."
         : "Off. Turn on to run Clean up's usual choices and a health check every week, at a moment when no game or creative app is open.";
 
-    private void Save(TuneUpState s)
+    private void Save(TuneUpState state)
     {
-        _s = s;
+        _state = state;
         // A failed write is ignored: the in-memory state and the UI still change, but the value
         // may not survive a restart.
-        try { _store.Save(s); }
+        try { _store.Save(state); }
         catch (IOException) { } catch (UnauthorizedAccessException) { }
         Raise(nameof(Enabled)); Raise(nameof(Text));
     }
@@ -95,7 +95,7 @@ public sealed class TuneUpViewModel : ObservableObject
 
     public async Task RunIfDueAsync()
     {
-        if (_running || !_s.IsDue(DateTimeOffset.Now) || !Quiet) return;
+        if (_running || !_state.IsDue(DateTimeOffset.Now) || !Quiet) return;
         _running = true;
         try
         {
@@ -124,7 +124,7 @@ public sealed class TuneUpViewModel : ObservableObject
             var line = TuneUpState.Summary(freed, issues);
             // LastRun changes only after a full run; a caught failure leaves the run due, so a
             // later tick retries.
-            Save(_s with { LastRun = DateTimeOffset.Now, LastSummary = line });
+            Save(_state with { LastRun = DateTimeOffset.Now, LastSummary = line });
             Done?.Invoke(line);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidOperationException) { }

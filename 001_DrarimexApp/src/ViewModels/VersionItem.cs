@@ -9,7 +9,7 @@ namespace Drarimex.App.ViewModels;
 /// <summary>
 /// An earlier version of a file, for Restore Points.
 /// </summary>
-public sealed record VersionItem(string When, string Size, System.Action Restore, string RestoreName)
+public sealed record VersionItem(string When, string Size, Action Restore, string RestoreName)
 {
     /// <summary>
     /// Exposes the Restore action given to the record as a bindable command.

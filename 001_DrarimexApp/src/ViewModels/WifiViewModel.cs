@@ -61,9 +61,9 @@ public sealed class WifiViewModel : ObservableObject
         $"At {_router.Address}. The address and password to sign in are usually on a sticker on the router. If the browser warns that the connection isn't private, that's normal for routers: choose Advanced, then continue to {_router.Address}.";
 
     /// <summary>One letter, because the whole point is a number you can argue with and a grid of milliseconds is not one: the letter is what the forum thread ends up quoting.</summary>
-    public string Grade => _busy?.Grade ?? "—";
-    public bool GradePoor => _busy?.Poor ?? false;
-    public string GradeText => _busy is { } b
+    public string Grade => _busyTest?.Grade ?? "—";
+    public bool GradePoor => _busyTest?.Poor ?? false;
+    public string GradeText => _busyTest is { } b
         ? $"Delay {b.IdlePing:0} ms when quiet, {b.DownloadPing:0} ms while downloading, {b.UploadPing:0} ms while uploading. Measured {b.DownloadMbps:0} Mbps down, {b.UploadMbps:0} Mbps up."
         : "The internet didn't answer, so the busy-line test couldn't run.";
     /// <summary>
@@ -80,7 +80,7 @@ public sealed class WifiViewModel : ObservableObject
     private bool _wholeBusy;
     private bool _wholeChecked;
     private RouterInfo? _router;
-    private BusyTest? _busy;
+    private BusyTest? _busyTest;
     private int? _devices;
 
     /// <summary>The whole network, which is what "my internet is slow" is almost always about.</summary>
@@ -88,22 +88,21 @@ public sealed class WifiViewModel : ObservableObject
     {
         _wholeBusy = true;
         // Requery runs before the first await so the button greys out at once.
-        System.Windows.Input.CommandManager.InvalidateRequerySuggested();
+        CommandManager.InvalidateRequerySuggested();
         try
         {
             WholeStatus = "Looking for your router…";
             var home = _services.Home;
             // Both lookups start here, before anything is awaited, so the device count runs
             // alongside the router lookup and the busy test; devicesTask is awaited last.
-            var router = home.RouterAsync();
+            var routerTask = home.RouterAsync();
             var devicesTask = home.DevicesAsync();
 
             // Progress<T> captures the UI synchronization context when it is created, so status
             // strings reported from BusyAsync are posted back to the UI thread.
             var progress = new Progress<string>(s => WholeStatus = s);
-            _router = await router;
-            var busy = await home.BusyAsync(progress);
-            _busy = busy;
+            _router = await routerTask;
+            _busyTest = await home.BusyAsync(progress);
 
             WholeStatus = "Counting devices…";
             // A failure in the device count surfaces here, after the busy test has already
@@ -113,7 +112,7 @@ public sealed class WifiViewModel : ObservableObject
             RouterSteps.Clear();
             // The report also takes _link and _around from the latest OpenAsync; if it hasn't run,
             // both are null.
-            foreach (var step in HomeNetwork.Steps(new HomeNetworkReport(_router, _busy, _devices, _link, _around)))
+            foreach (var step in HomeNetwork.Steps(new HomeNetworkReport(_router, _busyTest, _devices, _link, _around)))
                 RouterSteps.Add(new WifiCheckRow(step));
             _wholeChecked = true;
             WholeStatus = "The grade shows how much the delay rises when someone downloads or uploads: A is barely at all, F is a lot. Changes on the router apply to every device at home.";
@@ -132,7 +131,7 @@ public sealed class WifiViewModel : ObservableObject
             foreach (var name in new[] { nameof(WholeText), nameof(HasWhole), nameof(RouterName),
                 nameof(RouterFacts), nameof(Grade), nameof(GradePoor), nameof(GradeText), nameof(DevicesText) })
                 Raise(name);
-            System.Windows.Input.CommandManager.InvalidateRequerySuggested();
+            CommandManager.InvalidateRequerySuggested();
         }
     }
     public string Network => _link?.Ssid ?? "";
@@ -145,7 +144,7 @@ public sealed class WifiViewModel : ObservableObject
         _link is { } w
             ? string.Join(" · ", new[]
             {
-                $"{Drarimex.Core.Network.Wifi.BandName(w.Band)}{(w.Channel > 0 ? $", channel {w.Channel}" : "")}",
+                $"{Wifi.BandName(w.Band)}{(w.Channel > 0 ? $", channel {w.Channel}" : "")}",
                 $"{w.SignalPercent}% signal",
                 w.RxMbps > 0 ? $"{w.RxMbps:0} Mbps link" : "",
                 w.Standard,
@@ -223,7 +222,7 @@ public sealed class WifiViewModel : ObservableObject
 
         Checks.Clear();
         if (link is not null)
-            foreach (var check in Drarimex.Core.Network.Wifi.Check(link, around))
+            foreach (var check in Wifi.Check(link, around))
                 Checks.Add(new WifiCheckRow(check));
         // NeedsLocation has no notifying setter; it is raised in the batch below.
         NeedsLocation = link is not null && around is null;
@@ -233,7 +232,7 @@ public sealed class WifiViewModel : ObservableObject
         foreach (var name in new[] { nameof(OnWifi), nameof(OnCable), nameof(Network), nameof(Facts), nameof(PowerText),
             nameof(PowerTitle), nameof(NeedsLocation), nameof(SteadyWifi), nameof(SteadyText) })
             Raise(name);
-        System.Windows.Input.CommandManager.InvalidateRequerySuggested();
+        CommandManager.InvalidateRequerySuggested();
     }
 
     private async Task TurnOffPowerSavingAsync()

@@ -220,18 +220,18 @@ public sealed class WorkModesViewModel : ObservableObject
 
     private void Release() => _ = Task.Run(_controller.Release);
 
-    private WorkModeSettings S => _controller.Settings;
+    private WorkModeSettings ModeSettings => _controller.Settings;
     /// <summary>This page's session only, even when both kinds are running together.</summary>
     private WorkModeSession? Mine => _controller.Session is { } s && (s.Kind == Kind || s.Kinds.Contains(Kind)) ? s : null;
 
     public bool Enabled
     {
-        get => IsGaming ? S.Games : S.Creative;
+        get => IsGaming ? ModeSettings.Games : ModeSettings.Creative;
         set
         {
             // The page's own kind picks which flag changes; the rest of the settings carry over in
             // the copy.
-            _controller.UpdateSettings(IsGaming ? S with { Games = value } : S with { Creative = value });
+            _controller.UpdateSettings(IsGaming ? ModeSettings with { Games = value } : ModeSettings with { Creative = value });
             // Switching off stops a running session only when it belongs to this page.
             if (!value && Mine is not null) _ = Task.Run(_controller.Stop);
         }
@@ -240,9 +240,9 @@ public sealed class WorkModesViewModel : ObservableObject
     /// <summary>
     /// These setters raise nothing themselves; Refresh raises these names with the rest.
     /// </summary>
-    public bool RaisePriority { get => S.RaisePriority; set => _controller.UpdateSettings(S with { RaisePriority = value }); }
-    public bool PowerPlan { get => S.PowerPlan; set => _controller.UpdateSettings(S with { PowerPlan = value }); }
-    public bool QuietBackground { get => S.QuietBackground; set => _controller.UpdateSettings(S with { QuietBackground = value }); }
+    public bool RaisePriority { get => ModeSettings.RaisePriority; set => _controller.UpdateSettings(ModeSettings with { RaisePriority = value }); }
+    public bool PowerPlan { get => ModeSettings.PowerPlan; set => _controller.UpdateSettings(ModeSettings with { PowerPlan = value }); }
+    public bool QuietBackground { get => ModeSettings.QuietBackground; set => _controller.UpdateSettings(ModeSettings with { QuietBackground = value }); }
 
     public bool IsActive => Mine is not null;
     public ObservableCollection<WorkModeAppItem> Apps { get; } = new();
@@ -297,28 +297,28 @@ public sealed class WorkModesViewModel : ObservableObject
         {
             Apps.Clear();
             foreach (var name in installed)
-                Apps.Add(new WorkModeAppItem(name, !S.ExcludedApps.Contains(name), SetApp));
+                Apps.Add(new WorkModeAppItem(name, !ModeSettings.ExcludedApps.Contains(name), SetApp));
         }
 
         // Runs before Details so the focused window's title can be looked up from the fresh rows.
         RebuildWindows();
         Details.Clear();
-        if (Mine is { } app)
+        if (Mine is { } session)
         {
-            if (app.Raised.Count > 0)
-                Details.Add($"{app.Trigger} runs ahead of your other programs (above-normal priority).");
+            if (session.Raised.Count > 0)
+                Details.Add($"{session.Trigger} runs ahead of your other programs (above-normal priority).");
             // Three cases: the plan was changed, it was wanted but left alone, or it was switched
             // off.
-            Details.Add(app.SetPlanName is { } pl
-                ? $"Power plan set to {pl}, from {app.PreviousPlanName}."
-                : S.PowerPlan ? "Power plan left as it was: already the fastest, on battery, or this PC has no faster plan."
+            Details.Add(session.SetPlanName is { } plan
+                ? $"Power plan set to {plan}, from {session.PreviousPlanName}."
+                : ModeSettings.PowerPlan ? "Power plan left as it was: already the fastest, on battery, or this PC has no faster plan."
                                : "Power plan left as it was.");
             // What actually stepped aside, only those that were running.
-            if (app.FocusPid is { } focus)
-                Details.Add($"Focused on {Windows.FirstOrDefault(w => w.Pid == focus)?.Title ?? "one window"}. The other {app.Trigger} windows wait in efficiency mode.");
+            if (session.FocusPid is { } focus)
+                Details.Add($"Focused on {Windows.FirstOrDefault(w => w.Pid == focus)?.Title ?? "one window"}. The other {session.Trigger} windows wait in efficiency mode.");
             // Falls back to the executable name for processes outside the known list, and lists
             // each name once.
-            var stepped = app.Lowered.Select(l => BackgroundApps.Known.GetValueOrDefault(l.ExeName, l.ExeName)).Distinct().ToList();
+            var stepped = session.Lowered.Select(l => BackgroundApps.Known.GetValueOrDefault(l.ExeName, l.ExeName)).Distinct().ToList();
             if (stepped.Count > 0)
                 Details.Add("Stepped aside: " + string.Join(", ", stepped) + ". Still running, just after your app.");
         }
@@ -340,10 +340,10 @@ public sealed class WorkModesViewModel : ObservableObject
     {
         // Works on a copy so the current settings' set stays untouched until UpdateSettings takes
         // the new one; adding or removing twice changes nothing.
-        var excluded = new HashSet<string>(S.ExcludedApps);
+        var excluded = new HashSet<string>(ModeSettings.ExcludedApps);
         if (on) excluded.Remove(name);
         else excluded.Add(name);
-        _controller.UpdateSettings(S with { ExcludedApps = excluded });
+        _controller.UpdateSettings(ModeSettings with { ExcludedApps = excluded });
     }
 }
 

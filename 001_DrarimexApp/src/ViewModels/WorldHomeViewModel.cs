@@ -189,8 +189,8 @@ public sealed class WorldHomeViewModel : ObservableObject
         // Heat counts as cool when there is no reading, its level is 0 or less, or it is 30
         // minutes old or more. For example, level 2 read 10 minutes ago marks the item bad with
         // the reading's title.
-        var quiet = heat is null || heat.Level <= 0 || DateTimeOffset.Now - heat.At >= TimeSpan.FromMinutes(30);
-        Ready[2].Update(quiet ? (true, "Cool") : (false, heat!.Title));
+        var cool = heat is null || heat.Level <= 0 || DateTimeOffset.Now - heat.At >= TimeSpan.FromMinutes(30);
+        Ready[2].Update(cool ? (true, "Cool") : (false, heat!.Title));
 
         // Ping is never good or bad, so it never blocks the headline.
         if (IsGaming) Ready[3].Update(_ping.HasResult ? (null, _ping.Title) : (null, "Not checked yet"));
@@ -238,7 +238,7 @@ public sealed class WorldHomeViewModel : ObservableObject
     {
         Fixes.Clear();
         // Keeps only findings whose rule belongs to this page's mode.
-        foreach (var fix in Overview.Findings.Where(f => Core.Recap.WorldHome.Belongs(f.Finding.RuleId, IsGaming)))
+        foreach (var fix in Overview.Findings.Where(f => WorldHome.Belongs(f.Finding.RuleId, IsGaming)))
             Fixes.Add(fix);
         // HasFixes is computed from Fixes, so it has to be raised by hand after a rebuild.
         Raise(nameof(HasFixes));
@@ -268,7 +268,7 @@ public sealed class ReadyItem : ObservableObject
         Neutral = neutral;
         _status = "";
         Label = label;
-        GoCommand = new RelayCommand(() => navigate(key), null);
+        GoCommand = new RelayCommand(() => navigate(key));
     }
 
     public bool Neutral { get; }

@@ -29,7 +29,7 @@ public partial class GuideWindow : Window
         MouseLeftButtonDown += (_, e) =>
         {
             // DragMove throws unless the left button is down, hence the check.
-            if (e.ButtonState == System.Windows.Input.MouseButtonState.Pressed) DragMove();
+            if (e.ButtonState == MouseButtonState.Pressed) DragMove();
         };
     }
 

@@ -25,8 +25,8 @@ namespace Drarimex.App.Views;
 /// <summary>The hero stats printed on a shareable card.</summary>
 public sealed record PcCardData(string Cpu, string CpuNote,
     string Gpu, string GpuNote,
-    IReadOnlyList<(string L, string V, string S)> Specs,
-    IReadOnlyList<(string L, string V)> Highlights,
+    IReadOnlyList<(string Label, string Value, string Detail)> Specs,
+    IReadOnlyList<(string Label, string Value)> Highlights,
     DateTime Date)
 {
     /// <summary>
@@ -41,38 +41,38 @@ public sealed record PcCardData(string Cpu, string CpuNote,
     /// </summary>
     public static PcCardData FromRecap(WeeklyRecap r)
     {
-        static string D(TimeSpan t) => Format.Duration(t);
+        static string Duration(TimeSpan t) => Format.Duration(t);
         // Play time wins over focus time. For example, no play and 30 seconds of focus falls below
         // the one-minute floor and gives "A calm week".
-        string hero = r.PlayTime > TimeSpan.Zero ? string.Format(np("{0} of play"), D(r.PlayTime))
-                   : r.FocusTime >= TimeSpan.FromMinutes(1) ? string.Format(np("{0} in focus"), D(r.FocusTime))
-                   : np("A calm week");
-        string favourite = r.TopGame is { } g ? string.Format(np("Mostly {0}"), g) : np("Your PC, looked after");
+        string hero = r.PlayTime > TimeSpan.Zero ? string.Format(Localize("{0} of play"), Duration(r.PlayTime))
+                   : r.FocusTime >= TimeSpan.FromMinutes(1) ? string.Format(Localize("{0} in focus"), Duration(r.FocusTime))
+                   : Localize("A calm week");
+        string favourite = r.TopGame is { } g ? string.Format(Localize("Mostly {0}"), g) : Localize("Your PC, looked after");
         // Zero sessions gives an empty string, so Build adds no note run after the favourite line.
         string sessions = r.Sessions == 0 ? ""
-                        : r.Sessions == 1 ? np("1 session") : string.Format(np("{0} sessions"), r.Sessions);
+                        : r.Sessions == 1 ? Localize("1 session") : string.Format(Localize("{0} sessions"), r.Sessions);
 
         // Always four specs; a value that has nothing to show becomes "–" rather than dropping the
         // column.
         var specs = new List<(string, string, string)>
         {
-            (np("SPACE FREED"), r.BytesFreed > 0 ? Format.Bytes(r.BytesFreed) : "–", np("by clean up")),
-            (np("CHANGES"), $"{r.Changes}", np("each with an undo")),
-            (np("PROJECT COPIES"), $"{r.Copies}", np("kept safe")),
-            (np("FOCUS TIME"), r.FocusTime >= TimeSpan.FromMinutes(1) ? D(r.FocusTime) : "–", np("in work mode")),
+            (Localize("SPACE FREED"), r.BytesFreed > 0 ? Format.Bytes(r.BytesFreed) : "–", Localize("by clean up")),
+            (Localize("CHANGES"), $"{r.Changes}", Localize("each with an undo")),
+            (Localize("PROJECT COPIES"), $"{r.Copies}", Localize("kept safe")),
+            (Localize("FOCUS TIME"), r.FocusTime >= TimeSpan.FromMinutes(1) ? Duration(r.FocusTime) : "–", Localize("in work mode")),
         };
         // Always three highlights. Heat shows "–" when no sessions ran, "Cool all week" when none
         // ran hot, and otherwise a singular or plural count, e.g. 3 gives "3 hot sessions".
         var highlights = new List<(string, string)>
         {
-            (np("BEST FPS"), r.BestFps is { } f ? $"{r.BestFpsGame} · {f:0} FPS" : "–"),
-            (np("HEAT"), r.Sessions == 0 ? "–"
-                       : r.HotSessions == 0 ? np("Cool all week")
-                       : r.HotSessions == 1 ? np("1 hot session") : string.Format(np("{0} hot sessions"), r.HotSessions)),
-            (np("THE WEEK"), np($"{r.From.LocalDateTime:d MMM} – {r.To.LocalDateTime:d MMM yyyy}")),
+            (Localize("BEST FPS"), r.BestFps is { } f ? $"{r.BestFpsGame} · {f:0} FPS" : "–"),
+            (Localize("HEAT"), r.Sessions == 0 ? "–"
+                       : r.HotSessions == 0 ? Localize("Cool all week")
+                       : r.HotSessions == 1 ? Localize("1 hot session") : string.Format(Localize("{0} hot sessions"), r.HotSessions)),
+            (Localize("THE WEEK"), Localize($"{r.From.LocalDateTime:d MMM} – {r.To.LocalDateTime:d MMM yyyy}")),
         };
         return new PcCardData(favourite, sessions, hero, "", specs, highlights, DateTime.Today)
-        { Stamp = np("THE WEEK") };
+        { Stamp = Localize("THE WEEK") };
     }
 
     /// <summary>
@@ -90,11 +90,11 @@ public sealed record PcCardData(string Cpu, string CpuNote,
         // GB".
         var specs = new List<(string, string, string)>
         {
-            (nr("MEMORY"), $"{mem.TotalGb:0} GB {mem.Type}".Trim(),
+            (Localize("MEMORY"), $"{mem.TotalGb:0} GB {mem.Type}".Trim(),
              mem.ConfiguredMts > 0 ? $"{mem.ConfiguredMts} MT/s" : ""),
-            (nr("STORAGE"), Format.Size(p.Drives.Sum(d => d.SizeGb)),
-             p.Drives.Count == 1 ? nr("1 drive") : string.Format(nr("{0} drives"), p.Drives.Count)),
-            (nr("DISPLAY"), display is null ? "–" : $"{display.MaxHz} Hz",
+            (Localize("STORAGE"), Format.Size(p.Drives.Sum(d => d.SizeGb)),
+             p.Drives.Count == 1 ? Localize("1 drive") : string.Format(Localize("{0} drives"), p.Drives.Count)),
+            (Localize("DISPLAY"), display is null ? "–" : $"{display.MaxHz} Hz",
              display is null ? "" : $"{display.Width} × {display.Height}"),
         };
 
@@ -104,19 +104,19 @@ public sealed record PcCardData(string Cpu, string CpuNote,
         var best = games.Where(g => g.Frames is not null)
                         .OrderByDescending(g => g.Frames!.AvgFps)
                         .FirstOrDefault();
-        if (best is not null) highlights.Add((nr("BEST GAME"), $"{best.Game} · {best.Frames!.AvgFps:0} FPS"));
-        else if (games.Count > 0) highlights.Add((nr("GAMES PLAYED"), games.Count.ToString()));
+        if (best is not null) highlights.Add((Localize("BEST GAME"), $"{best.Game} · {best.Frames!.AvgFps:0} FPS"));
+        else if (games.Count > 0) highlights.Add((Localize("GAMES PLAYED"), games.Count.ToString()));
 
         if (changes > 0)
-            highlights.Add((nr("TUNED BY DRARIMEX"), changes == 1 ? nr("1 change") : string.Format(nr("{0} changes"), changes)));
+            highlights.Add((Localize("TUNED BY DRARIMEX"), changes == 1 ? Localize("1 change") : string.Format(Localize("{0} changes"), changes)));
         // Added unconditionally, so the highlight row is never empty.
-        highlights.Add((nr("CARD MADE"), nr(DateTime.Today.ToString("d MMM yyyy"))));
+        highlights.Add((Localize("CARD MADE"), Localize(DateTime.Today.ToString("d MMM yyyy"))));
 
         // A core count of zero leaves the note empty; a missing GPU prints a fixed message and an
         // empty vendor.
         return new PcCardData(Format.CpuName(p.Cpu.Name),
-            p.Cpu.Cores > 0 ? string.Format(nr("{0} cores · {1} threads"), p.Cpu.Cores, p.Cpu.Threads) : "",
-            gpu is null ? nr("Graphics not found") : Format.GpuName(gpu.Name),
+            p.Cpu.Cores > 0 ? string.Format(Localize("{0} cores · {1} threads"), p.Cpu.Cores, p.Cpu.Threads) : "",
+            gpu is null ? Localize("Graphics not found") : Format.GpuName(gpu.Name),
             gpu?.Vendor.ToString() ?? "",
             specs, highlights, DateTime.Today);
     }
@@ -125,8 +125,7 @@ public sealed record PcCardData(string Cpu, string CpuNote,
     /// Translate at the point of use rather than passing a string through a constructor or a
     /// with-expression.
     /// </summary>
-    internal static string np(string s) => Drarimex.Core.Localization.Translator.T(s);
-    internal static string nr(string s) => Drarimex.Core.Localization.Translator.T(s);
+    internal static string Localize(string s) => Drarimex.Core.Localization.Translator.T(s);
 }
 
 /// <summary>
@@ -233,14 +232,14 @@ public static class PcCard
         DockPanel.SetDock(body, Dock.Bottom);
         body.Children.Add(new Border { BorderBrush = new SolidColorBrush(Color.FromArgb(77, 200, 180, 138)), BorderThickness = new Thickness(0, 1, 0, 0) });
         // Highlights range in count, so the columns follow the count.
-        var stats = new UniformGrid(d.Highlights.Count, 1);
-        foreach (var (l, v) in d.Highlights)
+        var stats = new SizedUniformGrid(d.Highlights.Count, 1);
+        foreach (var (label, value) in d.Highlights)
         {
             // The right margin is the gap between columns; every cell carries it, including the
             // last.
             var cell = new StackPanel { Margin = new Thickness(0, 22, 24, 0) };
-            cell.Children.Add(Kicker(l));
-            cell.Children.Add(Text(v, 22, goldLight, serif));
+            cell.Children.Add(Kicker(label));
+            cell.Children.Add(Text(value, 22, goldLight, serif));
             stats.Children.Add(cell);
         }
         body.Children.Add(stats);
@@ -259,13 +258,13 @@ public static class PcCard
         persona.Children.Add(cpu);
 
         // One row with one column per spec, so the widths split evenly whatever the count.
-        var specs = new UniformGrid(d.Specs.Count, 1) { Margin = new Thickness(0, 40, 0, 0) };
-        foreach (var (l, v, s) in d.Specs)
+        var specs = new SizedUniformGrid(d.Specs.Count, 1) { Margin = new Thickness(0, 40, 0, 0) };
+        foreach (var (label, value, detail) in d.Specs)
         {
             var cell = new StackPanel { Margin = new Thickness(0, 0, 24, 0) };
-            cell.Children.Add(Kicker(l));
-            cell.Children.Add(Text(v, 26, cream, serif));
-            cell.Children.Add(Text(s, 13, dim, null));
+            cell.Children.Add(Kicker(label));
+            cell.Children.Add(Text(value, 26, cream, serif));
+            cell.Children.Add(Text(detail, 13, dim, null));
             specs.Children.Add(cell);
         }
         persona.Children.Add(specs);
@@ -275,12 +274,12 @@ public static class PcCard
     }
 
     /// <summary>A UniformGrid that takes its columns and rows in the constructor.</summary>
-    private sealed class UniformGrid : System.Windows.Controls.Primitives.UniformGrid
+    private sealed class SizedUniformGrid : UniformGrid
     {
         /// <summary>
         /// Columns is set from the count and Rows stays at one, giving a single horizontal row.
         /// </summary>
-        public UniformGrid(int columns, int rows)
+        public SizedUniformGrid(int columns, int rows)
         {
             Columns = columns;
             Rows = rows;

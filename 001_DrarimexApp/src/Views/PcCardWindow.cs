@@ -173,7 +173,7 @@ public sealed class PcCardWindow : Window
         try
         {
             PcCard.SavePng(_image, path);
-            _note.Text = string.Format(T.T("Saved to Pictures › Drarimex."), path);
+            _note.Text = T.T("Saved to Pictures › Drarimex.");
             // Skipped for demo runs, so the temp folder is never opened; the quotes keep the
             // space-containing path as one argument to /select.
             if (!demo)

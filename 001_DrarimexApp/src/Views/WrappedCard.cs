@@ -16,7 +16,6 @@ using Drarimex.App.Theme;
 using Drarimex.App.ViewModels;
 using Drarimex.Core.Localization;
 using Drarimex.Core.Recap;
-using T = Drarimex.Core.Localization.Translator;
 
 namespace Drarimex.App.Views;
 
@@ -42,42 +41,42 @@ public static class WrappedCard
     {
         // Durations of an hour or more show as whole hours, shorter ones as whole minutes: 100
         // minutes is 1.67 hours and prints "2 h", while 45 minutes prints "45 min".
-        string D(TimeSpan i) => i.TotalHours >= 1 ? $"{i.TotalHours:0} h" : $"{i.TotalMinutes:0} min";
+        string Duration(TimeSpan time) => time.TotalHours >= 1 ? $"{time.TotalHours:0} h" : $"{time.TotalMinutes:0} min";
         // Rows are appended in priority order and callers take a prefix, so earlier rows win when
         // space is short: the wide card keeps four and the tall card five.
-        List<(string Heading, string Value, string Detail)> s = [];
+        List<(string Heading, string Value, string Detail)> rows = [];
         // The gain is Last minus First: 60 → 84 gives "+24 FPS" with the detail "<game> · 60 →
         // 84".
         if (w.FpsGain is { } f)
         {
-            s.Add((Localize("FPS GAINED"), $"+{f.Last - f.First:0} FPS", $"{f.Game} · {f.First:0} → {f.Last:0}"));
+            rows.Add((Localize("FPS GAINED"), $"+{f.Last - f.First:0} FPS", $"{f.Game} · {f.First:0} → {f.Last:0}"));
         }
 
         // Both the percentage and the before/after times must be present; either one alone adds no
         // row.
         if (w.StartupFasterPercent is { } pct && w.Startup is { } sup)
         {
-            s.Add((Localize("START-UP"), string.Format(Localize("{0}% faster"), pct.ToString("0")),
+            rows.Add((Localize("START-UP"), string.Format(Localize("{0}% faster"), pct.ToString("0")),
                 $"{sup.First:0} s → {sup.Latest:0} s"));
         }
 
-        // Anything under a minute is dropped, so D never prints "0 min"; the detail stays empty
+        // Anything under a minute is dropped, so Duration never prints "0 min"; the detail stays empty
         // when there is no top game or app.
         if (w.PlayTime >= TimeSpan.FromMinutes(1))
         {
-            s.Add((Localize("PLAYED"), D(w.PlayTime), w.TopGame is { } g ? string.Format(Localize("Mostly {0}"), g) : ""));
+            rows.Add((Localize("PLAYED"), Duration(w.PlayTime), w.TopGame is { } g ? string.Format(Localize("Mostly {0}"), g) : ""));
         }
 
         if (w.CreativeTime >= TimeSpan.FromMinutes(1))
         {
-            s.Add((Localize("CREATED"), D(w.CreativeTime), w.TopApp is { } a ? string.Format(Localize("Mostly {0}"), a) : ""));
+            rows.Add((Localize("CREATED"), Duration(w.CreativeTime), w.TopApp is { } a ? string.Format(Localize("Mostly {0}"), a) : ""));
         }
 
         // Render times keep one decimal while start-up times show whole seconds, e.g. "12.4 s →
         // 9.8 s" here against "31 s → 18 s" above.
         if (w.RenderFasterPercent is { } rp && w.Render is { } r)
         {
-            s.Add((Localize("RENDER"), string.Format(Localize("{0}% faster"), rp.ToString("0")),
+            rows.Add((Localize("RENDER"), string.Format(Localize("{0}% faster"), rp.ToString("0")),
                 $"{r.First:0.0} s → {r.Latest:0.0} s"));
         }
 
@@ -85,26 +84,26 @@ public static class WrappedCard
         // frame-rate figures.
         if (w.BestFps is { } best && w.FpsGain is null)
         {
-            s.Add((Localize("BEST FPS"), $"{best.Fps:0} FPS", best.Game));
+            rows.Add((Localize("BEST FPS"), $"{best.Fps:0} FPS", best.Game));
         }
 
         // Byte, copy and change counts are included only when positive.
         if (w.BytesFreed > 0)
         {
-            s.Add((Localize("SPACE FREED"), Format.Bytes(w.BytesFreed), Localize("by clean up")));
+            rows.Add((Localize("SPACE FREED"), Format.Bytes(w.BytesFreed), Localize("by clean up")));
         }
 
         if (w.Copies > 0)
         {
-            s.Add((Localize("PROJECT COPIES"), w.Copies.ToString(), Localize("kept safe")));
+            rows.Add((Localize("PROJECT COPIES"), w.Copies.ToString(), Localize("kept safe")));
         }
 
         if (w.Changes > 0)
         {
-            s.Add((Localize("TUNED BY DRARIMEX"), w.Changes.ToString(), Localize("changes, each with an undo")));
+            rows.Add((Localize("TUNED BY DRARIMEX"), w.Changes.ToString(), Localize("changes, each with an undo")));
         }
 
-        return s;
+        return rows;
     }
 
     public static Task<BitmapSource> RenderWideAsync(Wrapped w)
@@ -141,7 +140,7 @@ public static class WrappedCard
     private static T R<T>(string key) => (T)Application.Current.FindResource(key);
 
     /// <summary>A hairline in brass inset from the edge, over marble - the frame a card reads as one.</summary>
-    private static Grid Frame(System.Windows.Media.ImageSource marble, int width, int height)
+    private static Grid Frame(ImageSource marble, int width, int height)
     {
         // Children stack in the order added: marble background, then a darkening gradient, then
         // two inset rules.
@@ -246,7 +245,7 @@ public static class WrappedCard
         // The attribution docks right and the site, added last, fills the remaining width from the
         // left, placing the two at opposite ends.
         DockPanel d = new();
-        TextBlock left = Line(T.T("Made with Drarimex"), size, "Muted");
+        TextBlock left = Line(Translator.T("Made with Drarimex"), size, "Muted");
         DockPanel.SetDock(left, Dock.Right);
         d.Children.Add(left);
         d.Children.Add(Line(Site, size, "GoldLight"));
@@ -254,7 +253,7 @@ public static class WrappedCard
     }
 
     /// <summary>The wide card: brand and year up top, the persona on the left, up to four numbers on the right.</summary>
-    private static FrameworkElement Wide(Wrapped w, System.Windows.Media.ImageSource marble, int width, int height)
+    private static FrameworkElement Wide(Wrapped w, ImageSource marble, int width, int height)
     {
         Grid root = Frame(marble, width, height);
 
@@ -266,7 +265,7 @@ public static class WrappedCard
         // Masthead and footer are docked before the body is added, because a DockPanel lets only
         // its last child fill the space left between them.
         DockPanel.SetDock(masthead, Dock.Top);
-        TextBlock year = Eyebrow(string.Format(T.T("WRAPPED {0}"), w.Year));
+        TextBlock year = Eyebrow(string.Format(Translator.T("WRAPPED {0}"), w.Year));
         year.HorizontalAlignment = HorizontalAlignment.Right;
         // The year docks right, and the brand, added after it, takes the rest of the masthead.
         DockPanel.SetDock(year, Dock.Right);
@@ -293,9 +292,9 @@ public static class WrappedCard
         body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
         StackPanel left = new() { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 40, 0) };
-        left.Children.Add(Eyebrow(string.Format(T.T("YOUR {0} ON THIS PC"), w.Year)));
-        left.Children.Add(Line(T.T(w.Persona.Title), 66, "GoldLight", serif: true, italic: true));
-        left.Children.Add(Line(T.T(w.Persona.Line), 19, "Body", top: 8));
+        left.Children.Add(Eyebrow(string.Format(Translator.T("YOUR {0} ON THIS PC"), w.Year)));
+        left.Children.Add(Line(Translator.T(w.Persona.Title), 66, "GoldLight", serif: true, italic: true));
+        left.Children.Add(Line(Translator.T(w.Persona.Line), 19, "Body", top: 8));
         body.Children.Add(left);
 
         // Two columns with at most four cells form a 2x2 block; with three stats the second row
@@ -327,7 +326,7 @@ public static class WrappedCard
     }
 
     /// <summary>The story card: the same truths, rebuilt for 1080x1920 - larger type, titles top and footer bottom.</summary>
-    private static FrameworkElement Tall(Wrapped w, System.Windows.Media.ImageSource marble, int width, int height)
+    private static FrameworkElement Tall(Wrapped w, ImageSource marble, int width, int height)
     {
         Grid root = Frame(marble, width, height);
         // Same frame as the wide card with larger margins; the header stacks the brand, year and
@@ -338,13 +337,13 @@ public static class WrappedCard
         StackPanel header = new() { Margin = new Thickness(0, 0, 0, 40) };
         DockPanel.SetDock(header, Dock.Top);
         header.Children.Add(Brand(1.4));
-        TextBlock year = Eyebrow(string.Format(T.T("WRAPPED {0}"), w.Year), 20);
+        TextBlock year = Eyebrow(string.Format(Translator.T("WRAPPED {0}"), w.Year), 20);
         // Replaces Eyebrow's bottom gap with a 56-unit gap above, separating the year from the
         // brand.
         year.Margin = new Thickness(0, 56, 0, 0);
         header.Children.Add(year);
-        header.Children.Add(Line(T.T(w.Persona.Title), 116, "GoldLight", serif: true, italic: true, top: 14));
-        header.Children.Add(Line(T.T(w.Persona.Line), 32, "Body", top: 12));
+        header.Children.Add(Line(Translator.T(w.Persona.Title), 116, "GoldLight", serif: true, italic: true, top: 14));
+        header.Children.Add(Line(Translator.T(w.Persona.Line), 32, "Body", top: 12));
         content.Children.Add(header);
 
         StackPanel footer = new() { Margin = new Thickness(0, 30, 0, 0) };
@@ -387,5 +386,5 @@ public static class WrappedCard
     /// Stats sends every heading and phrase through this one method, which passes it to the same
     /// translator the layouts call directly.
     /// </summary>
-    internal static string Localize(string s) => T.T(s);
+    internal static string Localize(string s) => Translator.T(s);
 }

@@ -1,7 +1,7 @@
 /*
  * Builds a borderless, transparent popup that shows the wide and tall Wrapped bitmaps side by side
  * above a footer of buttons. The constructor lays out the window and wires each button through
- * Action to Copy, Save or Close. Copy and Save report their outcome by rewriting the shared _note
+ * FooterButton to Copy, Save or Close. Copy and Save report their outcome by rewriting the shared _note
  * text rather than opening dialogs. Every style and brush is looked up with FindResource, so the
  * application resources must define them or construction throws.
  */
@@ -63,12 +63,12 @@ public sealed class WrappedWindow : Window
         {
             Orientation = Orientation.Horizontal
         };
-        // Each button gets a 10-pixel left margin in Action, which spaces them in this horizontal
+        // Each button gets a 10-pixel left margin in FooterButton, which spaces them in this horizontal
         // row.
-        actions.Children.Add(Action("CLOSE", "OutlineButton", Close, "Close Wrapped"));
-        actions.Children.Add(Action("SAVE BOTH", "OutlineButton", () => Save(wide, tall, year, demo), "Save Wrapped"));
-        actions.Children.Add(Action("COPY STORY", "OutlineButton", () => Copy(tall), "Copy tall Wrapped"));
-        actions.Children.Add(Action("COPY FOR DISCORD", "PrimaryButton", () => Copy(wide), "Copy Wrapped"));
+        actions.Children.Add(FooterButton("CLOSE", "OutlineButton", Close, "Close Wrapped"));
+        actions.Children.Add(FooterButton("SAVE BOTH", "OutlineButton", () => Save(wide, tall, year, demo), "Save Wrapped"));
+        actions.Children.Add(FooterButton("COPY STORY", "OutlineButton", () => Copy(tall), "Copy tall Wrapped"));
+        actions.Children.Add(FooterButton("COPY FOR DISCORD", "PrimaryButton", () => Copy(wide), "Copy Wrapped"));
         // The actions are docked right and added before _note, so the last child, _note, fills
         // whatever width is left.
         DockPanel.SetDock(actions, Dock.Right);
@@ -126,7 +126,7 @@ public sealed class WrappedWindow : Window
     /// Translates the button caption; the automation name is applied as given, so screen readers
     /// get the untranslated English name.
     /// </summary>
-    private Button Action(string text, string style, Action click, string name)
+    private Button FooterButton(string text, string style, Action click, string name)
     {
         var button = new Button
         {
@@ -146,7 +146,7 @@ public sealed class WrappedWindow : Window
         // retry hint in _note instead of an exception.
         try
         {
-            System.Windows.Clipboard.SetImage(image);
+            Clipboard.SetImage(image);
             _note.Text = Translator.T("Copied. Paste it into Discord with Ctrl+V.");
         }
         catch (System.Runtime.InteropServices.COMException)
@@ -186,7 +186,7 @@ public sealed class WrappedWindow : Window
 
     private Border Preview(BitmapSource img, double? height = null)
     {
-        var border = new Border
+        return new Border
         {
             BorderBrush = (MediaBrush)FindResource("HairlineStrong"),
             BorderThickness = new Thickness(1),
@@ -194,10 +194,9 @@ public sealed class WrappedWindow : Window
             Child = new WpfImage
             {
                 Source = img,
-                Stretch = System.Windows.Media.Stretch.Uniform,
+                Stretch = Stretch.Uniform,
                 Height = height ?? double.NaN
             }
         };
-        return border;
     }
 }
