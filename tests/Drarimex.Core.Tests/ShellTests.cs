@@ -34,7 +34,7 @@ public class ShellTests : TempFolderTests
     {
         var root = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(root.FullName, "Drarimex.slnx"))) root = root.Parent!;
-        Translator.UseDictionary(() => File.ReadAllText(Path.Combine(root.FullName, "001_DrarimexApp", "src", "Localization", "es.json")));
+        Translator.UseDictionary(() => File.ReadAllText(Path.Combine(root.FullName, "Drarimex.App", "src", "Localization", "es.json")));
 
         Translator.SetLanguage("es");
         try
