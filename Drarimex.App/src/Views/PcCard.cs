@@ -41,11 +41,10 @@ public sealed record PcCardData(string Cpu, string CpuNote,
     /// </summary>
     public static PcCardData FromRecap(WeeklyRecap r)
     {
-        static string Duration(TimeSpan t) => Format.Duration(t);
         // Play time wins over focus time. For example, no play and 30 seconds of focus falls below
         // the one-minute floor and gives "A calm week".
-        string hero = r.PlayTime > TimeSpan.Zero ? string.Format(Localize("{0} of play"), Duration(r.PlayTime))
-                   : r.FocusTime >= TimeSpan.FromMinutes(1) ? string.Format(Localize("{0} in focus"), Duration(r.FocusTime))
+        string hero = r.PlayTime > TimeSpan.Zero ? string.Format(Localize("{0} of play"), Format.Duration(r.PlayTime))
+                   : r.FocusTime >= TimeSpan.FromMinutes(1) ? string.Format(Localize("{0} in focus"), Format.Duration(r.FocusTime))
                    : Localize("A calm week");
         string favourite = r.TopGame is { } g ? string.Format(Localize("Mostly {0}"), g) : Localize("Your PC, looked after");
         // Zero sessions gives an empty string, so Build adds no note run after the favourite line.
@@ -59,7 +58,7 @@ public sealed record PcCardData(string Cpu, string CpuNote,
             (Localize("SPACE FREED"), r.BytesFreed > 0 ? Format.Bytes(r.BytesFreed) : "–", Localize("by clean up")),
             (Localize("CHANGES"), $"{r.Changes}", Localize("each with an undo")),
             (Localize("PROJECT COPIES"), $"{r.Copies}", Localize("kept safe")),
-            (Localize("FOCUS TIME"), r.FocusTime >= TimeSpan.FromMinutes(1) ? Duration(r.FocusTime) : "–", Localize("in work mode")),
+            (Localize("FOCUS TIME"), r.FocusTime >= TimeSpan.FromMinutes(1) ? Format.Duration(r.FocusTime) : "–", Localize("in work mode")),
         };
         // Always three highlights. Heat shows "–" when no sessions ran, "Cool all week" when none
         // ran hot, and otherwise a singular or plural count, e.g. 3 gives "3 hot sessions".
